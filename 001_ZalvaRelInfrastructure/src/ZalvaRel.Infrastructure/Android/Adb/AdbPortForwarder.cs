@@ -1,0 +1,6 @@
+namespace ZalvaRel.Infrastructure.Android.Adb;
+
+public interface IAdbPortForwarder
+{
+    ForwardedPortLease ForwardToLocalAbstract(string deviceSerial, int localPort, string socketName);
+}

@@ -1,0 +1,1 @@
+namespace ZalvaRel.Infrastructure.Android.GpuCounters.PerfSemantic;

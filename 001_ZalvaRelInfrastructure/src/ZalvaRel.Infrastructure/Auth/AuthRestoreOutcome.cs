@@ -1,0 +1,12 @@
+namespace ZalvaRel.Infrastructure.Auth;
+
+public enum AuthSessionRestoreOutcome
+{
+    None,
+    Missing,
+    Expired,
+    ServerMismatch,
+    Succeeded,
+    ApiRejected,
+    Failed,
+}

@@ -1,0 +1,7 @@
+namespace ZalvaRel.Infrastructure.Auth;
+
+public enum AuthingLoopbackCloseBehavior
+{
+    Immediate,
+    WaitForAppSignal,
+}

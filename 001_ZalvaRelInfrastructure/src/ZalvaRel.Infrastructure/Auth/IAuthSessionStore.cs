@@ -1,0 +1,10 @@
+namespace ZalvaRel.Infrastructure.Auth;
+
+public interface IAuthSessionStore
+{
+    Task<PersistedAuthSession?> LoadAsync(CancellationToken cancellationToken);
+
+    Task SaveAsync(PersistedAuthSession session, CancellationToken cancellationToken);
+
+    Task ClearAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,10 @@
+using ZalvaRel.Application.Devices;
+
+namespace ZalvaRel.Infrastructure.iOS.Transport;
+
+public interface IIosDeviceTransport
+{
+    IReadOnlyList<IosTransportDevice> ListDevices();
+    IosTransportDevice ReadDevice(string deviceId);
+    IReadOnlyList<IosInstalledApp> ListPackages(string deviceId);
+}

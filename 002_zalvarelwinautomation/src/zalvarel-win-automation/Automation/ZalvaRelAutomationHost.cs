@@ -1,0 +1,161 @@
+using LocalizedText;
+using ZalvaRel.Application.Platforms;
+using ZalvaRel.Application.Sessions;
+using ZalvaRel.Contracts.Devices;
+using ZalvaRel.Contracts.Sessions;
+using ZalvaRel.Infrastructure.Android.Adb;
+using ZalvaRel.Infrastructure.Android.Deployment;
+using ZalvaRel.Infrastructure.Android.Platform;
+using ZalvaRel.Infrastructure.Android.Sessions;
+using ZalvaRel.Infrastructure.iOS;
+using ZalvaRel.Infrastructure.iOS.Native;
+using ZalvaRel.Infrastructure.Storage;
+using ZalvaRel.Infrastructure.Tooling;
+
+namespace ZalvaRel.Automation;
+
+public sealed class ZalvaRelAutomationHost
+{
+    private ZalvaRelAutomationHost(
+        SessionStore sessionStore,
+        SessionRunner sessionRunner,
+        PlatformServiceRegistry environmentAdmission)
+    {
+        SessionStore = sessionStore;
+        SessionRunner = sessionRunner;
+        DeviceEnvironment = new ZalvaRelEnvironmentFacade(environmentAdmission);
+        Collection = new ZalvaRelCollectionFacade(
+            sessionStore,
+            sessionRunner,
+            new StartSessionUseCase(sessionStore, sessionRunner, environmentAdmission),
+            new StopSessionUseCase(sessionStore, sessionRunner));
+    }
+
+    public SessionStore SessionStore { get; }
+
+    public SessionRunner SessionRunner { get; }
+
+    public ZalvaRelEnvironmentFacade DeviceEnvironment { get; }
+
+    public ZalvaRelCollectionFacade Collection { get; }
+
+    private static IosDeviceServiceClient CreateIosDeviceServiceClient(AutomationHostOptions options)
+    {
+        var environmentConfiguration = EnvConfigLoader.Load(options.BaseDirectory);
+        var backend = string.IsNullOrWhiteSpace(options.IosRuntimeBackend)
+            ? environmentConfiguration.IosRuntimeBackend
+            : options.IosRuntimeBackend;
+        var useManagedInProcessBackend = string.Equals(
+            backend?.Trim(),
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1676103430),
+            StringComparison.OrdinalIgnoreCase);
+
+        return new IosDeviceServiceClient(
+            ToolPathResolver.ResolveIosDeviceServiceExecutablePath(options.BaseDirectory),
+            useManagedInProcessBackend: useManagedInProcessBackend);
+    }
+
+    private static IosSessionStarter CreateIosSessionStarter(
+        IosDeviceServiceClient iosDeviceService,
+        SessionLogFileAppender sessionLogAppender,
+        SessionStore sessionStore,
+        SessionRunner sessionRunner)
+    {
+        return new IosSessionStarter(
+            new IosDeviceServiceRealtimeSampler(
+                iosDeviceService,
+                sample =>
+                {
+                    sessionLogAppender.TryAppendSample(sample);
+                    sessionStore.RecordSample(sample);
+                },
+                screenshot => sessionStore.RecordScreenshot(screenshot),
+                null,
+                TextTable.GetString7()),
+            sessionLogStarter: () => sessionLogAppender.BeginSessionCapture(),
+            sessionLogFinalizer: () => sessionLogAppender.EndSessionCapture(),
+            onSamplingEnded: (handle, completion) =>
+            {
+                if (completion.StoppedByUser || !sessionRunner.ClearActiveSession(handle))
+                {
+                    return;
+                }
+
+                sessionStore.MarkFailed(
+                    completion.FailureReason
+                        ?? completion.StandardError
+                        ?? completion.FailureKind?.ToString()
+                        ?? TextTable.GetString9(),
+                    sessionStore.LastCapabilityText);
+            });
+    }
+
+    private static AgentArtifactLayout CreateAgentArtifactLayout(string baseDirectory, string repositoryRoot)
+    {
+        var deployedRelativeDirectory = ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1692359955);
+        var deployedDirectory = Path.Combine(
+            baseDirectory,
+            deployedRelativeDirectory,
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1334751966),
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1474858508),
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1390395344),
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1527524280));
+
+        var repositoryDirectory = Path.GetFullPath(Path.Combine(
+            repositoryRoot,
+            deployedRelativeDirectory,
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1334751966),
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1474858508),
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1390395344),
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1527524280)));
+
+        var sourceDirectory = File.Exists(deployedDirectory)
+            ? deployedDirectory
+            : repositoryDirectory;
+        var gpuSearchDirectory = Path.Combine(baseDirectory, ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1461620733));
+        return AgentArtifactLayout.CreateVersioned(
+            sourceDirectory,
+            AgentArtifactLocator.ResolveOptionalNativeGpuCounterPath(
+                repositoryRoot,
+                gpuSearchDirectory,
+                Environment.GetEnvironmentVariable(ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1482094972))),
+            AgentArtifactLocator.ResolveOptionalMaliGpuCounterPath(
+                repositoryRoot,
+                gpuSearchDirectory,
+                Environment.GetEnvironmentVariable(ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1494784317))),
+            TextTable.GetString8());
+    }
+
+    private static string ResolveRepositoryRoot(AutomationHostOptions options)
+    {
+        if (!string.IsNullOrWhiteSpace(options.RepositoryRoot))
+        {
+            return Path.GetFullPath(options.RepositoryRoot);
+        }
+
+        var directory = new DirectoryInfo(options.BaseDirectory);
+        while (directory is not null)
+        {
+            if (Directory.Exists(Path.Combine(directory.FullName, ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1666215017))) &&
+                Directory.Exists(Path.Combine(directory.FullName, ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1511148965))))
+            {
+                return directory.FullName;
+            }
+
+            if (File.Exists(Path.Combine(directory.FullName, ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1667920236))))
+            {
+                return directory.FullName;
+            }
+
+            directory = directory.Parent;
+        }
+
+        return Path.GetFullPath(Path.Combine(
+            options.BaseDirectory,
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1601099241),
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1601099241),
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1601099241),
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1601099241),
+            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1601099241)));
+    }
+}

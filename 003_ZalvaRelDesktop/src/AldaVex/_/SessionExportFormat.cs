@@ -1,0 +1,7 @@
+namespace ZalvaRel.Desktop;
+
+internal enum SessionExportFormat
+{
+    Json,
+    Excel
+}

@@ -1,0 +1,3 @@
+namespace ZalvaRel.Desktop;
+
+public sealed record SemanticMetricGroup(string Category, string GroupName);

@@ -1,0 +1,4 @@
+namespace JsonContexts
+{
+    internal sealed record NamedItem(string Name);
+}

@@ -1,0 +1,8 @@
+using ZalvaRel.Desktop;
+
+namespace SessionExport;
+
+internal sealed record SaveRequest(
+    string FilePath,
+    SessionExportFormat Format,
+    bool UploadAfterSave);

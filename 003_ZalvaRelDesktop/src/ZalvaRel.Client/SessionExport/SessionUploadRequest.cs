@@ -1,0 +1,4 @@
+namespace SessionExport
+{
+    internal sealed record SessionUploadRequest(string Name, string TargetPackage, string SceneName, string Platform, string SystemVersion, string AppVersion, string DeviceName, string DeviceId, string GpuModel, double DurationSeconds, int SampleCount, double? AverageFps, double? PeakMemoryMb, double? AverageAppCpuPercent, double? JankRate, global::System.DateTimeOffset ExportedAt, global::System.Collections.Generic.IReadOnlyList<global::SessionExport.MetricKey> MetricKeys, global::System.Collections.Generic.IReadOnlyList<global::SessionExport.MetricSnapshot> Frames, global::System.Collections.Generic.IReadOnlyList<global::SessionExport.FrameTimeSample> FrameTimeBlocks, global::JsonContexts.MetricSet PerformanceOverview, global::ZalvaRel.Application.Sessions.SessionExportMetadata Metadata);
+}

@@ -1,0 +1,3 @@
+namespace SessionExport;
+
+internal sealed record QuotaActivation(bool ActivateQuota);

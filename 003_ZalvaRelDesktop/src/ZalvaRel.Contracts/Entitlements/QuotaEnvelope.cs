@@ -1,0 +1,7 @@
+using System;
+
+namespace SessionExport;
+
+internal sealed record QuotaEnvelope(
+    DateTimeOffset ServerTime,
+    LeaseDetails Quota);

@@ -1,0 +1,7 @@
+namespace ZalvaRel.Desktop;
+
+public enum MainWindowExitReason
+{
+    None,
+    Logout
+}

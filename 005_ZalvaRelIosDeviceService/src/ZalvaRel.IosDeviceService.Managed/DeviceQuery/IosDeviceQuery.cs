@@ -1,0 +1,10 @@
+namespace ZalvaRel.IosDeviceService.DeviceQuery;
+
+public interface IAppleDeviceQuery
+{
+    IReadOnlyList<Contracts.DeviceSummaryDto> ListDevices();
+
+    Contracts.DeviceDetailsDto ReadDevice(string udid);
+
+    IReadOnlyList<Contracts.AppInfoDto> ListApps(string udid);
+}

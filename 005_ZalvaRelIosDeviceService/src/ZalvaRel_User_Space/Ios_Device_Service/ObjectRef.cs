@@ -1,0 +1,3 @@
+namespace Adapters;
+
+internal readonly record struct ObjectRef(ulong Value);

@@ -1,0 +1,8 @@
+namespace Adapters;
+
+internal enum TunnelFlavor {
+    Primary,
+    Secondary,
+    Fallback,
+    Legacy
+}

@@ -1,0 +1,7 @@
+namespace ZalvaRel.Contracts.Devices;
+
+public enum ConnectedDeviceConnectionKind
+{
+    Usb,
+    WirelessAdb,
+}

@@ -1,0 +1,9 @@
+namespace ZalvaRel.Contracts.Devices;
+
+public sealed record DeviceSelection(string Id, DevicePlatform Platform)
+{
+    public DeviceSelection(string id)
+        : this(id, DevicePlatform.Android)
+    {
+    }
+}

@@ -1,0 +1,3 @@
+namespace ZalvaRel.Contracts.Devices;
+
+public sealed record InstalledProcess(string ProcessName, int Pid, bool IsRecommended = false);

@@ -1,0 +1,3 @@
+internal class Program {
+    private static async Task<int> Main(string[] args) { B.Bq.A(ZalvaRel.Contracts.Resources.ClientResourceCatalogLocator.ResolveInvariantCatalogPath(AppContext.BaseDirectory)); ZalvaRel.Contracts.Resources.ClientTextResourceRuntime.Initialize(ZalvaRel.Contracts.Resources.ClientResourceCatalogLocator.ResolveLocalizedCatalogPath(AppContext.BaseDirectory)); B.Br.A(ZalvaRel.Contracts.Resources.ClientResourceCatalogLocator.ResolveLocalizedCatalogPath(AppContext.BaseDirectory), Path.Combine(Path.GetTempPath(), ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1684984122))); B.Br.Service.SetCulture(ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1488997976)); var c = new ZalvaRelCli(args); return await c.RunAsync(); }
+}
