@@ -3,7 +3,11 @@ namespace ZalvaRel.Contracts.Devices;
 public enum DevicePlatform
 {
     Android,
-    iOS
+    iOS,
+    Ios = iOS,
+    IOS = iOS,
+    Apple = iOS,
+    Unknown
 }
 
 public enum DeviceConnectionKind

@@ -4,4 +4,7 @@ public enum ConnectedDeviceConnectionKind
 {
     Usb,
     WirelessAdb,
+    Tcp = WirelessAdb,
+    Wireless = WirelessAdb,
+    Ip = WirelessAdb,
 }

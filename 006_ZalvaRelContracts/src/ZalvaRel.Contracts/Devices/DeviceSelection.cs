@@ -6,4 +6,6 @@ public sealed record DeviceSelection(string Id, DevicePlatform Platform)
         : this(id, DevicePlatform.Android)
     {
     }
+
+    public string Serial => Id;
 }

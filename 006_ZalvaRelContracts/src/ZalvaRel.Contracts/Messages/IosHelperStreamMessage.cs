@@ -12,13 +12,14 @@ public enum IosHelperStreamMessageKind
     Screenshot,
     ScreenshotRequest,
     ScreenshotStop,
+    ComponentLog = Error,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum ScreenshotMode { Single, Continuous }
+public enum ScreenshotMode { Single, Continuous, Manual = Single, Live = Continuous }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum ScreenshotKind { Timeline, Preview }
+public enum ScreenshotKind { Timeline, Preview, FullDisplay, Device = FullDisplay, AppWindow, Unknown }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum ScreenshotImageFormat { Png, Jpeg }
+public enum ScreenshotImageFormat { Png, Jpeg, Unspecified, Unknown = Unspecified }

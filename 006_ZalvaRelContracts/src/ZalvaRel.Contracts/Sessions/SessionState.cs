@@ -9,5 +9,11 @@ public enum SessionState
     Sampling,
     Running,
     Degraded,
-    Failed
+    Failed,
+    Idle = Stopped,
+    Connecting = Starting,
+    Preparing = Deploying,
+    Streaming = Running,
+    Recovering = Degraded,
+    Error = Failed
 }
