@@ -10,7 +10,10 @@ public sealed record SessionExportPackage(
     SessionTimeline Timeline,
     DateTimeOffset ExportedAt,
     SessionExportMetadata? Metadata = null,
-    DateTimeOffset? UploadedAt = null);
+    DateTimeOffset? UploadedAt = null)
+{
+    public const string CurrentSchemaVersion = "1";
+}
 
 public sealed record SessionExportMetadata(
     SessionExportAppInfo App,

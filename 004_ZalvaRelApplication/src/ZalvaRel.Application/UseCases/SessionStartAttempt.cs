@@ -23,7 +23,7 @@ public sealed record SessionStartAttempt(SessionStartResult Result, SessionHandl
 
         if (!result.IsSuccess)
         {
-            throw new ArgumentException(ClientInvariantResourceRuntime.Get(1624782668u), nameof(result));
+            throw new ArgumentException(ClientInvariantResourceRuntime.Get(1624782668), nameof(result));
         }
 
         return new SessionStartAttempt(result, handle);
@@ -39,7 +39,7 @@ public sealed record SessionStartAttempt(SessionStartResult Result, SessionHandl
         ArgumentNullException.ThrowIfNull(result);
         if (result.IsSuccess)
         {
-            throw new ArgumentException(ClientInvariantResourceRuntime.Get(1409688136u), nameof(result));
+            throw new ArgumentException(ClientInvariantResourceRuntime.Get(1409688136), nameof(result));
         }
 
         return new SessionStartAttempt(result, null);
