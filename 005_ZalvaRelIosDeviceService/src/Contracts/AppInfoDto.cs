@@ -9,4 +9,8 @@ public sealed record AppInfoDto(
     bool IsRunning = false,
     bool IsForeground = false,
     string? ExecutableName = null,
-    string? VersionCode = null);
+    string? VersionCode = null,
+    bool IsPerfSdkInstalled = false,
+    bool IsPerfSdkInitialized = false,
+    string? Architecture = null,
+    string? Sdk = null);

@@ -22,8 +22,8 @@ internal sealed class ScreenshotService : IDisposable
     {
         _deviceQuery = deviceQuery ?? throw new ArgumentNullException(nameof(deviceQuery));
         _productVersion = productVersion;
-        _fpsProvider = fpsProvider ?? new ScreenshotClient();
-        _networkProvider = networkProvider ?? new SharedScreenshotProvider();
+        _fpsProvider = fpsProvider ?? new ScreenshotClient2();
+        _networkProvider = networkProvider ?? new ScreenshotClient2();
     }
 
     public byte[] CaptureImage(string udid, CancellationToken cancellationToken)

@@ -17,8 +17,8 @@ public sealed record IosSamplingContext(
 
         return new IosSamplingContext(
             command.Kind == DeviceServiceCommandKind.Sample
-                ? IosCollectionMode.LiveSampling
-                : IosCollectionMode.CaptureRecording,
+                ? IosCollectionMode.LiveSample
+                : IosCollectionMode.Snapshot,
             command.Udid,
             command.BundleId,
             command.SessionId,

@@ -6,7 +6,7 @@ namespace ZalvaRel.IosDeviceService.Commands;
 /// <param name="TargetUdid">The target device UDID that should produce the one-shot sample.</param>
 /// <param name="TargetBundleId">The target application bundle identifier.</param>
 /// <param name="TargetSessionId">The adapter-supplied target session identifier.</param>
-public sealed record ProbeSamplingCommand(string TargetUdid, string TargetBundleId, string? TargetSessionId) : DeviceServiceCommand
+public sealed record ProbeSamplingCommand(string TargetUdid, string TargetBundleId, string? TargetSessionId) : DeviceServiceCommand(DeviceServiceCommandKind.ProbeSampling, TargetUdid, TargetBundleId, TargetSessionId)
 {
     /// <inheritdoc cref="DeviceServiceCommand.Udid" />
     public override string Udid => TargetUdid;
@@ -20,7 +20,7 @@ public sealed record ProbeSamplingCommand(string TargetUdid, string TargetBundle
 /// </summary>
 /// <param name="TargetUdid">The target device UDID.</param>
 /// <param name="TargetBundleId">The target application bundle identifier, or <see langword="null" /> for a device-level probe.</param>
-public sealed record ProbeCapabilitiesCommand(string TargetUdid, string? TargetBundleId) : DeviceServiceCommand
+public sealed record ProbeCapabilitiesCommand(string TargetUdid, string? TargetBundleId) : DeviceServiceCommand(DeviceServiceCommandKind.ProbeCapabilities, TargetUdid, TargetBundleId)
 {
     /// <inheritdoc cref="DeviceServiceCommand.Udid" />
     public override string Udid => TargetUdid;
@@ -30,7 +30,7 @@ public sealed record ProbeCapabilitiesCommand(string TargetUdid, string? TargetB
 /// Asks for the transport that reaches an iOS device.
 /// </summary>
 /// <param name="TargetUdid">The target device UDID.</param>
-public sealed record ProbeTransportCommand(string TargetUdid) : DeviceServiceCommand
+public sealed record ProbeTransportCommand(string TargetUdid) : DeviceServiceCommand(DeviceServiceCommandKind.ProbeTransport, TargetUdid)
 {
     /// <inheritdoc cref="DeviceServiceCommand.Udid" />
     public override string Udid => TargetUdid;
@@ -40,7 +40,7 @@ public sealed record ProbeTransportCommand(string TargetUdid) : DeviceServiceCom
 /// Asks for the tunnel of an iOS device to be warmed up.
 /// </summary>
 /// <param name="TargetUdid">The target device UDID whose tunnel and diagnostics relay should be warmed.</param>
-public sealed record PrewarmTunnelCommand(string TargetUdid) : DeviceServiceCommand
+public sealed record PrewarmTunnelCommand(string TargetUdid) : DeviceServiceCommand(DeviceServiceCommandKind.PrewarmTunnel, TargetUdid)
 {
     /// <inheritdoc cref="DeviceServiceCommand.Udid" />
     public override string Udid => TargetUdid;

@@ -7,7 +7,7 @@ namespace ZalvaRel.IosDeviceService.Commands;
 /// </summary>
 public static class DeviceServiceCommandNames
 {
-    private static readonly IReadOnlyDictionary<string, DeviceServiceCommandKind> Map = new Dictionary<string, DeviceServiceCommandKind>(StringComparer.Ordinal)
+    private static readonly IReadOnlyDictionary<string, DeviceServiceCommandKind> Map = new Dictionary<string, DeviceServiceCommandKind>(StringComparer.OrdinalIgnoreCase)
     {
         ["ListDevices"] = DeviceServiceCommandKind.ListDevices,
         ["ReadDevice"] = DeviceServiceCommandKind.ReadDevice,

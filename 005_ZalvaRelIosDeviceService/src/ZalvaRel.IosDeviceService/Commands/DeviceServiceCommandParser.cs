@@ -28,6 +28,7 @@ public static class DeviceServiceCommandParser
         string? processesJson = null;
         string? bundleIdsJson = null;
         int? intervalMs = null;
+        var samplingFlags = 0;
 
         for (var i = 1; i < args.Length; i++)
         {
@@ -54,6 +55,13 @@ public static class DeviceServiceCommandParser
                 if (!int.TryParse(args[++i], NumberStyles.Integer, CultureInfo.InvariantCulture, out sampleCount))
                 {
                     throw new InvalidOperationException("'--count' must be an integer.");
+                }
+            }
+            else if (string.Equals(name, "--sampling-flags", StringComparison.Ordinal))
+            {
+                if (!int.TryParse(args[++i], NumberStyles.Integer, CultureInfo.InvariantCulture, out samplingFlags))
+                {
+                    throw new InvalidOperationException("'--sampling-flags' must be an integer.");
                 }
             }
             else if (string.Equals(name, "--processes", StringComparison.Ordinal))
@@ -88,10 +96,7 @@ public static class DeviceServiceCommandParser
                 Required(udid, "--udid"),
                 Required(bundleId, "--bundle-id"),
                 Required(sessionId, "--session"),
-                sampleCount,
-                processesJson,
-                bundleIdsJson,
-                intervalMs),
+                RequestedSamplingFlags: samplingFlags),
             DeviceServiceCommandKind.ProbeSampling => new ProbeSamplingCommand(
                 Required(udid, "--udid"),
                 Required(bundleId, "--bundle-id"),

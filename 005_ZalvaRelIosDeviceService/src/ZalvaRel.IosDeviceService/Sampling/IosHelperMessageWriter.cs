@@ -1,5 +1,5 @@
 using Google.Protobuf;
-using ZalvaRel.Contracts.iOS.Protocol.Proto;
+using Envelope = ZalvaRel.Contracts.iOS.Protocol.Proto.Envelope;
 using ZalvaRel.Contracts.Messages;
 
 namespace App.Capture;

@@ -71,7 +71,7 @@ internal sealed class DefaultTransportProbe : IIosTransportProbe
                         throw new TimeoutException(string.Format(
                             CultureInfo.CurrentCulture,
                             ClientInvariantResourceRuntime.Get(1411962881),
-                            context.Diagnostics.Summary()));
+                            context.Diagnostics.Summarize()));
                     }
 
                     return string.Format(
@@ -79,7 +79,7 @@ internal sealed class DefaultTransportProbe : IIosTransportProbe
                         ClientInvariantResourceRuntime.Get(1321292803),
                         context.ServerAddress,
                         context.ServerRsdPort,
-                        context.Diagnostics.Summary());
+                        context.Diagnostics.Summarize());
                 });
 
             return new IosCapabilityCheck(ClientInvariantResourceRuntime.Get(1383102445), true, null, detail);

@@ -1,0 +1,35 @@
+using System.Text.Json;
+using ZalvaRel.IosDeviceService.Commands;
+using ZalvaRel.IosDeviceService.Contracts;
+using ZalvaRel.IosDeviceService.DeviceQuery;
+using ZalvaRel.IosDeviceService.Sampling;
+
+namespace ZalvaRel.IosDeviceService;
+
+/// <summary>The iOS helper: runs one command and writes its JSON response on stdout (exit code 0 when ok); Sample streams frames instead.</summary>
+internal static class Program
+{
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+
+    private static int Main(string[] args)
+    {
+        DeviceServiceResponse response;
+        try
+        {
+            var command = DeviceServiceCommandParser.Parse(args);
+            if (command is SampleCommand sample)
+            {
+                return SampleStream.Run(sample, new AppleMobileDeviceQuery(), Console.OpenStandardInput(), Console.OpenStandardOutput());
+            }
+
+            response = new DeviceServiceCommandRunner(new AppleMobileDeviceQuery()).Run(command);
+        }
+        catch (Exception exception)
+        {
+            response = DeviceServiceResponse.Failure("IOS_DEVICE_QUERY_FAILED", exception.Message);
+        }
+
+        Console.Out.Write(JsonSerializer.Serialize(response, JsonOptions));
+        return response.Ok ? 0 : 1;
+    }
+}
