@@ -41,7 +41,7 @@ internal sealed class ZalvaRelCli
         {
             if (args.Positionals.Count == 0 || args.HasFlag(ClientInvariantResourceRuntime.Get(1534774731)) || args.HasFlag(ClientInvariantResourceRuntime.Get(1370618222)))
             {
-                WriteText(B.Br.Service.Get(341554887));
+                WriteText(JsonContexts.Localizer.Service.Get(341554887));
                 return 0;
             }
 
@@ -68,7 +68,7 @@ internal sealed class ZalvaRelCli
                 var c when c == ak.ch.ai() && args.At(1) == ClientInvariantResourceRuntime.Get(1448357961) => await ReportsListAsync(),
                 var c when c == ak.ch.ai() && args.At(1) == ClientInvariantResourceRuntime.Get(1451231337) => await ReportsGetAsync(),
                 var c when c == ak.ch.ai() && args.At(1) == ClientInvariantResourceRuntime.Get(1635556589) => await ReportsShareAsync(),
-                var d => Fail(commandText, ClientInvariantResourceRuntime.Get(1419932634), B.Br.Service.Get(122420455), 1)
+                var d => Fail(commandText, ClientInvariantResourceRuntime.Get(1419932634), JsonContexts.Localizer.Service.Get(122420455), 1)
             };
         }
         catch (ArgumentException ex)
@@ -121,7 +121,7 @@ internal sealed class ZalvaRelCli
             tools = new
             {
                 state = ClientInvariantResourceRuntime.Get(1535853198),
-                message = B.Br.Service.Get(192951883)
+                message = JsonContexts.Localizer.Service.Get(192951883)
             },
             config = new
             {
@@ -156,8 +156,8 @@ internal sealed class ZalvaRelCli
 
     private int ConfigSet()
     {
-        var key = args.At(2) ?? throw new ArgumentException(B.Br.Service.Get(379379740));
-        var value = args.At(3) ?? throw new ArgumentException(B.Br.Service.Get(203997511));
+        var key = args.At(2) ?? throw new ArgumentException(JsonContexts.Localizer.Service.Get(379379740));
+        var value = args.At(3) ?? throw new ArgumentException(JsonContexts.Localizer.Service.Get(203997511));
         var config = configStore.Load();
         config = key switch
         {
@@ -165,7 +165,7 @@ internal sealed class ZalvaRelCli
             var k when k == ak.ch.N() => config with { AndroidSdkRoot = value },
             var k when k == ak.ch.n() => config with { IosRuntimeBackend = value },
             var k when k == ak.ch.O() => config with { DefaultOutputFormat = value },
-            var d => throw new ArgumentException(B.Br.Service.Format(342394954, key))
+            var d => throw new ArgumentException(JsonContexts.Localizer.Service.Format(342394954, key))
         };
 
         configStore.Save(config);
@@ -211,7 +211,7 @@ internal sealed class ZalvaRelCli
             {
                 authMode = ClientInvariantResourceRuntime.Get(1661069882),
                 authorizeUrl,
-                note = B.Br.Service.Get(225101656)
+                note = JsonContexts.Localizer.Service.Get(225101656)
             });
             return 0;
         }
@@ -241,7 +241,7 @@ internal sealed class ZalvaRelCli
         var callback = await listener.WaitForCallbackAsync();
         if (!string.Equals(callback.State, state, StringComparison.Ordinal))
         {
-            throw new InvalidOperationException(B.Br.Service.Get(151809385));
+            throw new InvalidOperationException(JsonContexts.Localizer.Service.Get(151809385));
         }
 
         var session = await coordinator.LoginWithHostedAuthingCodeAsync(serverUrl, callback.Code, true);
@@ -461,7 +461,7 @@ internal sealed class ZalvaRelCli
         var state = sessionStateStore.Load();
         if (state is null)
         {
-            WriteSuccess(ClientInvariantResourceRuntime.Get(1455835960), new { stopped = false, requestedStop = false, state = (object?)null, message = B.Br.Service.Get(299977887) });
+            WriteSuccess(ClientInvariantResourceRuntime.Get(1455835960), new { stopped = false, requestedStop = false, state = (object?)null, message = JsonContexts.Localizer.Service.Get(299977887) });
             return 0;
         }
 
@@ -502,8 +502,8 @@ internal sealed class ZalvaRelCli
             requestedStop,
             state = updatedState,
             message = requestedStop
-                ? B.Br.Service.Get(400930976)
-                : B.Br.Service.Get(276805403)
+                ? JsonContexts.Localizer.Service.Get(400930976)
+                : JsonContexts.Localizer.Service.Get(276805403)
         });
         return 0;
     }
@@ -535,7 +535,7 @@ internal sealed class ZalvaRelCli
         RequireAuthenticatedSession();
         var output = RequiredOption(ClientInvariantResourceRuntime.Get(1371137715));
         var format = ParseExportFormat(args.Option(ClientInvariantResourceRuntime.Get(1601362504)), output);
-        var package = LoadLastPackage() ?? throw new InvalidOperationException(B.Br.Service.Get(281566362));
+        var package = LoadLastPackage() ?? throw new InvalidOperationException(JsonContexts.Localizer.Service.Get(281566362));
         var savedPath = SavePackage(package, output, format);
         WriteSuccess(ClientInvariantResourceRuntime.Get(1527537130), new
         {
@@ -604,7 +604,7 @@ internal sealed class ZalvaRelCli
         var request = ZalvaRelReportUploadService.Build(package, platform, filePath, package.Metadata?.Device?.DeviceName);
         if (request.MetricKeys.Count == 0 || request.Frames.Count == 0)
         {
-            throw new InvalidOperationException(B.Br.Service.Get(214037604));
+            throw new InvalidOperationException(JsonContexts.Localizer.Service.Get(214037604));
         }
 
         var response = await new ZalvaRelReportUploadClient().UploadAsync(session, request);
@@ -627,7 +627,7 @@ internal sealed class ZalvaRelCli
         var text = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
-            throw new InvalidOperationException(string.IsNullOrWhiteSpace(text) ? B.Br.Service.Format(394609438, (int)response.StatusCode, response.ReasonPhrase) : text);
+            throw new InvalidOperationException(string.IsNullOrWhiteSpace(text) ? JsonContexts.Localizer.Service.Format(394609438, (int)response.StatusCode, response.ReasonPhrase) : text);
         }
 
         return text;
@@ -636,7 +636,7 @@ internal sealed class ZalvaRelCli
     private async Task<AuthenticatedSession> RequireAuthenticatedSessionAsync()
     {
         return await TryRestoreAuthenticatedSessionAsync()
-            ?? throw new InvalidOperationException(B.Br.Service.Get(273207053));
+            ?? throw new InvalidOperationException(JsonContexts.Localizer.Service.Get(273207053));
     }
 
     private void RequireAuthenticatedSession()
@@ -734,7 +734,7 @@ internal sealed class ZalvaRelCli
             null or "" => SessionExportFormat.Json,
             var v when v == ak.ch.p() => SessionExportFormat.Json,
             var v when v == ak.ch.Q() || v == ak.ch.q() => SessionExportFormat.ZalvaRel,
-            _ => throw new ArgumentException(B.Br.Service.Get(472009990))
+            _ => throw new ArgumentException(JsonContexts.Localizer.Service.Get(472009990))
         };
     }
 
@@ -747,13 +747,13 @@ internal sealed class ZalvaRelCli
             var v when v == ak.ch.p() => OutputFormat.Json,
             var v when v == ak.ch.r() => OutputFormat.Jsonl,
             var v when v == ak.ch.S() => OutputFormat.Markdown,
-            _ => throw new ArgumentException(B.Br.Service.Get(460676026))
+            _ => throw new ArgumentException(JsonContexts.Localizer.Service.Get(460676026))
         };
     }
 
     private string RequiredOption(string name)
     {
-        return args.Option(name) ?? throw new ArgumentException(B.Br.Service.Format(242094251, name));
+        return args.Option(name) ?? throw new ArgumentException(JsonContexts.Localizer.Service.Format(242094251, name));
     }
 
     private static DevicePlatform ParsePlatform(string? value, DevicePlatform fallback)
@@ -764,7 +764,7 @@ internal sealed class ZalvaRelCli
             var v when v == ak.ch.T() => DevicePlatform.Android,
             null => fallback,
             var v when v == ak.ch.t() => fallback,
-            _ => throw new ArgumentException(B.Br.Service.Get(285503091))
+            _ => throw new ArgumentException(JsonContexts.Localizer.Service.Get(285503091))
         };
     }
 
@@ -787,7 +787,7 @@ internal sealed class ZalvaRelCli
                 var c when c == ak.ch.W() => SamplingSelection.Network,
                 var c when c == ak.ch.w() => SamplingSelection.Thermal,
                 var c when c == ak.ch.X() => SamplingSelection.None,
-                _ => throw new ArgumentException(B.Br.Service.Format(149752106, rawToken))
+                _ => throw new ArgumentException(JsonContexts.Localizer.Service.Format(149752106, rawToken))
             };
         }
 
@@ -865,7 +865,7 @@ internal sealed class ZalvaRelCli
 
         if (!int.TryParse(value, out var parsed))
         {
-            throw new ArgumentException(B.Br.Service.Format(400685221, value));
+            throw new ArgumentException(JsonContexts.Localizer.Service.Format(400685221, value));
         }
 
         return parsed;
@@ -880,7 +880,7 @@ internal sealed class ZalvaRelCli
 
         if (platform != DevicePlatform.Android)
         {
-            throw new ArgumentException(B.Br.Service.Get(176183949));
+            throw new ArgumentException(JsonContexts.Localizer.Service.Get(176183949));
         }
 
         return value.Trim();
@@ -892,12 +892,12 @@ internal sealed class ZalvaRelCli
 
         if (host.SessionStore.LastCapability is null)
         {
-            warnings.Add(B.Br.Service.Get(240031155));
+            warnings.Add(JsonContexts.Localizer.Service.Get(240031155));
         }
 
         if (host.SessionStore.GpuSemanticCatalog.Count == 0)
         {
-            warnings.Add(B.Br.Service.Get(496964969));
+            warnings.Add(JsonContexts.Localizer.Service.Get(496964969));
         }
 
         return warnings;
