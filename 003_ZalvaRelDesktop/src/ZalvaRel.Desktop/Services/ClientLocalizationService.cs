@@ -218,8 +218,8 @@ public sealed class LocalizationService : ILocalizationService, INotifyPropertyC
         {
             ClientInvariantResourceRuntime.Get(1483218308),
             ClientInvariantResourceRuntime.Get(1617559580),
-            nameof(LocalizedResource.EnglishText),
-            nameof(LocalizedResource.ChineseText),
+            ClientInvariantResourceRuntime.Get(1488997976),
+            ClientInvariantResourceRuntime.Get(1654296855),
             ClientInvariantResourceRuntime.Get(1395587910),
             ClientInvariantResourceRuntime.Get(1492954355)
         })
@@ -253,8 +253,8 @@ public sealed class LocalizationService : ILocalizationService, INotifyPropertyC
             LocalizedResource entry = new(
                 resourceId,
                 GetField(fields, columns, ClientInvariantResourceRuntime.Get(1617559580)),
-                GetField(fields, columns, nameof(LocalizedResource.EnglishText)),
-                GetField(fields, columns, nameof(LocalizedResource.ChineseText)),
+                GetField(fields, columns, ClientInvariantResourceRuntime.Get(1488997976)),
+                GetField(fields, columns, ClientInvariantResourceRuntime.Get(1654296855)),
                 GetField(fields, columns, ClientInvariantResourceRuntime.Get(1395587910)),
                 GetField(fields, columns, ClientInvariantResourceRuntime.Get(1492954355)));
 
