@@ -16,6 +16,7 @@ public class CatalogTests
         "004_ZalvaRelApplication",
         "002_zalvarelwinautomation",
         "007_tools",
+        "005_ZalvaRelIosDeviceService",
     ];
 
     private static readonly Regex[] InvariantUses =

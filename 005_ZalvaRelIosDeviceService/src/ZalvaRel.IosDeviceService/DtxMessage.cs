@@ -459,7 +459,7 @@ internal static class MessageCodec
 	/// <returns>The encoded string object.</returns>
 	private static byte[] EncodeString(string value)
 	{
-		var utf8 = System.Text.Encoding.UTF8.GetBytes(value + ClientInvariantResourceRuntime.Get(1354433550));
+		var utf8 = System.Text.Encoding.UTF8.GetBytes(value + '\0');
 		var aligned = Align(utf8.Length);
 		var result = new byte[8 + aligned];
 		var offset = 0;
@@ -530,7 +530,7 @@ internal static class MessageCodec
 	/// <returns>The encoded string.</returns>
 	private static byte[] EncodeAlignedZeroTerminatedUtf8(string value)
 	{
-		var utf8 = System.Text.Encoding.UTF8.GetBytes(value + ClientInvariantResourceRuntime.Get(1354433550));
+		var utf8 = System.Text.Encoding.UTF8.GetBytes(value + '\0');
 		var aligned = Align(utf8.Length);
 		if (aligned == utf8.Length)
 			return utf8;

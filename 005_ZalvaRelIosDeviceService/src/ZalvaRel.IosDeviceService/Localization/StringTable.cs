@@ -26,7 +26,7 @@ internal static class StringTable
     public static string Text190() => "serviceOpener";
     public static string Text195() => "com.apple.instruments.server.services.graphics.opengl";
     public static string Text198() => " ";
-    public static string Text199() => "com.apple.instruments.server.services.sysmontap";
+    public static string Text199() => "com.apple.instruments.server.services.deviceinfo";
     public static string Text200() => ":";
     public static string Text201() => "ios_csharp_native";
     public static string Text284() => "directAmDevice";
