@@ -9,9 +9,9 @@ namespace ZalvaRel.IosDeviceService;
 /// <summary>The iOS helper: runs one command and writes its JSON response on stdout (exit code 0 when ok); Sample streams frames instead.</summary>
 internal static class Program
 {
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+    internal static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
-    private static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         DeviceServiceResponse response;
         try
