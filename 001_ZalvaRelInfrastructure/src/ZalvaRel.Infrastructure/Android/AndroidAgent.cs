@@ -150,7 +150,7 @@ public sealed class SampleNotification : pb::IMessage<SampleNotification>
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
     [global::System.CodeDom.Compiler.GeneratedCode("protoc", null)]
     public static pbr::MessageDescriptor Descriptor {
-      get { return AndroidAgentReflection.Descriptor.MessageTypes[5]; }
+      get { return AndroidAgentReflection.Descriptor.MessageTypes[1]; }
     }
 
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute]

@@ -36,8 +36,7 @@ internal static partial class CounterFactory
     {
         if (KnownRawCounters.TryGetValue(counter, out var known))
         {
-            var knownDefinition = known.Clone();
-            knownDefinition.RawCounter = JoinRawCounters(rawCounters);
+            var knownDefinition = known with { RawCounter = JoinRawCounters(rawCounters) };
             return knownDefinition;
         }
 

@@ -3,6 +3,7 @@ using System.Text.Json;
 using ZalvaRel.Contracts.Messages;
 using ZalvaRel.Contracts.Resources;
 using ZalvaRel.Contracts.Sessions;
+using ZalvaRel.Application.Sessions;
 
 namespace ZalvaRel.Infrastructure.Android.Adb;
 
