@@ -58,7 +58,7 @@ public sealed class MaliSemanticProfileRegistry
 
             if (variants.Length > 0)
             {
-                definitions.Add(new MetricDescriptor(metricKey, displayNameKey, categoryKey, unit, variants));
+                definitions.Add(new MetricDescriptor(metricKey, categoryKey, displayNameKey, unit, variants));
             }
         }
 
