@@ -189,7 +189,7 @@ public static class StringDecoder
     /// <summary>Mali GPU family (catalog id 1464815649).</summary>
     public static string EH() => "mali";
     /// <summary>Sample counter holding the number of raw perf-counter groups read.</summary>
-    public static string dy() => "adreno.perfcounter.group_count";
+    public static string dy() => "adreno.perfcounters.read_groups";
     // Counter-name tokens that CounterFactory shows as they are, and the one it shows as the percent unit.
     public static string DV() => "GPU";
     public static string Dv() => "SP";
