@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using Google.Protobuf;
@@ -9,6 +10,7 @@ using ZalvaRel.Infrastructure.Android.Deployment;
 using ZalvaRel.Infrastructure.Android.Protocol;
 using ZalvaRel.Infrastructure.Android.Protocol.Mapping;
 using ZalvaRel.Infrastructure.Android.Protocol.Proto;
+using ZalvaRel.Stubs.FakeAdb;
 using SampleNotification = ZalvaRel.Contracts.Messages.SampleNotification;
 using ProtoSample = ZalvaRel.Infrastructure.Android.Protocol.Proto.SampleNotification;
 using HelloResponse = ZalvaRel.Infrastructure.Android.Protocol.Proto.HelloResponse;
@@ -75,55 +77,44 @@ public class AndroidTests
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var received = new List<Envelope>();
         var agent = Task.Run(() =>
         {
             using var client = listener.AcceptTcpClient();
-            var stream = client.GetStream();
-            Write(stream, new Envelope { ProtocolVersion = 1, HelloResponse = Hello("ok") });
-            var start = Read(stream);
-            received.Add(start);
-            Write(stream, new Envelope { SessionId = start.SessionId, SampleNotification = new ProtoSample { DeviceId = "dev1", Fps = 60, GpuBackend = "kgsl" } });
-            for (var envelope = Read(stream); ; envelope = Read(stream))
-            {
-                received.Add(envelope);
-                if (envelope.PayloadCase == Envelope.PayloadOneofCase.StopSessionRequest)
-                {
-                    return;
-                }
-            }
+            FakeAgent.Serve(client.GetStream(), "dev1");
         });
         var runner = new FakeRunner(_ => Ok());
         var shells = new FakeShells();
         var deployed = new List<string>();
-        var samples = new List<SampleNotification>();
+        var samples = new ConcurrentQueue<SampleNotification>();
+        var screenshots = new ConcurrentQueue<ZalvaRel.Contracts.Messages.ScreenshotNotification>();
         var launcher = new RemoteSessionLauncher(
             deployed.Add,
             shells,
-            samples.Add,
+            samples.Enqueue,
+            screenshots.Enqueue,
             sessionIdFactory: () => "s1",
             portForwarder: new AdbPortForwarder(runner),
             localPortFactory: () => port);
 
         var attempt = launcher.StartSession(new SessionStartOptions("dev1", "com.example.game"), CancellationToken.None);
         attempt.Handle!.CaptureScreenshot();
+        Assert.True(SpinWait.SpinUntil(() => !screenshots.IsEmpty, TimeSpan.FromSeconds(10)));
         attempt.Handle.Stop();
         Assert.True(agent.Wait(TimeSpan.FromSeconds(10)));
         listener.Stop();
 
         Assert.True(attempt.Result.IsSuccess);
-        Assert.Equal("kgsl", attempt.Result.Capability!.GpuBackend);
+        Assert.Equal("adreno", attempt.Result.Capability!.GpuBackend);
         Assert.Equal(["dev1"], deployed);
         Assert.Equal(
             ["dev1: CLASSPATH=/data/local/tmp/zalvarel-console.jar app_process /data/local/tmp com.example.zalvarel.ConsoleMain dev1 --transport socket-protobuf --socket zalvarel_dev1"],
             shells.Commands);
         Assert.Equal([$"-s dev1 forward tcp:{port} localabstract:zalvarel_dev1", $"-s dev1 forward --remove tcp:{port}"], runner.Calls);
         Assert.True(shells.Disposed);
-        Assert.Equal(("s1", "dev1", 60d), (samples[0].SessionId, samples[0].DeviceId, samples[0].Fps));
-        Assert.Equal(
-            [Envelope.PayloadOneofCase.StartSessionRequest, Envelope.PayloadOneofCase.ScreenshotRequest, Envelope.PayloadOneofCase.StopSessionRequest],
-            received.Select(envelope => envelope.PayloadCase));
-        Assert.Equal(("s1", "com.example.game", 0), (received[0].SessionId, received[0].StartSessionRequest.TargetPackage, received[0].StartSessionRequest.SamplingFlags));
+        samples.TryPeek(out var first);
+        Assert.Equal(("s1", "dev1", 12345), (first!.SessionId, first.DeviceId, first.AppPid));
+        Assert.Equal(("s1", ScreenshotImageFormat.Png), (screenshots.Single().SessionId, screenshots.Single().Format));
+        Assert.StartsWith("iVBORw0KGgo", screenshots.Single().ImageBase64);
     }
 
     [Fact]

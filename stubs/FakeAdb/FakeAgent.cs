@@ -1,0 +1,240 @@
+// Stand-in for the on-device ZalvaRel agent (com.example.zalvarel.ConsoleMain, started by app_process on the phone).
+// It speaks the socket protocol the host reads: frames of a 4-byte big-endian length and an Envelope; a hello with
+// its capability on connect, a sample every cpu_gpu_interval_ms after StartSession (values computed per tick),
+// screenshots on request (single, or live until ScreenshotStop) as a small PNG drawn here, and the end on StopSession.
+using System.Buffers.Binary;
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Text;
+using Google.Protobuf;
+using ZalvaRel.Contracts.Messages;
+using ZalvaRel.Infrastructure.Android.Protocol.Proto;
+using ScreenshotNotification = ZalvaRel.Infrastructure.Android.Protocol.Proto.ScreenshotNotification;
+using ScreenshotRequest = ZalvaRel.Infrastructure.Android.Protocol.Proto.ScreenshotRequest;
+using SampleNotification = ZalvaRel.Infrastructure.Android.Protocol.Proto.SampleNotification;
+using StartSessionRequest = ZalvaRel.Infrastructure.Android.Protocol.Proto.StartSessionRequest;
+using HelloResponse = ZalvaRel.Infrastructure.Android.Protocol.Proto.HelloResponse;
+
+namespace ZalvaRel.Stubs.FakeAdb;
+
+public static class FakeAgent
+{
+    public const string GpuBackend = "adreno";
+    public const string GpuModel = "Adreno (TM) 740";
+
+    /// <summary>Serves one host connection until StopSession or until the host closes it.</summary>
+    public static void Serve(Stream stream, string deviceId)
+    {
+        var writeLock = new object();
+        var clock = Stopwatch.StartNew();
+        void Send(Envelope envelope)
+        {
+            envelope.ProtocolVersion = 1;
+            envelope.MonotonicTimeMs = clock.ElapsedMilliseconds;
+            var payload = envelope.ToByteArray();
+            var header = new byte[4];
+            BinaryPrimitives.WriteInt32BigEndian(header, payload.Length);
+            lock (writeLock)
+            {
+                stream.Write(header);
+                stream.Write(payload);
+                stream.Flush();
+            }
+        }
+
+        Send(new Envelope
+        {
+            HelloResponse = new HelloResponse
+            {
+                DeviceId = deviceId, AndroidVersion = FakePhone.AndroidVersion, Abi = FakePhone.Abi, GpuBackend = GpuBackend,
+                GpuModel = GpuModel, MemoryProvider = "dumpsys meminfo", FpsProvider = "SurfaceFlinger",
+                TimestampUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), Status = "ok", AgentVersion = "stand-in",
+            },
+        });
+        using var end = new CancellationTokenSource();
+        CancellationTokenSource? live = null;
+        var loops = new List<Task>();
+        void Loop(int intervalMs, CancellationToken token, Action tick) => loops.Add(Task.Run(() =>
+        {
+            try
+            {
+                do
+                {
+                    tick();
+                }
+                while (!token.WaitHandle.WaitOne(intervalMs > 0 ? intervalMs : 1000));
+            }
+            catch (IOException)
+            {
+                // The host went away.
+            }
+        }));
+
+        try
+        {
+            while (ReadFrame(stream) is { } request)
+            {
+                var sessionId = request.SessionId;
+                switch (request.PayloadCase)
+                {
+                    case Envelope.PayloadOneofCase.StartSessionRequest:
+                        var sampler = new Sampler(deviceId, request.StartSessionRequest);
+                        Loop(request.StartSessionRequest.CpuGpuIntervalMs, end.Token, () => Send(new Envelope { SessionId = sessionId, SampleNotification = sampler.Next() }));
+                        break;
+                    case Envelope.PayloadOneofCase.ScreenshotRequest:
+                        var shot = request.ScreenshotRequest;
+                        if (shot.Mode == (int)ScreenshotMode.Live)
+                        {
+                            live?.Cancel();
+                            live = CancellationTokenSource.CreateLinkedTokenSource(end.Token);
+                            Loop(shot.IntervalMs, live.Token, () => Send(Screenshot(sessionId, deviceId, shot, clock)));
+                        }
+                        else
+                        {
+                            Send(Screenshot(sessionId, deviceId, shot, clock));
+                        }
+
+                        break;
+                    case Envelope.PayloadOneofCase.ScreenshotStopRequest:
+                        live?.Cancel();
+                        break;
+                    case Envelope.PayloadOneofCase.StopSessionRequest:
+                        return;
+                }
+            }
+        }
+        catch (IOException)
+        {
+            // The host went away.
+        }
+        finally
+        {
+            end.Cancel();
+            Task.WaitAll(loops);
+        }
+    }
+
+    private static Envelope? ReadFrame(Stream stream)
+    {
+        var header = new byte[4];
+        if (stream.ReadAtLeast(header, 4, throwOnEndOfStream: false) < 4)
+        {
+            return null;
+        }
+
+        var payload = new byte[BinaryPrimitives.ReadInt32BigEndian(header)];
+        stream.ReadExactly(payload);
+        return Envelope.Parser.ParseFrom(payload);
+    }
+
+    private static Envelope Screenshot(string sessionId, string deviceId, ScreenshotRequest request, Stopwatch clock) => new()
+    {
+        SessionId = sessionId,
+        ScreenshotNotification = new ScreenshotNotification
+        {
+            DeviceId = deviceId, TimestampUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), RelativeMs = clock.ElapsedMilliseconds,
+            ImageData = ByteString.CopyFrom(Png(64, 36, (int)(clock.ElapsedMilliseconds / 10 % 256))), Format = (int)ScreenshotImageFormat.Png,
+            Kind = request.Kind, MaxLongEdge = request.MaxLongEdge,
+        },
+    };
+
+    /// <summary>An RGB gradient whose blue channel changes with <paramref name="shade"/>.</summary>
+    private static byte[] Png(int width, int height, int shade)
+    {
+        var pixels = new MemoryStream();
+        using (var zlib = new ZLibStream(pixels, CompressionLevel.Fastest, leaveOpen: true))
+        {
+            for (var y = 0; y < height; y++)
+            {
+                zlib.WriteByte(0);
+                for (var x = 0; x < width; x++)
+                {
+                    zlib.Write([(byte)(x * 255 / width), (byte)(y * 255 / height), (byte)shade]);
+                }
+            }
+        }
+
+        var header = new byte[13];
+        BinaryPrimitives.WriteInt32BigEndian(header, width);
+        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+        header[8] = 8;
+        header[9] = 2;
+        var png = new MemoryStream();
+        png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
+        foreach (var (type, data) in new[] { ("IHDR", header), ("IDAT", pixels.ToArray()), ("IEND", Array.Empty<byte>()) })
+        {
+            byte[] body = [.. Encoding.ASCII.GetBytes(type), .. data];
+            var crc = 0xFFFFFFFFu;
+            foreach (var b in body)
+            {
+                crc ^= b;
+                for (var k = 0; k < 8; k++)
+                {
+                    crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
+                }
+            }
+
+            var length = new byte[4];
+            var check = new byte[4];
+            BinaryPrimitives.WriteInt32BigEndian(length, data.Length);
+            BinaryPrimitives.WriteUInt32BigEndian(check, ~crc);
+            png.Write(length);
+            png.Write(body);
+            png.Write(check);
+        }
+
+        return png.ToArray();
+    }
+
+    /// <summary>Computes one sample per tick: load curves over time, cumulative Adreno counters over the GPU clock.</summary>
+    private sealed class Sampler(string deviceId, StartSessionRequest request)
+    {
+        private readonly Stopwatch _clock = Stopwatch.StartNew();
+        private readonly int _pid = FakePhone.PidOf(request.TargetProcessName is { Length: > 0 } process ? process : request.TargetPackage);
+        private readonly int _intervalMs = request.CpuGpuIntervalMs > 0 ? request.CpuGpuIntervalMs : 1000;
+        private readonly Dictionary<string, double> _counters = new(StringComparer.Ordinal);
+        private int _tick;
+
+        public SampleNotification Next()
+        {
+            var t = _tick++;
+            var fps = 60 - 6 * Math.Abs(Math.Sin(t / 3d));
+            var cpu = 35 + 15 * Math.Sin(t / 5d);
+            var gpuBusy = 0.45 + 0.2 * Math.Sin(t / 4d);
+            var gpuFreqKhz = 500_000 + (long)(180_000 * gpuBusy);
+            var sample = new SampleNotification
+            {
+                DeviceId = deviceId, AppPid = _pid, Fps = Math.Round(fps, 1), FrameTimeMs = Math.Round(1000 / fps, 2),
+                CpuProcessPercent = Math.Round(cpu * 0.6, 1), CpuTotalPercent = Math.Round(cpu, 1), CpuTemperatureCelsius = Math.Round(38 + cpu / 10, 1),
+                GpuBackend = GpuBackend, GpuModel = GpuModel, GpuUsagePercent = Math.Round(gpuBusy * 100, 1), GpuFreqKhz = gpuFreqKhz,
+                GpuTemperatureCelsius = Math.Round(36 + gpuBusy * 10, 1),
+                MemoryPssKb = 350_000 + t * 512, MemoryJavaKb = 90_000 + t * 128, MemoryNativeKb = 160_000 + t * 256,
+                MemoryAvailableKb = 3_200_000 - t * 512, TimestampUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                RelativeMs = _clock.ElapsedMilliseconds,
+            };
+            for (var core = 0; core < 8; core++)
+            {
+                sample.CpuCorePercents.Add(Math.Round(Math.Clamp(cpu * (1 + 0.4 * Math.Sin(t + core)), 0, 100), 1));
+                sample.CpuCoreFreqKhz.Add((core < 4 ? 1_200_000 : 2_000_000) + (long)(cpu * 10_000));
+            }
+
+            for (var frame = (int)Math.Round(fps * _intervalMs / 1000); frame > 0; frame--)
+            {
+                sample.FrameTimesMsX10.Add((int)Math.Round(10_000 / fps));
+            }
+
+            var cycles = gpuFreqKhz * (double)_intervalMs;
+            Add("adreno.perfcounter.group0.countable0", cycles);
+            Add("adreno.perfcounter.group0.countable2", cycles * gpuBusy);
+            Add("adreno.perfcounter.group10.countable0", cycles * gpuBusy * 0.9);
+            Add("adreno.perfcounter.group10.countable74", cycles * gpuBusy * 0.25);
+            Add("adreno.perfcounter.group10.countable76", cycles * gpuBusy * 0.6);
+            Add("adreno.perfcounter.group10.countable78", cycles * gpuBusy * 0.05);
+            _counters["adreno.perfcounters.read_groups"] = 2;
+            sample.GpuCounters.Add(_counters);
+            return sample;
+        }
+
+        private void Add(string counter, double increment) => _counters[counter] = _counters.GetValueOrDefault(counter) + Math.Round(increment);
+    }
+}
