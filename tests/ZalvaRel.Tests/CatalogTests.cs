@@ -14,6 +14,7 @@ public class CatalogTests
     [
         "006_ZalvaRelContracts",
         "004_ZalvaRelApplication",
+        "001_ZalvaRelInfrastructure",
         "002_zalvarelwinautomation",
         "007_tools",
     ];

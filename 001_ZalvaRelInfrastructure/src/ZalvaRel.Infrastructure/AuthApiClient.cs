@@ -2,7 +2,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Reflection;
 using System.Text.Json;
-using ZalvaRel.Application.Abstractions;
 
 namespace ZalvaRel.Infrastructure.Auth;
 
@@ -37,3 +36,24 @@ internal sealed record ApiErrorDto(string Message);
 
 [Obfuscation(Exclude = true, ApplyToMembers = true)]
 internal sealed record ValidationProblemDto(Dictionary<string, string[]> Errors, string? Title, int? Status);
+
+[Obfuscation(Exclude = true, ApplyToMembers = true)]
+internal sealed record LoginRequestDto(string Identifier, string Password);
+
+[Obfuscation(Exclude = true, ApplyToMembers = true)]
+internal sealed record AuthingAuthorizeUrlResponseDto(string AuthorizeUrl);
+
+[Obfuscation(Exclude = true, ApplyToMembers = true)]
+internal sealed record AuthingCodeExchangeRequestDto(string Code, string RedirectUri);
+
+[Obfuscation(Exclude = true, ApplyToMembers = true)]
+internal sealed record AuthingLogoutUrlResponseDto(string LogoutUrl);
+
+[Obfuscation(Exclude = true, ApplyToMembers = true)]
+internal sealed record SendPhoneCodeRequestDto(string PhoneNumber);
+
+[Obfuscation(Exclude = true, ApplyToMembers = true)]
+internal sealed record SendEmailVerificationRequestDto(string Email);
+
+[Obfuscation(Exclude = true, ApplyToMembers = true)]
+internal sealed record PhoneCodeLoginRequestDto(string PhoneNumber, string Code);

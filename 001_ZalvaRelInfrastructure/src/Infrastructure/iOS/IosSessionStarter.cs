@@ -103,7 +103,7 @@ public sealed class IosSessionStarter : IPlatformSessionStarter
         }
 
         var handle = new SessionHandle(
-            StopRequested: () =>
+            stop: () =>
             {
                 try
                 {
@@ -114,7 +114,7 @@ public sealed class IosSessionStarter : IPlatformSessionStarter
                     NotifyStopOnce();
                 }
             },
-            DisposeRequested: () =>
+            shutdown: () =>
             {
                 try
                 {
@@ -125,9 +125,9 @@ public sealed class IosSessionStarter : IPlatformSessionStarter
                     NotifyStopOnce();
                 }
             },
-            CaptureOnceRequested: samplingSession.CaptureScreenshot,
-            StartContinuousRequested: samplingSession.StartContinuousScreenshots,
-            StopContinuousRequested: samplingSession.StopContinuousScreenshots);
+            captureScreenshot: samplingSession.CaptureScreenshot,
+            startContinuousScreenshots: samplingSession.StartContinuousScreenshots,
+            stopContinuousScreenshots: samplingSession.StopContinuousScreenshots);
 
         _ = samplingSession.Completion.ContinueWith(
             task =>
@@ -172,7 +172,7 @@ public sealed class IosSessionStarter : IPlatformSessionStarter
                 failure),
             FailureKind: IosSamplingFailureKind.PumpException,
             ExitCode: null,
-            RawOutputPath: null,
-            OccurredAtUnixMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+            StandardError: null,
+            CompletedAtUnixMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
     }
 }

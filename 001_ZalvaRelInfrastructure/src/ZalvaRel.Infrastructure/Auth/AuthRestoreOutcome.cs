@@ -5,6 +5,7 @@ public enum AuthSessionRestoreOutcome
     None,
     Missing,
     Expired,
+    ExpiredLocalSessionRemoved = Expired,
     ServerMismatch,
     Succeeded,
     ApiRejected,

@@ -22,10 +22,10 @@ public sealed class AuthSessionCoordinator
 
     public AuthSessionRestoreOutcome LastRestoreOutcome { get; private set; } = AuthSessionRestoreOutcome.None;
 
-    public Task<AuthenticatedSession?> TryRestoreAsync(CancellationToken cancellationToken)
+    public Task<AuthenticatedSession?> TryRestoreAsync(CancellationToken cancellationToken = default)
         => TryRestoreAsync(null, cancellationToken);
 
-    public async Task<AuthenticatedSession?> TryRestoreAsync(string? expectedServerApiBaseUrl, CancellationToken cancellationToken)
+    public async Task<AuthenticatedSession?> TryRestoreAsync(string? expectedServerApiBaseUrl, CancellationToken cancellationToken = default)
     {
         LastRestoreOutcome = AuthSessionRestoreOutcome.None;
 
@@ -139,7 +139,7 @@ public sealed class AuthSessionCoordinator
     public async Task<string> GetHostedAuthingAuthorizeUrlAsync(
         string serverApiBaseUrl,
         string state,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var normalizedBaseUrl = AuthApiClient.NormalizeBaseUrl(serverApiBaseUrl);
         return await _authApiClient.GetAuthingAuthorizeUrlAsync(
@@ -153,7 +153,7 @@ public sealed class AuthSessionCoordinator
         string serverApiBaseUrl,
         string code,
         bool persistSession,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var normalizedBaseUrl = AuthApiClient.NormalizeBaseUrl(serverApiBaseUrl);
         var tokens = await _authApiClient.LoginWithAuthingAuthorizationCodeAsync(
@@ -180,7 +180,7 @@ public sealed class AuthSessionCoordinator
             cancellationToken);
     }
 
-    public async Task LogoutAsync(CancellationToken cancellationToken)
+    public async Task LogoutAsync(CancellationToken cancellationToken = default)
     {
         var currentSession = CurrentSession;
         CurrentSession = null;

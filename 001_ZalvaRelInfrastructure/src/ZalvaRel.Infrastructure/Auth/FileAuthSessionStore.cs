@@ -1,8 +1,6 @@
 using System.IO;
 using System.Globalization;
 using System.Text.Json;
-using ZalvaRel.Application.Abstractions.Auth;
-using ZalvaRel.Application.Auth;
 using ZalvaRel.Contracts.Resources;
 
 namespace ZalvaRel.Infrastructure.Auth;

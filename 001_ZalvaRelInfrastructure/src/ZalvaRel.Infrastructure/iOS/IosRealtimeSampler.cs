@@ -1,4 +1,3 @@
-using ZalvaRel.Application.Contracts;
 using ZalvaRel.Application.Sessions;
 using ZalvaRel.Infrastructure.iOS.Native;
 using ZalvaRel.Contracts.Messages;

@@ -1,5 +1,3 @@
-using ZalvaRel.Application.Contracts;
-
 namespace ZalvaRel.Infrastructure.iOS;
 
 public enum IosSamplingCompletionKind
@@ -15,4 +13,9 @@ public enum IosSamplingFailureKind
     ProcessExit,
     ParseError,
     PumpException,
+    BridgeRestartLimit,
+    BridgeUnexpectedExit,
+    BridgeFatalOutput,
+    BridgeStartupStalled,
+    BridgeStreamStalled,
 }

@@ -2,10 +2,11 @@ using System.Diagnostics;
 using System.Globalization;
 using Google.Protobuf;
 using ZalvaRel.Application.Sessions;
-using ZalvaRel.Contracts.iOS.Protocol.Proto;
+using Envelope = ZalvaRel.Contracts.iOS.Protocol.Proto.Envelope;
 using ZalvaRel.Contracts.Messages;
 using ZalvaRel.Contracts.Resources;
 using ZalvaRel.Infrastructure.iOS.Native;
+using IosSamplingSelection = ZalvaRel.Application.Sessions.SamplingSelection;
 
 namespace ZalvaRel.Infrastructure.iOS;
 

@@ -1,5 +1,3 @@
-using ZalvaRel.Application.Devices;
-
 namespace ZalvaRel.Infrastructure.iOS.Transport;
 
 public interface IIosDeviceTransport

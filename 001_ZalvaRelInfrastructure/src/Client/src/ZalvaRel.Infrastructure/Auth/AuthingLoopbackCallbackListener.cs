@@ -35,7 +35,7 @@ public sealed class AuthingLoopbackCallbackListener : IAsyncDisposable
         EnsureStarted();
     }
 
-    public async Task<AuthingLoopbackCallback> WaitForCallbackAsync(CancellationToken cancellationToken)
+    public async Task<AuthingLoopbackCallback> WaitForCallbackAsync(CancellationToken cancellationToken = default)
     {
         EnsureStarted();
         return await _callbackTcs.Task.WaitAsync(cancellationToken).ConfigureAwait(false);

@@ -48,7 +48,7 @@ public static class ToolPathResolver
     {
         return ResolveBuildToolExecutablePath(
             baseDirectory,
-            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1435193573),
+            ExecutableName(1435193573),
             getEnvironmentVariable,
             fileExists);
     }
@@ -60,7 +60,7 @@ public static class ToolPathResolver
     {
         return ResolveBuildToolExecutablePath(
             baseDirectory,
-            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1374809428),
+            ExecutableName(1374809428),
             getEnvironmentVariable,
             fileExists);
     }
@@ -73,10 +73,17 @@ public static class ToolPathResolver
         baseDirectory = ZalvaRel.Contracts.Resources.ClientRuntimeLayout.ResolveRuntimeDirectory(baseDirectory);
         var bundledPath = Path.Combine(
             baseDirectory,
-            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1347184927));
+            ExecutableName(1347184927));
         return fileExists(bundledPath)
             ? bundledPath
-            : ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1347184927);
+            : ExecutableName(1347184927);
+    }
+
+    // The catalog names the Windows executables; where the OS has no ".exe" the same file has none.
+    private static string ExecutableName(int resourceId)
+    {
+        var name = ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(resourceId);
+        return OperatingSystem.IsWindows() ? name : Path.ChangeExtension(name, null);
     }
 
     private static string? ResolveBuildToolExecutablePath(
@@ -117,7 +124,7 @@ public static class ToolPathResolver
         return Path.Combine(
             sdkRoot,
             ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1327609651),
-            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1478877402));
+            ExecutableName(1478877402));
     }
 
     private static string BuildBundledExecutablePath(string baseDirectory)
@@ -125,7 +132,7 @@ public static class ToolPathResolver
         return Path.Combine(
             baseDirectory,
             ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1356793066),
-            ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1478877402));
+            ExecutableName(1478877402));
     }
 
     private static string? FindAdbOnPath(string? pathValue, Func<string, bool>? fileExists)
@@ -139,7 +146,7 @@ public static class ToolPathResolver
         {
             var candidate = Path.Combine(
                 directory.Trim().Trim('"'),
-                ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1478877402));
+                ExecutableName(1478877402));
             if (fileExists!(candidate))
             {
                 return candidate;

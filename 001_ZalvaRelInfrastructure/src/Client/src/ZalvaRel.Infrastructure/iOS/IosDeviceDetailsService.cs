@@ -26,34 +26,34 @@ public sealed class IosDeviceDetailsService : IDeviceDetailsService
         var device = _transport.ReadDevice(deviceId);
         var profile = AppleDeviceCatalog.Find(device.ProductType);
         return new ConnectedDeviceDetails(
-            CpuArchitecture: device.CpuArchitecture,
-            CpuCores: profile?.CpuCores ?? ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1566581133),
-            Cpu: ResolveCpu(profile?.Cpu, device.ProductType),
+            CpuArch: device.CpuArchitecture,
+            CpuCoreNum: profile?.CpuCores ?? ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1566581133),
+            CpuInfo: ResolveCpu(profile?.Cpu, device.ProductType),
             CpuMaxFreq: profile?.CpuMaxFreq ?? ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1566581133),
-            DeviceClass: ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1643646416),
+            DeviceBrand: ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1643646416),
             DeviceName: FirstMeaningful(
                 device.DisplayName,
                 profile?.Name,
                 device.ProductType,
                 deviceId),
-            Os: string.IsNullOrWhiteSpace(device.OsVersion)
+            DeviceSystem: string.IsNullOrWhiteSpace(device.OsVersion)
                 || device.OsVersion == ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1566581133)
                 ? ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1461207353)
                 : string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
                     ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1331491682),
                     device.OsVersion),
-            Gpu: ResolveGpu(profile?.Gpu),
-            Kernel: ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1566581133),
+            GpuInfo: ResolveGpu(profile?.Gpu),
+            OpenGl: ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1566581133),
             Ram: ResolveRam(profile?.Ram),
-            ScreenRefreshRate: FirstMeaningful(
+            Resolution: FirstMeaningful(
                 device.Resolution,
                 profile?.Resolution,
                 ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1566581133)),
-            Sn: string.IsNullOrWhiteSpace(device.SerialNumber)
+            SerialNumber: string.IsNullOrWhiteSpace(device.SerialNumber)
                 ? deviceId
                 : device.SerialNumber,
-            Socket: ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1566581133))
+            Vulkan: ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1566581133))
         {
             Metal = ResolveMetal(profile?.Cpu)
         };

@@ -1,0 +1,53 @@
+using ZalvaRel.Infrastructure.iOS;
+using ZalvaRel.Infrastructure.iOS.Native;
+using ZalvaRel.Infrastructure.iOS.Transport;
+
+namespace ZalvaRel.Tests;
+
+public sealed class IosHelperClientTests : IDisposable
+{
+    // A stand-in for the iOS helper: answers as 005 does (JSON on stdout, or frames for the sample stream).
+    private const string Script = """
+        #!/bin/sh
+        echo "$*" >&2
+        case "$1" in
+          ListDevices) printf '%s' '{"ok":true,"errorCode":null,"errorMessage":null,"payload":[{"udid":"u1","displayName":"Fake iPhone","connectionType":"usb","isPaired":true,"isTrusted":true}]}' ;;
+          PrewarmTunnel) printf '%s' '{"ok":true,"errorCode":null,"errorMessage":null,"payload":{"success":true,"tunnelAddress":"fd00::1","openElapsedMs":12.5,"error":null}}' ;;
+          sample) printf '\000\000\000\003abc'; head -c 6 > "$0.stdin" ;;
+          *) exit 3 ;;
+        esac
+        """;
+
+    private readonly string directory = Directory.CreateTempSubdirectory().FullName;
+    private readonly IosDeviceServiceClient client;
+
+    public IosHelperClientTests()
+    {
+        var path = Path.Combine(directory, "helper");
+        File.WriteAllText(path, Script.Replace("\r", string.Empty));
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        client = new IosDeviceServiceClient(path);
+    }
+
+    public void Dispose() => Directory.Delete(directory, recursive: true);
+
+    [Fact]
+    public void RunPassesTheCommandAsTheHelperParsesItAndReturnsItsOutput()
+    {
+        var result = client.Run(new DeviceServiceRequest("ListApps", "u1", "com.example.game", "s1"));
+
+        Assert.Equal((3, string.Empty, "ListApps --udid u1 --bundle-id com.example.game --session s1\n"), (result.ExitCode, result.Stdout, result.Stderr));
+    }
+
+    [Fact]
+    public void SamplingKeepsTheHelperRunningForFramesBothWays()
+    {
+        using var session = client.StartSampling(new DeviceServiceRequest("sample", "u1", "com.example.game", "s1"));
+
+        Assert.Equal("abc"u8.ToArray(), session.ReadFrame());
+        session.WriteFrame([1, 2]);
+        Assert.Null(session.ReadFrame());
+        Assert.Equal(new byte[] { 0, 0, 0, 2, 1, 2 }, File.ReadAllBytes(Path.Combine(directory, "helper.stdin")));
+        Assert.NotNull(session.LastLineReadUnixMs);
+    }
+}
