@@ -34,9 +34,9 @@ public sealed class IosHelperClientTests : IDisposable
     [Fact]
     public void RunPassesTheCommandAsTheHelperParsesItAndReturnsItsOutput()
     {
-        var result = client.Run(new DeviceServiceRequest("ListApps", "u1", "com.example.game", "s1"));
+        var result = client.Run(new DeviceServiceRequest("ListApps", "u1", "com.example.game", "s1", 6));
 
-        Assert.Equal((3, string.Empty, "ListApps --udid u1 --bundle-id com.example.game --session s1\n"), (result.ExitCode, result.Stdout, result.Stderr));
+        Assert.Equal((3, string.Empty, "ListApps --udid u1 --bundle-id com.example.game --session s1 --sampling-flags 6\n"), (result.ExitCode, result.Stdout, result.Stderr));
     }
 
     [Fact]

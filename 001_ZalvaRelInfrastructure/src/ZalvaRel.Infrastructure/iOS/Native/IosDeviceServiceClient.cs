@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using ZalvaRel.Infrastructure.Android.Protocol;
 
@@ -25,6 +26,7 @@ public sealed record IosTunnelPrewarmResult(bool Success, string? TunnelAddress,
 public sealed class IosDeviceServiceClient
 {
     private const int MaxFrameBytes = 16 * 1024 * 1024;
+    private const int StopTimeoutMs = 3000;
 
     private readonly string executablePath;
     private readonly string? workingDirectory;
@@ -70,6 +72,7 @@ public sealed class IosDeviceServiceClient
         AddOption(startInfo, "--udid", request.DeviceId);
         AddOption(startInfo, "--bundle-id", request.BundleId);
         AddOption(startInfo, "--session", request.SessionId);
+        AddOption(startInfo, "--sampling-flags", request.SamplingFlags == 0 ? null : request.SamplingFlags.ToString(CultureInfo.InvariantCulture));
         return startInfo;
     }
 
@@ -141,15 +144,17 @@ public sealed class IosDeviceServiceClient
 
         public void Dispose()
         {
+            // The helper ends its stream when its input closes; one that does not is stopped.
             try
             {
-                if (!process.HasExited)
+                process.StandardInput.Close();
+                if (!process.WaitForExit(StopTimeoutMs))
                 {
                     process.Kill(entireProcessTree: true);
                     process.WaitForExit();
                 }
             }
-            catch (InvalidOperationException)
+            catch (Exception exception) when (exception is InvalidOperationException or IOException)
             {
             }
 
