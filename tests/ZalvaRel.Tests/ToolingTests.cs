@@ -28,8 +28,8 @@ public sealed class ToolingTests : IDisposable
     [Fact]
     public void EnvConfigTakesTheEnvironmentThenThePublicFileThenThePrivateFile()
     {
-        WriteConfig("env.json", """{"adbPath":"/public/adb","serverApiBaseUrl":"http://public.test/"}""");
-        WriteConfig("env.private.json", """{"adbPath":"/private/adb","javaHome":"/private/java","serverApiBaseUrl":"http://private.test","iosAppleGpuDtxEnabled":false}""");
+        WriteConfig("ios.json", """{"adbPath":"/public/adb","serverApiBaseUrl":"http://public.test/"}""");
+        WriteConfig("shared.json", """{"adbPath":"/private/adb","javaHome":"/private/java","serverApiBaseUrl":"http://private.test","iosAppleGpuDtxEnabled":false}""");
 
         var fromFiles = EnvConfigLoader.Load(directory);
         Assert.Equal(("/public/adb", "/private/java", "http://public.test", false),
@@ -54,7 +54,7 @@ public sealed class ToolingTests : IDisposable
         Assert.Equal(pathAdb, ToolPathResolver.ResolveAdbExecutablePath(directory, name => environment.GetValueOrDefault(name), path => path == pathAdb));
         Assert.Equal("adb", ToolPathResolver.ResolveAdbExecutablePath(directory, name => environment.GetValueOrDefault(name), _ => false));
 
-        WriteConfig("env.json", """{"adbPath":"/tools/adb"}""");
+        WriteConfig("ios.json", """{"adbPath":"/tools/adb"}""");
         Assert.Equal("/tools/adb", ToolPathResolver.ResolveAdbExecutablePath(directory, name => environment.GetValueOrDefault(name), path => path is "/tools/adb" || path == sdkAdb));
     }
 
