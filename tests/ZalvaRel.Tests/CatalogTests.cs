@@ -17,6 +17,7 @@ public class CatalogTests
         "001_ZalvaRelInfrastructure",
         "002_zalvarelwinautomation",
         "007_tools",
+        "005_ZalvaRelIosDeviceService",
     ];
 
     private static readonly Regex[] InvariantUses =
