@@ -1,3 +1,6 @@
+using System.Collections.Concurrent;
+using ZalvaRel.Application.Sessions;
+using ZalvaRel.Contracts.Messages;
 using ZalvaRel.Infrastructure.iOS;
 using ZalvaRel.Infrastructure.iOS.Native;
 using ZalvaRel.Infrastructure.iOS.Transport;
@@ -49,5 +52,23 @@ public sealed class IosHelperClientTests : IDisposable
         Assert.Null(session.ReadFrame());
         Assert.Equal(new byte[] { 0, 0, 0, 2, 1, 2 }, File.ReadAllBytes(Path.Combine(directory, "helper.stdin")));
         Assert.NotNull(session.LastLineReadUnixMs);
+    }
+
+    [Fact]
+    public void TheManagedInProcessBackendRunsTheHelpersSampleStreamForAnIosSession()
+    {
+        using var samples = new BlockingCollection<SampleNotification>();
+        var completed = new TaskCompletionSource<IosSamplingCompletion>();
+        var starter = new IosSessionStarter(
+            new IosDeviceServiceRealtimeSampler(new IosDeviceServiceClient("unused", useManagedInProcessBackend: true), samples.Add),
+            () => "s1",
+            onSessionCompleted: (_, completion) => completed.TrySetResult(completion));
+
+        var attempt = starter.Start(new SessionStartOptions("u1", "com.example.game"), CancellationToken.None, _ => { });
+
+        Assert.True(samples.TryTake(out var sample, TimeSpan.FromSeconds(15)));
+        Assert.Equal(("s1", "u1"), (sample.SessionId, sample.DeviceId));
+        attempt.Handle!.Stop();
+        Assert.True(completed.Task.Wait(TimeSpan.FromSeconds(10)) && completed.Task.Result.StoppedByUser);
     }
 }

@@ -1,7 +1,12 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.IO.Pipes;
 using System.Text;
+using System.Text.Json;
 using ZalvaRel.Infrastructure.Android.Protocol;
+using ZalvaRel.IosDeviceService.Commands;
+using ZalvaRel.IosDeviceService.DeviceQuery;
+using ZalvaRel.IosDeviceService.Sampling;
 
 namespace ZalvaRel.Infrastructure.iOS.Native;
 
@@ -22,11 +27,13 @@ public sealed record IosTunnelPrewarmResult(bool Success, string? TunnelAddress,
 /// <summary>
 /// Runs the iOS device helper (005): one process per command with its JSON answer on stdout,
 /// or, for <c>Sample</c>, a process kept running that streams length-prefixed protobuf frames.
+/// With the managed in-process backend the helper's own command runner and sample stream run in this process instead.
 /// </summary>
 public sealed class IosDeviceServiceClient
 {
     private const int MaxFrameBytes = 16 * 1024 * 1024;
     private const int StopTimeoutMs = 3000;
+    private static readonly JsonSerializerOptions HelperJsonOptions = new(JsonSerializerDefaults.Web);
 
     private readonly string executablePath;
     private readonly string? workingDirectory;
@@ -43,6 +50,11 @@ public sealed class IosDeviceServiceClient
     /// <summary>Runs one helper command to its end and returns its exit code and output.</summary>
     public IosDeviceServiceResult Run(DeviceServiceRequest request)
     {
+        if (useManagedInProcessBackend)
+        {
+            return RunInProcess(BuildArguments(request));
+        }
+
         using var process = Process.Start(CreateStartInfo(request, redirectInput: false))!;
         var stderr = process.StandardError.ReadToEndAsync();
         var stdout = process.StandardOutput.ReadToEnd();
@@ -52,11 +64,26 @@ public sealed class IosDeviceServiceClient
 
     /// <summary>Starts the helper's sample stream and keeps it running until the session is disposed.</summary>
     public IIosProcessSession StartSampling(DeviceServiceRequest request)
-        => new HelperProcessSession(Process.Start(CreateStartInfo(request, redirectInput: true))!);
+        => useManagedInProcessBackend
+            ? new InProcessSampleSession((SampleCommand)DeviceServiceCommandParser.Parse([.. BuildArguments(request)]))
+            : new HelperProcessSession(Process.Start(CreateStartInfo(request, redirectInput: true))!);
+
+    // The answer the helper would write on stdout, from its runner in this process.
+    private static IosDeviceServiceResult RunInProcess(List<string> arguments)
+    {
+        try
+        {
+            var response = new DeviceServiceCommandRunner(new AppleMobileDeviceQuery()).Run(DeviceServiceCommandParser.Parse([.. arguments]));
+            return new IosDeviceServiceResult(response.Ok ? 0 : 1, JsonSerializer.Serialize(response, HelperJsonOptions), string.Empty);
+        }
+        catch (Exception exception)
+        {
+            return new IosDeviceServiceResult(1, string.Empty, exception.Message);
+        }
+    }
 
     private ProcessStartInfo CreateStartInfo(DeviceServiceRequest request, bool redirectInput)
     {
-        ArgumentNullException.ThrowIfNull(request);
         var startInfo = new ProcessStartInfo(executablePath)
         {
             UseShellExecute = false,
@@ -68,29 +95,68 @@ public sealed class IosDeviceServiceClient
             StandardErrorEncoding = Encoding.UTF8,
             WorkingDirectory = workingDirectory ?? string.Empty,
         };
-        startInfo.ArgumentList.Add(request.Operation);
-        AddOption(startInfo, "--udid", request.DeviceId);
-        AddOption(startInfo, "--bundle-id", request.BundleId);
-        AddOption(startInfo, "--session", request.SessionId);
-        AddOption(startInfo, "--sampling-flags", request.SamplingFlags == 0 ? null : request.SamplingFlags.ToString(CultureInfo.InvariantCulture));
+        BuildArguments(request).ForEach(startInfo.ArgumentList.Add);
         return startInfo;
     }
 
-    private static void AddOption(ProcessStartInfo startInfo, string name, string? value)
+    // The command line as 005's DeviceServiceCommandParser reads it.
+    private static List<string> BuildArguments(DeviceServiceRequest request)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var arguments = new List<string> { request.Operation };
+        AddOption(arguments, "--udid", request.DeviceId);
+        AddOption(arguments, "--bundle-id", request.BundleId);
+        AddOption(arguments, "--session", request.SessionId);
+        AddOption(arguments, "--sampling-flags", request.SamplingFlags == 0 ? null : request.SamplingFlags.ToString(CultureInfo.InvariantCulture));
+        return arguments;
+    }
+
+    private static void AddOption(List<string> arguments, string name, string? value)
     {
         if (!string.IsNullOrWhiteSpace(value))
         {
-            startInfo.ArgumentList.Add(name);
-            startInfo.ArgumentList.Add(value);
+            arguments.Add(name);
+            arguments.Add(value);
         }
     }
 
-    private sealed class HelperProcessSession : IIosProcessSession
+    // Frames in from the helper's output and out to its input.
+    private abstract class FrameSession(Stream frames, Stream requests) : IIosProcessSession
+    {
+        public long? LastLineReadUnixMs { get; private set; }
+
+        public abstract bool HasExited { get; }
+
+        public abstract int? ExitCode { get; }
+
+        public abstract string StandardError { get; }
+
+        public byte[] ReadFrame()
+        {
+            try
+            {
+                var frame = ProtobufFrameReader.ReadFrame(frames, MaxFrameBytes);
+                LastLineReadUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                return frame;
+            }
+            catch (EndOfStreamException)
+            {
+                return null;
+            }
+        }
+
+        public void WriteFrame(byte[] payload) => ProtobufFrameWriter.WriteFrame(requests, payload);
+
+        public abstract void Dispose();
+    }
+
+    private sealed class HelperProcessSession : FrameSession
     {
         private readonly Process process;
         private readonly StringBuilder standardError = new();
 
         public HelperProcessSession(Process process)
+            : base(process.StandardOutput.BaseStream, process.StandardInput.BaseStream)
         {
             this.process = process;
             process.ErrorDataReceived += (_, e) =>
@@ -106,13 +172,11 @@ public sealed class IosDeviceServiceClient
             process.BeginErrorReadLine();
         }
 
-        public long? LastLineReadUnixMs { get; private set; }
+        public override bool HasExited => process.HasExited;
 
-        public bool HasExited => process.HasExited;
+        public override int? ExitCode => process.HasExited ? process.ExitCode : null;
 
-        public int? ExitCode => process.HasExited ? process.ExitCode : null;
-
-        public string StandardError
+        public override string StandardError
         {
             get
             {
@@ -123,26 +187,7 @@ public sealed class IosDeviceServiceClient
             }
         }
 
-        public byte[] ReadFrame()
-        {
-            try
-            {
-                var frame = ProtobufFrameReader.ReadFrame(process.StandardOutput.BaseStream, MaxFrameBytes);
-                LastLineReadUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                return frame;
-            }
-            catch (EndOfStreamException)
-            {
-                return null;
-            }
-        }
-
-        public void WriteFrame(byte[] payload)
-        {
-            ProtobufFrameWriter.WriteFrame(process.StandardInput.BaseStream, payload);
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             // The helper ends its stream when its input closes; one that does not is stopped.
             try
@@ -159,6 +204,57 @@ public sealed class IosDeviceServiceClient
             }
 
             process.Dispose();
+        }
+    }
+
+    private sealed class InProcessSampleSession : FrameSession
+    {
+        private readonly AnonymousPipeServerStream frames;
+        private readonly AnonymousPipeServerStream requests;
+        private readonly Task<int> run;
+        private string standardError = string.Empty;
+
+        public InProcessSampleSession(SampleCommand command)
+            : this(new AnonymousPipeServerStream(PipeDirection.In), new AnonymousPipeServerStream(PipeDirection.Out), command)
+        {
+        }
+
+        private InProcessSampleSession(AnonymousPipeServerStream frames, AnonymousPipeServerStream requests, SampleCommand command)
+            : base(frames, requests)
+        {
+            this.frames = frames;
+            this.requests = requests;
+            var output = new AnonymousPipeClientStream(PipeDirection.Out, frames.ClientSafePipeHandle);
+            var input = new AnonymousPipeClientStream(PipeDirection.In, requests.ClientSafePipeHandle);
+            run = Task.Run(() =>
+            {
+                using (output)
+                using (input)
+                {
+                    try
+                    {
+                        return SampleStream.Run(command, new AppleMobileDeviceQuery(), input, output);
+                    }
+                    catch (Exception exception)
+                    {
+                        standardError = exception.Message;
+                        return 1;
+                    }
+                }
+            });
+        }
+
+        public override bool HasExited => run.IsCompleted;
+
+        public override int? ExitCode => run.IsCompleted ? run.Result : null;
+
+        public override string StandardError => standardError;
+
+        public override void Dispose()
+        {
+            requests.Dispose();
+            run.Wait(StopTimeoutMs);
+            frames.Dispose();
         }
     }
 }
