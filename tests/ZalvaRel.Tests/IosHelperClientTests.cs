@@ -43,6 +43,15 @@ public sealed class IosHelperClientTests : IDisposable
     }
 
     [Fact]
+    public void DevicesAndTunnelPrewarmComeFromTheHelper()
+    {
+        var device = Assert.Single(new IosDeviceServiceTransport(client).ListDevices());
+        Assert.Equal(("u1", "Fake iPhone"), (device.DeviceId, device.DisplayName));
+
+        Assert.Equal(new IosTunnelPrewarmResult(true, "fd00::1", 12.5, null), new IosTunnelPrewarmService(client).Prewarm("u1"));
+    }
+
+    [Fact]
     public void SamplingKeepsTheHelperRunningForFramesBothWays()
     {
         using var session = client.StartSampling(new DeviceServiceRequest("sample", "u1", "com.example.game", "s1"));
@@ -52,6 +61,21 @@ public sealed class IosHelperClientTests : IDisposable
         Assert.Null(session.ReadFrame());
         Assert.Equal(new byte[] { 0, 0, 0, 2, 1, 2 }, File.ReadAllBytes(Path.Combine(directory, "helper.stdin")));
         Assert.NotNull(session.LastLineReadUnixMs);
+    }
+
+    [Fact]
+    public void ResponseParserReadsTheHelpersDeviceAndAppAnswers()
+    {
+        var device = NativeIosDeviceResponseParser.ParseDevice(
+            """{"ok":true,"payload":{"udid":"u1","deviceName":"Ana's iPhone","productType":"iPhone14,5","productVersion":"17.4","serialNumber":"F2L","cpuArch":"arm64e","resolution":"1170x2532"}}""",
+            "u1");
+        var app = Assert.Single(NativeIosDeviceResponseParser.ParsePackages(
+            """{"ok":true,"payload":[{"bundleId":"com.example.game","displayName":"Game","isUserApp":true,"version":"1.2","iconPngBase64":"AQI=","isRunning":true,"isForeground":false,"versionCode":"12"},{"bundleId":""}]}"""));
+
+        Assert.Equal(new IosTransportDevice("u1", "Ana's iPhone", "iPhone14,5", "17.4", "arm64e", "F2L", "-", "1170x2532"), device);
+        Assert.Equal(("com.example.game", true, false, "Game", "1.2", "12"), (app.BundleIdentifier, app.IsRunning, app.IsForeground, app.DisplayName, app.Version, app.VersionCode));
+        Assert.Equal(new byte[] { 1, 2 }, app.IconPngBytes);
+        Assert.Empty(NativeIosDeviceResponseParser.ParseDeviceList("""{"ok":false,"errorCode":"IOS_DEVICE_QUERY_FAILED","errorMessage":"no device","payload":null}"""));
     }
 
     [Fact]
