@@ -3,7 +3,6 @@ using ZalvaRel.Application.Sessions;
 using ZalvaRel.Contracts.Messages;
 using ZalvaRel.Infrastructure.iOS;
 using ZalvaRel.Infrastructure.iOS.Native;
-using ZalvaRel.Infrastructure.iOS.Transport;
 
 namespace ZalvaRel.Tests;
 
@@ -64,15 +63,26 @@ public sealed class IosHelperClientTests : IDisposable
     }
 
     [Fact]
-    public void ResponseParserReadsTheHelpersDeviceAndAppAnswers()
+    public void DeviceDetailsJoinTheHelpersAnswerWithTheAppleDeviceTable()
     {
-        var device = NativeIosDeviceResponseParser.ParseDevice(
+        var transport = new IosDeviceServiceTransport(_ => new IosDeviceServiceResult(
+            0,
             """{"ok":true,"payload":{"udid":"u1","deviceName":"Ana's iPhone","productType":"iPhone14,5","productVersion":"17.4","serialNumber":"F2L","cpuArch":"arm64e","resolution":"1170x2532"}}""",
-            "u1");
+            string.Empty));
+
+        var details = new IosDeviceDetailsService(transport).ReadDetails("u1");
+
+        Assert.Equal(
+            ("Ana's iPhone", "iOS 17.4", "arm64e", "F2L", "1170x2532", "Apple A15 Bionic", "6", "Apple A15 GPU (4-core)", "4 GB", "Metal"),
+            (details.DeviceName, details.DeviceSystem, details.CpuArch, details.SerialNumber, details.Resolution, details.CpuInfo, details.CpuCoreNum, details.GpuInfo, details.Ram, details.Metal));
+    }
+
+    [Fact]
+    public void ResponseParserReadsTheHelpersAppAnswerAndItsFailure()
+    {
         var app = Assert.Single(NativeIosDeviceResponseParser.ParsePackages(
             """{"ok":true,"payload":[{"bundleId":"com.example.game","displayName":"Game","isUserApp":true,"version":"1.2","iconPngBase64":"AQI=","isRunning":true,"isForeground":false,"versionCode":"12"},{"bundleId":""}]}"""));
 
-        Assert.Equal(new IosTransportDevice("u1", "Ana's iPhone", "iPhone14,5", "17.4", "arm64e", "F2L", "-", "1170x2532"), device);
         Assert.Equal(("com.example.game", true, false, "Game", "1.2", "12"), (app.BundleIdentifier, app.IsRunning, app.IsForeground, app.DisplayName, app.Version, app.VersionCode));
         Assert.Equal(new byte[] { 1, 2 }, app.IconPngBytes);
         Assert.Empty(NativeIosDeviceResponseParser.ParseDeviceList("""{"ok":false,"errorCode":"IOS_DEVICE_QUERY_FAILED","errorMessage":"no device","payload":null}"""));
