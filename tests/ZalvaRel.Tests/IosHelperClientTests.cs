@@ -89,7 +89,7 @@ public sealed class IosHelperClientTests : IDisposable
     }
 
     [Fact]
-    public void TheManagedInProcessBackendRunsTheHelpersSampleStreamForAnIosSession()
+    public async Task TheManagedInProcessBackendRunsTheHelpersSampleStreamForAnIosSession()
     {
         using var samples = new BlockingCollection<SampleNotification>();
         var completed = new TaskCompletionSource<IosSamplingCompletion>();
@@ -103,6 +103,6 @@ public sealed class IosHelperClientTests : IDisposable
         Assert.True(samples.TryTake(out var sample, TimeSpan.FromSeconds(15)));
         Assert.Equal(("s1", "u1"), (sample.SessionId, sample.DeviceId));
         attempt.Handle!.Stop();
-        Assert.True(completed.Task.Wait(TimeSpan.FromSeconds(10)) && completed.Task.Result.StoppedByUser);
+        Assert.True((await completed.Task.WaitAsync(TimeSpan.FromSeconds(10))).StoppedByUser);
     }
 }
