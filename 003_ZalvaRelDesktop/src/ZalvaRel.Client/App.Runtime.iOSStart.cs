@@ -73,7 +73,7 @@ internal static class SessionStartupHelpers
                             sample.Fps));
                     }
                     BindPresentSubscribeStatus(sample, acceptedSampleCounts);
-                    refreshCoordinator.Submit(
+                    refreshCoordinator.Enqueue(
                         () =>
                         {
                             if (sessionStore.TimelineGeneration != timelineGeneration)
@@ -97,7 +97,7 @@ internal static class SessionStartupHelpers
                         string.Format(CultureInfo.CurrentCulture, ClientInvariantResourceRuntime.Get(1396186659), screenshot.TimestampUnixMs, screenshot.RelativeMs, !string.IsNullOrWhiteSpace(screenshot.ImageBase64)) +
                         string.Format(CultureInfo.CurrentCulture, ClientInvariantResourceRuntime.Get(1494651569), screenshot.ImageBase64?.Length ?? 0, screenshot.Format, screenshot.Kind) +
                         string.Format(CultureInfo.CurrentCulture, ClientInvariantResourceRuntime.Get(1343933955), screenshot.MaxLongEdge, screenshot.Error ?? ClientInvariantResourceRuntime.Get(1566581133)));
-                    refreshCoordinator.Submit(() =>
+                    refreshCoordinator.Enqueue(() =>
                     {
                         var alignedScreenshot = SampleTiming.ApplyAlignment(
                             screenshot,

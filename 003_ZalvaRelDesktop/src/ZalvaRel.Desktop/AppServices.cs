@@ -133,8 +133,8 @@ internal sealed class AppServices
                 agentRootPath,
                 adbPath),
             Logger.Write,
-            sessionLogAppender.BeginSessionCapture,
-            sessionLogAppender.EndSessionCapture);
+            () => sessionLogAppender.BeginSessionCapture(),
+            () => sessionLogAppender.EndSessionCapture());
         IosDeviceServiceClient iosDeviceServiceClient = CreateIosDeviceServiceClient();
         var iosTunnelPrewarmService = new IosTunnelPrewarmService(iosDeviceServiceClient);
         IIosDeviceTransport iosDeviceTransport = CreateIosDeviceTransport(iosDeviceServiceClient);

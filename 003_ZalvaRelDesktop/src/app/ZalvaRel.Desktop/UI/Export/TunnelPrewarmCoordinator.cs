@@ -53,7 +53,7 @@ internal sealed class PrewarmCoordinator
         }
 
         var result = await currentTask.WaitAsync(cancellationToken);
-        if (result.Ready || ownsCurrentAttempt)
+        if (result.Success || ownsCurrentAttempt)
         {
             return result;
         }
