@@ -3,5 +3,6 @@ namespace ZalvaRel.Desktop;
 internal enum SessionExportFormat
 {
     Json,
-    Excel
+    Excel,
+    ZalvaRel = Excel
 }

@@ -1266,7 +1266,7 @@ public sealed class HandshakeViewModel : INotifyPropertyChanged
                 changedChart.SelectionEndSeconds,
                 changedChart);
         }
-        else if (eventArgs.PropertyName == nameof(MetricChartViewModel.YMax))
+        else if (eventArgs.PropertyName == nameof(MetricChartViewModel.MaximumY))
         {
             NotifyChartSeriesChanged();
         }

@@ -191,7 +191,7 @@ public sealed partial class MetricChartViewModel : INotifyPropertyChanged
     {
         if (EqualityComparer<T>.Default.Equals(field, value)) return false;
         field = value;
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         return true;
     }
 
@@ -352,14 +352,14 @@ public sealed partial class MetricChartViewModel : INotifyPropertyChanged
         }
 
         selectionSummaries = value;
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString397()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString397()));
     }
 
     private void RaiseDerivedPropertiesChanged()
     {
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString398()));
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString408()));
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString403()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString398()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString408()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString403()));
     }
 
     private void MarkTimesDirty()

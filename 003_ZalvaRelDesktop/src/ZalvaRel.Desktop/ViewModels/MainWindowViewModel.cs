@@ -68,7 +68,7 @@ public sealed partial class MetricChartViewModel : INotifyPropertyChanged
             }),
         };
 
-        return BuildMetricSections(samples, maxSeconds, chartSectionDefinitions, DevicePlatform.Android, additionalSemanticGroups);
+        return MergeChartSections(samples, maxSeconds, chartSectionDefinitions, DevicePlatform.Android, additionalSemanticGroups);
     }
 
     private static IReadOnlyList<MetricChartSectionViewModel> BuildSecondaryChartSections(
@@ -90,8 +90,8 @@ public sealed partial class MetricChartViewModel : INotifyPropertyChanged
         var memVirtual = CreateSeriesWithFallback(ClientTextResourceRuntime.GetSourceText(173310169), Color.FromRgb(239, 91, 91), samples, TryReadIntAsMebibytesE, sample => sample.MemoryVirtualMb, ClientInvariantResourceRuntime.Get(1699620707));
         var txRate = CreateMemorySeries(ClientTextResourceRuntime.GetSourceText(371298710), Color.FromRgb(209, 27, 34), samples, sample => sample.NetworkSendKbPerSecond, ClientInvariantResourceRuntime.Get(1683629520));
         var rxRate = CreateMemorySeries(ClientTextResourceRuntime.GetSourceText(109340384), Color.FromRgb(35, 57, 72), samples, sample => sample.NetworkReceiveKbPerSecond, ClientInvariantResourceRuntime.Get(1683629520));
-        var diskRead = CreateMemorySeries(ClientTextResourceRuntime.GetSourceText(267702729), Color.FromRgb(83, 111, 182), samples, sample => sample.DiskReadBytes, ClientInvariantResourceRuntime.Get(1467308493));
-        var diskWrite = CreateMemorySeries(ClientTextResourceRuntime.GetSourceText(101795513), Color.FromRgb(245, 188, 83), samples, sample => sample.DiskWriteBytes, ClientInvariantResourceRuntime.Get(1467308493));
+        var diskRead = CreateMemorySeries(ClientTextResourceRuntime.GetSourceText(267702729), Color.FromRgb(83, 111, 182), samples, sample => sample.DiskReadBytesPerSecond, ClientInvariantResourceRuntime.Get(1467308493));
+        var diskWrite = CreateMemorySeries(ClientTextResourceRuntime.GetSourceText(101795513), Color.FromRgb(245, 188, 83), samples, sample => sample.DiskWriteBytesPerSecond, ClientInvariantResourceRuntime.Get(1467308493));
         var wakeups = CreateSeriesWithFallback(ClientTextResourceRuntime.GetSourceText(250103934), Color.FromRgb(83, 111, 182), samples, TryReadLongValue, sample => sample.Wakeups, StringTable.ResourceString377());
         var contextSwitches = CreateSeriesWithFallback(ClientTextResourceRuntime.GetSourceText(200859943), Color.FromRgb(245, 188, 83), samples, TryReadLongSecondary, sample => sample.ContextSwitches, StringTable.ResourceString377());
         var batteryTemp = CreateSeriesWithFallback(ClientTextResourceRuntime.GetSourceText(116549956), Color.FromRgb(246, 141, 108), samples, SampleMetricReader.TryGetBatteryTemperature, sample => sample.BatteryTemperatureCelsius, ClientInvariantResourceRuntime.Get(1615792758));
@@ -128,6 +128,6 @@ public sealed partial class MetricChartViewModel : INotifyPropertyChanged
             }),
         };
 
-        return BuildMetricSections(samples, maxSeconds, chartSectionDefinitions, DevicePlatform.iOS, additionalSemanticGroups);
+        return MergeChartSections(samples, maxSeconds, chartSectionDefinitions, DevicePlatform.iOS, additionalSemanticGroups);
     }
 }

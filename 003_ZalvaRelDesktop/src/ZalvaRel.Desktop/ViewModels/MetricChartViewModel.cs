@@ -84,7 +84,7 @@ public sealed partial class MetricChartViewModel : INotifyPropertyChanged
         HoverOverlayMargin = overlayMargin;
     }
 
-    internal void AverageBySecond(IEnumerable<RecordingMarker> markers)
+    internal void SetRecordingMarkers(IEnumerable<RecordingMarker> markers)
     {
         RecordingMarkers = markers.ToArray();
     }
@@ -166,17 +166,17 @@ public sealed partial class MetricChartViewModel : INotifyPropertyChanged
 
     private void RaiseAllPropertyChanged()
     {
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString276()));
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString277()));
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString434()));
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString435()));
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString436()));
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString437()));
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString385()));
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString386()));
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString438()));
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString439()));
-        propertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString440()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString276()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString277()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString434()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString435()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString436()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString437()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString385()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString386()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString438()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString439()));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(StringTable.ResourceString440()));
     }
 
     private static readonly string[] localizedLabels =

@@ -268,19 +268,19 @@ public sealed partial class MetricChartViewModel : INotifyPropertyChanged
         {
             IsSelectionSummaryVisible = false;
             SelectedFrameRows = Array.Empty<MetricHoverRow>();
-            SetSelectionSummaries(Array.Empty<MetricSelectionSummary>());
+            ComputeTimelineOrigin(Array.Empty<MetricSelectionSummary>());
             return;
         }
 
         if (IsSelectionCollapsed())
         {
             SelectedFrameRows = GetHoverRows(SelectionStartSeconds.Value);
-            SetSelectionSummaries(Array.Empty<MetricSelectionSummary>());
+            ComputeTimelineOrigin(Array.Empty<MetricSelectionSummary>());
         }
         else
         {
             SelectedFrameRows = Array.Empty<MetricHoverRow>();
-            SetSelectionSummaries(GetSelectionSummaries());
+            ComputeTimelineOrigin(GetSelectionSummaries());
         }
 
         IsSelectionSummaryVisible = true;
@@ -319,8 +319,8 @@ public sealed partial class MetricChartViewModel : INotifyPropertyChanged
         }
 
         var mode = pinEndToTimeline || normalized.Item2 >= TimelineEndSeconds - double.Epsilon
-            ? SampleKind.TrackingEnd
-            : SampleKind.Fixed;
+            ? SampleKind.Tertiary
+            : SampleKind.Secondary;
         var modeChanged = visibleRangeMode != mode;
         var startChanged = Math.Abs(visibleStartSeconds - normalized.Item1) > double.Epsilon;
         var endChanged = Math.Abs(visibleEndSeconds - normalized.Item2) > double.Epsilon;

@@ -10,7 +10,7 @@ namespace ZalvaRel.Desktop;
 
 public sealed partial class MetricChartViewModel : INotifyPropertyChanged
 {
-    private static IReadOnlyList<MetricSeriesViewModel> CreateCpuCoreSeries(IReadOnlyList<SessionSamplePoint> samples)
+    private static IReadOnlyList<MetricSeriesViewModel> BuildCpuUsageSeries(IReadOnlyList<SessionSamplePoint> samples)
     {
         var sampleCount = samples.Select(sample => sample.Sample.CpuCorePercents?.Count ?? 0).DefaultIfEmpty(0).Max();
         return Enumerable.Range(0, sampleCount)
@@ -100,45 +100,6 @@ public sealed partial class MetricChartViewModel : INotifyPropertyChanged
     {
         var maxValue = input.SelectMany(item => item.Points).Select(point => point.Value).DefaultIfEmpty(current).Max();
         return Math.Max(current, Math.Ceiling(maxValue * 1.15d));
-    }
-
-    private static IEnumerable<MetricChartSectionViewModel> EnumerateChartSections(IReadOnlyList<SessionSamplePoint> samples, double minimumSpanSeconds)
-    {
-        yield return new MetricChartSectionViewModel(
-            ClientTextResourceRuntime.GetSourceText(144121682),
-            CreateCpuCoreSeries(samples),
-            ClientTextResourceRuntime.GetSourceText(418174334),
-            0,
-            100,
-            minimumSpanSeconds);
-        yield return new MetricChartSectionViewModel(
-            ClientTextResourceRuntime.GetSourceText(253193534),
-            BuildCpuFrequencySeries(samples),
-            ClientTextResourceRuntime.GetSourceText(458412254),
-            0,
-            1,
-            minimumSpanSeconds);
-        yield return new MetricChartSectionViewModel(
-            ClientTextResourceRuntime.GetSourceText(222733944),
-            BuildCpuFrequencySeriesAlternate(samples),
-            ClientTextResourceRuntime.GetSourceText(458412254),
-            0,
-            1,
-            minimumSpanSeconds);
-        yield return new MetricChartSectionViewModel(
-            ClientTextResourceRuntime.GetSourceText(70054784),
-            BuildMemoryPssSeries(samples),
-            ClientTextResourceRuntime.GetSourceText(498621722),
-            0,
-            300,
-            minimumSpanSeconds);
-        yield return new MetricChartSectionViewModel(
-            ClientTextResourceRuntime.GetSourceText(279494846),
-            BuildMemoryDetailSeries(samples),
-            ClientTextResourceRuntime.GetSourceText(498621722),
-            0,
-            400,
-            minimumSpanSeconds);
     }
 
     private static IReadOnlyDictionary<string, int> BuildGpuCounterIndexMap(IReadOnlyList<SessionSamplePoint> samples)

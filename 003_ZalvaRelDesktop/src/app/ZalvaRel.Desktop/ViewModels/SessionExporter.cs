@@ -1682,11 +1682,11 @@ internal static partial class SessionExporter
                 MemoryProvider = element.GetProperty(ClientInvariantResourceRuntime.Get(1637685213)).GetString() ?? string.Empty,
                 FpsProvider = element.GetProperty(ClientInvariantResourceRuntime.Get(1515815850)).GetString() ?? string.Empty,
                 TimestampUnixMs = element.GetProperty(ClientInvariantResourceRuntime.Get(1425846680)).GetInt64(),
-                Status = element.GetProperty(ClientInvariantResourceRuntime.Get(1642864774)).GetString() ?? string.Empty
-            };
-            snapshot.GpuModel = element.TryGetProperty(ClientInvariantResourceRuntime.Get(1549017283), out var gpuModelElement)
+                Status = element.GetProperty(ClientInvariantResourceRuntime.Get(1642864774)).GetString() ?? string.Empty,
+                GpuModel = element.TryGetProperty(ClientInvariantResourceRuntime.Get(1549017283), out var gpuModelElement)
                 ? gpuModelElement.GetString()
-                : null;
+                : null
+            };
             return snapshot;
         }
     }
