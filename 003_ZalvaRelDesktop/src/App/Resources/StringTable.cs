@@ -67,7 +67,7 @@ namespace App.Resources
 
         public static string ResourceString278() => "IsSelectionInProgress";
 
-        public static string ResourceString280() => "GPU & temperature";
+        public static string ResourceString280() => "Shader";
 
         public static string ResourceString281() => "GPU counters";
 
@@ -80,6 +80,10 @@ namespace App.Resources
         public static string ResourceString285() => "Texture utilization";
 
         public static string ResourceString337() => "en-US";
+
+        public static string ResourceString341() => "metered";
+
+        public static string ResourceString375() => "session";
 
         public static string ResourceString377() => "";
 
@@ -167,15 +171,15 @@ namespace App.Resources
 
         public static string ResourceString426() => "bytes";
 
-        public static string ResourceString427() => "value";
+        public static string ResourceString427() => "count";
 
         public static string ResourceString428() => "gpu_";
 
-        public static string ResourceString429() => "ALU";
+        public static string ResourceString429() => "POWER";
 
         public static string ResourceString430() => "L2";
 
-        public static string ResourceString431() => "TEX";
+        public static string ResourceString431() => "ALU";
 
         public static string ResourceString432() => "GPU";
 

@@ -198,8 +198,8 @@ Dictionary<int, double>>();
     private static string ResolvePlatformLabel(DevicePlatform platform)
         => platform switch
         {
-            DevicePlatform.Ios => ClientInvariantResourceRuntime.Get(1490253388),
-            DevicePlatform.Android => ClientInvariantResourceRuntime.Get(1461207353),
+            DevicePlatform.Ios => ClientInvariantResourceRuntime.Get(1461207353),
+            DevicePlatform.Android => ClientInvariantResourceRuntime.Get(1490253388),
             _ => platform.ToString(),
         };
 
