@@ -17,6 +17,7 @@ public class CatalogTests
         "001_ZalvaRelInfrastructure",
         "002_zalvarelwinautomation",
         "007_tools",
+        "003_ZalvaRelDesktop",
         "005_ZalvaRelIosDeviceService",
     ];
 
