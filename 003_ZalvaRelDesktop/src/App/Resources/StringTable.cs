@@ -11,6 +11,10 @@ namespace App.Resources
 
         public static string ResourceString14() => " / ";
 
+        public static string ResourceString32() => "/data/local/tmp";
+
+        public static string ResourceString33() => "zalvarel-console.jar";
+
         public static string ResourceString207() => "%";
 
         public static string ResourceString208() => "B/s";
@@ -79,9 +83,65 @@ namespace App.Resources
 
         public static string ResourceString285() => "Texture utilization";
 
+        public static string ResourceString289() => "handshakeGate";
+
+        public static string ResourceString290() => "reportStartupProgress";
+
+        public static string ResourceString291() => "ios";
+
+        public static string ResourceString292() => "sample";
+
+        public static string ResourceString303() => "gpu_";
+
+        public static string ResourceString304() => "ios.gpu.requested";
+
+        public static string ResourceString305() => "ios.gpu.stream";
+
+        public static string ResourceString306() => "ios.gpu.dtx.unavailable";
+
+        public static string ResourceString312() => ", ";
+
+        public static string ResourceString313() => "\n";
+
+        public static string ResourceString319() => "The text resource file was not found.";
+
+        public static string ResourceString320() => ",";
+
+        public static string ResourceString321() => "The text resource file is empty.";
+
+        public static string ResourceString322() => "ResourceId";
+
+        public static string ResourceString323() => "Text";
+
+        public static string ResourceString324() => "The text resource file has no ResourceId and Text columns.";
+
+        public static string ResourceString325() => "The text resource file has an invalid resource id.";
+
+        public static string ResourceString326() => "The text resource file has a duplicated resource id.";
+
         public static string ResourceString337() => "en-US";
 
+        public static string ResourceString339() => "subscription";
+
+        public static string ResourceString340() => "trial";
+
         public static string ResourceString341() => "metered";
+
+        public static string ResourceString343() => "url";
+
+        public static string ResourceString344() => "zalvarel";
+
+        public static string ResourceString345() => "perfdog";
+
+        public static string ResourceString346() => "[mcp_servers.";
+
+        public static string ResourceString347() => "]\nurl = \"";
+
+        public static string ResourceString348() => "\"\n\n[mcp_servers.";
+
+        public static string ResourceString349() => ".http_headers]\nX-API-Key = \"";
+
+        public static string ResourceString350() => "\"";
 
         public static string ResourceString375() => "session";
 
@@ -274,6 +334,8 @@ namespace App.Resources
         public static string ResourceString667() => "CurrentCultureName";
 
         public static string ResourceString668() => "AvailableLanguages";
+
+        public static string ResourceString670() => "ZalvaRel Desktop MCP";
 
         public static string ResourceString703() => "zalvarel-session-v2";
     }
