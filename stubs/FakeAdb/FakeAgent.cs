@@ -139,7 +139,7 @@ public static class FakeAgent
     };
 
     /// <summary>An RGB gradient whose blue channel changes with <paramref name="shade"/>.</summary>
-    private static byte[] Png(int width, int height, int shade)
+    internal static byte[] Png(int width, int height, int shade)
     {
         var pixels = new MemoryStream();
         using (var zlib = new ZLibStream(pixels, CompressionLevel.Fastest, leaveOpen: true))

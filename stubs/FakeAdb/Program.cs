@@ -1,12 +1,14 @@
 // Stand-in for adb (the Android Debug Bridge) with one phone attached (serial FAKE0001, an Adreno 740 device with two
 // installed apps). It answers the command lines ZalvaRel builds: devices, getprop, cat/ls of device paths, package and
 // process lists, dumpsys, mkdir/push/chmod of the agent files, forward/--remove, tcpip/connect/usb, and the agent start
-// through shell, which runs the stand-in agent (FakeAgent) on the port that the forward of its socket names.
+// through shell, which runs the stand-in agent (FakeAgent) on the port that the forward of its socket names, and the
+// agent's package presentation command (name, version and icon of each app).
 // State (pushed files, forwards, the wireless connection) is kept in the folder ZALVAREL_FAKE_ADB_STATE names, else
 // <temp>/zalvarel-fake-adb, where the next run finds it.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 
 namespace ZalvaRel.Stubs.FakeAdb;
 
@@ -174,7 +176,19 @@ public static class Program
     {
         if (words.Contains("app_process"))
         {
-            return RunAgent(serial, words);
+            var jar = words.FirstOrDefault(w => w.StartsWith("CLASSPATH=", StringComparison.Ordinal))?["CLASSPATH=".Length..];
+            if (jar is null || !File.Exists(FakePhone.LocalPath(jar)))
+            {
+                return Fail("java.lang.ClassNotFoundException: " + words[Array.IndexOf(words, "app_process") + 2]);
+            }
+
+            // The agent's package presentation: one JSON line per installed package named after the serial.
+            return words.Contains("com.example.zalvarel.PackagePresentationMain")
+                ? Print(string.Concat(words.SkipWhile(w => w != serial).Skip(1).Intersect(FakePhone.Packages).Select(p => JsonSerializer.Serialize(new
+                {
+                    packageName = p, label = p.Split('.')[^1], versionName = "1.0", versionCode = "1", icon = Convert.ToBase64String(FakeAgent.Png(16, 16, p.Length * 20)),
+                }) + "\n")))
+                : RunAgent(serial, words);
         }
 
         var line = string.Join(' ', words);
@@ -222,18 +236,12 @@ public static class Program
     }
 
     /// <summary>
-    /// Runs the agent that the command line starts (CLASSPATH=jar app_process ... serial --socket name): it needs the
-    /// pushed jar, waits for a forward to its socket and serves the host that connects to the forwarded port. It ends
-    /// after that session or when its input closes (the host that started it went away).
+    /// Runs the agent that the command line starts (CLASSPATH=jar app_process ... serial --socket name): it waits for
+    /// a forward to its socket and serves the host that connects to the forwarded port. It ends after that session or
+    /// when its input closes (the host that started it went away).
     /// </summary>
     private static int RunAgent(string serial, string[] words)
     {
-        var jar = words.FirstOrDefault(w => w.StartsWith("CLASSPATH=", StringComparison.Ordinal))?["CLASSPATH=".Length..];
-        if (jar is null || !File.Exists(FakePhone.LocalPath(jar)))
-        {
-            return Fail("java.lang.ClassNotFoundException: com.example.zalvarel.ConsoleMain");
-        }
-
         var socketIndex = Array.IndexOf(words, "--socket");
         if (socketIndex < 0 || socketIndex + 1 >= words.Length)
         {
