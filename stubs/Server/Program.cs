@@ -234,10 +234,10 @@ internal static class Program
             Console.WriteLine(count.ToString(CultureInfo.InvariantCulture) + " product events received");
             return Results.Accepted(value: new { accepted = count });
         });
-        // ClientUpdatePolicyPayload keeps its PascalCase names; nothing newer than the running client, no forced update.
+        // ClientUpdatePolicyPayload keeps its PascalCase names; the version the programs build with (1.0.0), no forced update.
         app.MapGet(R(1528761423), () => Results.Json(new Dictionary<string, object?>
         {
-            ["LatestVersion"] = "0.0.0",
+            ["LatestVersion"] = "1.0.0",
             ["ForceUpdate"] = false,
             ["WeChatGroupQrCodeUrl"] = null,
             ["QqGroup"] = null
