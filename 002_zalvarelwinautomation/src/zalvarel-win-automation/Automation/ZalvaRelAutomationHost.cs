@@ -7,6 +7,7 @@ using ZalvaRel.Infrastructure.Android.Adb;
 using ZalvaRel.Infrastructure.Android.Deployment;
 using ZalvaRel.Infrastructure.Android.Platform;
 using ZalvaRel.Infrastructure.Android.Sessions;
+using ZalvaRel.Infrastructure.Android.GpuCounters.PerfSemantic;
 using ZalvaRel.Infrastructure.iOS;
 using ZalvaRel.Infrastructure.iOS.Native;
 using ZalvaRel.Infrastructure.Storage;
@@ -38,6 +39,63 @@ public sealed class ZalvaRelAutomationHost
     public ZalvaRelEnvironmentFacade DeviceEnvironment { get; }
 
     public ZalvaRelCollectionFacade Collection { get; }
+
+    public static ZalvaRelAutomationHost Create(AutomationHostOptions options)
+    {
+        ArgumentNullException.ThrowIfNull(options);
+        var sessionStore = new SessionStore();
+        var sessionRunner = new SessionRunner();
+        var repositoryRoot = ResolveRepositoryRoot(options);
+        var adbPath = string.IsNullOrWhiteSpace(options.AdbPath)
+            ? ToolPathResolver.ResolveAdbExecutablePath(options.BaseDirectory)
+            : options.AdbPath;
+        var commandRunner = new AdbCommandRunner(adbPath);
+        var sessionLogAppender = new SessionLogFileAppender(
+            options.SessionLogPath ?? Path.Combine(options.BaseDirectory, ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1561465246)),
+            sessionCaptureEnabled: !string.IsNullOrWhiteSpace(options.SessionLogPath));
+        var agentSources = CreateAgentArtifactLayout(options.BaseDirectory, repositoryRoot);
+        var agentDeploymentService = new AgentDeploymentService(commandRunner, agentSources);
+        var perfSemanticRuntime = new PerfSemanticRuntime(repositoryRoot);
+        IAdrenoDynamicSemanticResolver dynamicResolver = OperatingSystem.IsWindows()
+            ? new WindowsMetricsApiDynamicSemanticResolver(perfSemanticRuntime)
+            : NoOpAdrenoDynamicSemanticResolver.Instance;
+        var remoteAgentSessionStarter = new RemoteAgentSessionStarter(
+            new RemoteSessionLauncher(
+                agentDeploymentService.Deploy,
+                new AdbProcessSessionFactory(adbPath),
+                sample => sessionStore.RecordSample(RuntimeGpuDiagnosticsEnricher.Enrich(sample, sessionLogAppender.TryAppendSample(sample), sessionLogAppender.IsDisabled)),
+                screenshot => sessionStore.RecordScreenshot(screenshot),
+                new PerfSemanticGpuSemanticSampleEnricher(perfSemanticRuntime, dynamicResolver),
+                agentSources.ConsoleCommandTemplate,
+                portForwarder: new AdbPortForwarder(commandRunner),
+                onUnexpectedPumpFailure: (_, exception) =>
+                {
+                    if (!sessionRunner.HasActiveSession)
+                    {
+                        return;
+                    }
+
+                    sessionRunner.ClearActiveSession();
+                    sessionLogAppender.EndSessionCapture();
+                    sessionStore.MarkFailed(exception.Message, sessionStore.LastCapabilityText);
+                }),
+            onSessionStarted: () => sessionLogAppender.BeginSessionCapture(),
+            onSessionStopped: () => sessionLogAppender.EndSessionCapture());
+        var iosDeviceService = CreateIosDeviceServiceClient(options);
+        var iosDeviceTransport = new IosDeviceServiceTransport(iosDeviceService);
+        var platformServiceRegistry = new PlatformServiceRegistry(new IPlatformService[]
+        {
+            new ConnectedDeviceService(commandRunner),
+            new ConnectedDeviceDetailsService(commandRunner),
+            new PackageCatalogService(commandRunner),
+            remoteAgentSessionStarter,
+            new IosDeviceDiscoveryService(iosDeviceTransport),
+            new IosDeviceDetailsService(iosDeviceTransport),
+            new IosPackageCatalogService(iosDeviceTransport),
+            CreateIosSessionStarter(iosDeviceService, sessionLogAppender, sessionStore, sessionRunner)
+        });
+        return new ZalvaRelAutomationHost(sessionStore, sessionRunner, platformServiceRegistry);
+    }
 
     private static IosDeviceServiceClient CreateIosDeviceServiceClient(AutomationHostOptions options)
     {
@@ -72,9 +130,9 @@ public sealed class ZalvaRelAutomationHost
                 screenshot => sessionStore.RecordScreenshot(screenshot),
                 null,
                 TextTable.GetString7()),
-            sessionLogStarter: () => sessionLogAppender.BeginSessionCapture(),
-            sessionLogFinalizer: () => sessionLogAppender.EndSessionCapture(),
-            onSamplingEnded: (handle, completion) =>
+            onSessionStarted: () => sessionLogAppender.BeginSessionCapture(),
+            onSessionStopped: () => sessionLogAppender.EndSessionCapture(),
+            onSessionCompleted: (handle, completion) =>
             {
                 if (completion.StoppedByUser || !sessionRunner.ClearActiveSession(handle))
                 {

@@ -5,6 +5,7 @@ using System.Text.Json;
 using b;
 using ZalvaRel.Contracts.Resources;
 using ZalvaRel.Desktop;
+using SessionExport;
 using ZalvaRel.CLI;
 using global::ZalvaRel.Application.Runtime;
 using global::ZalvaRel.Application.Sessions;
@@ -551,7 +552,7 @@ internal sealed class ZalvaRelCli
     {
         var inputPath = RequiredOption(ClientInvariantResourceRuntime.Get(1468028385));
         var platform = ParsePlatform(args.Option(ClientInvariantResourceRuntime.Get(1439592520)), DevicePlatform.Android);
-        var package = ZalvaRelPackageImportService.Import(inputPath);
+        var package = SessionExporter.LoadPackage(inputPath);
         var result = await UploadPackageAsync(package, inputPath, platform);
         WriteSuccess(ClientInvariantResourceRuntime.Get(1639819069), result);
         return 0;
@@ -601,14 +602,14 @@ internal sealed class ZalvaRelCli
     private async Task<object> UploadPackageAsync(SessionExportPackage package, string filePath, DevicePlatform platform)
     {
         var session = await RequireAuthenticatedSessionAsync();
-        var request = ZalvaRelReportUploadService.Build(package, platform, filePath, package.Metadata?.Device?.DeviceName);
+        var request = SessionReportBuilder.Build(package, platform, filePath, package.Metadata?.Device?.DeviceName);
         if (request.MetricKeys.Count == 0 || request.Frames.Count == 0)
         {
             throw new InvalidOperationException(B.Br.Service.Get(214037604));
         }
 
-        var response = await new ZalvaRelReportUploadClient().UploadAsync(session, request);
-        ZalvaRelPackageImportService.SaveAsPackage(package with { UploadedAt = response.UploadedAt }, filePath, ParseExportFormat(args.Option(ClientInvariantResourceRuntime.Get(1601362504)), filePath));
+        var response = await new SessionUploader().UploadSessionAsync(session, request, CancellationToken.None);
+        SessionExporter.WriteInFormat(package with { UploadedAt = response.UploadedAt }, filePath, ParseExportFormat(args.Option(ClientInvariantResourceRuntime.Get(1601362504)), filePath));
         return response;
     }
 
@@ -700,14 +701,14 @@ internal sealed class ZalvaRelCli
             return null;
         }
 
-        return ZalvaRelPackageImportService.Import(state.LastPackagePath);
+        return SessionExporter.LoadPackage(state.LastPackagePath);
     }
 
     private string SaveLastPackageCache(SessionExportPackage package)
     {
         Directory.CreateDirectory(configStore.CacheDirectory);
         var path = Path.Combine(configStore.CacheDirectory, ClientInvariantResourceRuntime.Get(1469576365));
-        ZalvaRelPackageImportService.SaveAsPackage(package, path, SessionExportFormat.Json);
+        SessionExporter.WriteInFormat(package, path, SessionExportFormat.Json);
         return path;
     }
 
@@ -715,7 +716,7 @@ internal sealed class ZalvaRelCli
     {
         path = Path.GetFullPath(path);
         Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ClientInvariantResourceRuntime.Get(1397186897));
-        ZalvaRelPackageImportService.SaveAsPackage(package, path, format);
+        SessionExporter.WriteInFormat(package, path, format);
         return path;
     }
 
@@ -725,7 +726,7 @@ internal sealed class ZalvaRelCli
         {
             if (string.Equals(Path.GetExtension(path ?? string.Empty), ClientInvariantResourceRuntime.Get(1543932616), StringComparison.OrdinalIgnoreCase))
             {
-                return SessionExportFormat.ZalvaRel;
+                return SessionExportFormat.Excel;
             }
         }
 
@@ -733,7 +734,7 @@ internal sealed class ZalvaRelCli
         {
             null or "" => SessionExportFormat.Json,
             var v when v == ak.ch.p() => SessionExportFormat.Json,
-            var v when v == ak.ch.Q() || v == ak.ch.q() => SessionExportFormat.ZalvaRel,
+            var v when v == ak.ch.Q() || v == ak.ch.q() => SessionExportFormat.Excel,
             _ => throw new ArgumentException(B.Br.Service.Get(472009990))
         };
     }

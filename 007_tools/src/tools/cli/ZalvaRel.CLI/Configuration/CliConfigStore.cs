@@ -21,7 +21,7 @@ internal sealed class CliConfigStore
     public CliConfigStore(string? configPath)
     {
         DataDirectory = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1576470606),
             ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1541660772));
         ConfigPath = string.IsNullOrWhiteSpace(configPath)

@@ -1,0 +1,9 @@
+namespace ZalvaRel.Infrastructure.Rendering;
+
+internal enum OutputFormat
+{
+    Table,
+    Json,
+    Jsonl,
+    Markdown
+}
