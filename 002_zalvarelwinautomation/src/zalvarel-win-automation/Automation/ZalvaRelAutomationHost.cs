@@ -5,8 +5,6 @@ using ZalvaRel.Contracts.Devices;
 using ZalvaRel.Contracts.Sessions;
 using ZalvaRel.Infrastructure.Android.Adb;
 using ZalvaRel.Infrastructure.Android.Deployment;
-using ZalvaRel.Infrastructure.Android.Platform;
-using ZalvaRel.Infrastructure.Android.Sessions;
 using ZalvaRel.Infrastructure.Android.GpuCounters.PerfSemantic;
 using ZalvaRel.Infrastructure.iOS;
 using ZalvaRel.Infrastructure.iOS.Native;
@@ -51,7 +49,7 @@ public sealed class ZalvaRelAutomationHost
             : options.AdbPath;
         var commandRunner = new AdbCommandRunner(adbPath);
         var sessionLogAppender = new SessionLogFileAppender(
-            options.SessionLogPath ?? Path.Combine(options.BaseDirectory, ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1561465246)),
+            options.SessionLogPath ?? Path.Combine(options.BaseDirectory, ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1606145293)),
             sessionCaptureEnabled: !string.IsNullOrWhiteSpace(options.SessionLogPath));
         var agentSources = CreateAgentArtifactLayout(options.BaseDirectory, repositoryRoot);
         var agentDeploymentService = new AgentDeploymentService(commandRunner, agentSources);

@@ -7,13 +7,11 @@ using ZalvaRel.Contracts.Resources;
 using ZalvaRel.Desktop;
 using SessionExport;
 using ZalvaRel.CLI;
-using global::ZalvaRel.Application.Runtime;
 using global::ZalvaRel.Application.Sessions;
 using ZalvaRel.Automation;
 using ZalvaRel.Contracts.Devices;
 using ZalvaRel.Contracts.Messages;
 using ZalvaRel.Infrastructure.Auth;
-using ZalvaRel.Infrastructure.Capture;
 using ZalvaRel.Infrastructure.Rendering;
 using ZalvaRel.Infrastructure.Tooling;
 
