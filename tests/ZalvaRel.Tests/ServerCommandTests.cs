@@ -74,17 +74,22 @@ public sealed class ServerCommandTests : IDisposable
 
     private JsonElement SignIn() => Data("auth", "authing", "--code", CodeOf(Callback(Data("auth", "authing").GetProperty("authorizeUrl").GetString()!)));
 
+    // A sign-in as the desktop makes it, through 001's client, for the clients that take a session.
+    private AuthenticatedSession Session()
+    {
+        const string redirectUri = "http://127.0.0.1:38965/authing/callback/";
+        var api = new AuthApiClient();
+        var code = CodeOf(Callback(api.GetAuthingAuthorizeUrlAsync(serverUrl, redirectUri, "state-1", CancellationToken.None).Result));
+        var tokens = api.LoginWithAuthingAuthorizationCodeAsync(serverUrl, code, redirectUri, CancellationToken.None).Result;
+        return new AuthenticatedSession(serverUrl, tokens, api.GetCurrentUserAsync(serverUrl, tokens.AccessToken, CancellationToken.None).Result);
+    }
+
     // `upload session` builds its request with the desktop's chart view models (SessionReportBuilder), which load WPF:
     // on Linux it stops at PresentationFramework, so the upload goes through the uploader the command calls, as the
     // same user, and the reports commands then find it.
     private string Upload()
     {
         SignIn();
-        const string redirectUri = "http://127.0.0.1:38965/authing/callback/";
-        var api = new AuthApiClient();
-        var code = CodeOf(Callback(api.GetAuthingAuthorizeUrlAsync(serverUrl, redirectUri, "upload", CancellationToken.None).Result));
-        var tokens = api.LoginWithAuthingAuthorizationCodeAsync(serverUrl, code, redirectUri, CancellationToken.None).Result;
-        var session = new AuthenticatedSession(serverUrl, tokens, api.GetCurrentUserAsync(serverUrl, tokens.AccessToken, CancellationToken.None).Result);
         var request = new SessionUploadRequest("level 1", "com.example.game", "level 1", "Android", "14", "1.2.3", "Pixel 8", "dev1",
             "Adreno 740", 2, 2, 59.25, 200, 12.25, 0, DateTimeOffset.UnixEpoch,
             [new MetricKey(0, "Performance|FPS|FPS", "Performance", "FPS", "FPS", null)],
@@ -92,7 +97,7 @@ public sealed class ServerCommandTests : IDisposable
             [new FrameTimeSample(1, 10, [166, 170])],
             new MetricSet([new Metric("fps.avg", "Average FPS", "FPS", 59.25)]),
             null);
-        return new SessionUploader().UploadSessionAsync(session, request, CancellationToken.None).Result.Id.ToString();
+        return new SessionUploader().UploadSessionAsync(Session(), request, CancellationToken.None).Result.Id.ToString();
     }
 
     [Fact]
@@ -190,5 +195,27 @@ public sealed class ServerCommandTests : IDisposable
         var (exit, json) = Cli("reports", "list");
         Assert.Equal(2, exit);
         Assert.Equal(ClientTextResourceRuntime.GetSourceText(273207053), json.GetProperty("error").GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public async Task TheLicenceSideRefusesEntitlementAndSamplingAdmission()
+    {
+        var session = Session();
+        Assert.Null((await new QuotaSummaryClient().GetQuotaSummaryAsync(session, CancellationToken.None)).ActiveEntitlement);
+        var admission = await new SamplingAdmissionClient().GetSessionByNameAsync(session, "client-session-1", CancellationToken.None);
+        Assert.False(admission.Accepted);
+        Assert.Equal(TimeSpan.FromSeconds(60), admission.RetryAfter);
+    }
+
+    [Fact]
+    public async Task TheDesktopGetsItsMcpKeyAndTheUpdatePolicy()
+    {
+        var session = Session();
+        var installer = new McpClientInstaller();
+        var key = await installer.GetOrCreateApiKeyAsync(session, CancellationToken.None);
+        Assert.Equal(key, await installer.GetOrCreateApiKeyAsync(session, CancellationToken.None));
+
+        var update = await UpdateChecker.Create(serverUrl, session).CheckForUpdatesAsync(CancellationToken.None);
+        Assert.Equal(ChannelKind.Stable, update.Status);
     }
 }
