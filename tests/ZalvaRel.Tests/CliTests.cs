@@ -2,6 +2,9 @@ using System.Text.Json;
 using System.Reflection;
 using ZalvaRel.Contracts.Resources;
 
+// Tests redirect the process-wide console to run a program's Main in-process, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZalvaRel.Tests;
 
 public sealed class CliTests : IDisposable
