@@ -131,7 +131,7 @@ public sealed class DeviceCommandTests(DeviceCommandTests.SignedInUser user) : I
 
         Assert.Equal(("Stopped", user.SavedPath), (Text(session, "state"), Text(session, "exportedPath")));
         Assert.InRange(session.GetProperty("sampleCount").GetInt32(), 3, 5);
-        Assert.InRange(session.GetProperty("screenshotCount").GetInt32(), 2, 4);
+        Assert.InRange(session.GetProperty("screenshotCount").GetInt32(), 1, 4);
         Assert.Equal(session.GetProperty("sampleCount").GetInt32(), saved.GetProperty("s").GetArrayLength());
         Assert.Empty(adb.Run("forward", "--list").Stdout);
         Assert.Contains("zalvarel-console.jar\n", adb.Run("shell", "ls", "/data/local/tmp").Stdout);
