@@ -102,7 +102,7 @@ public static class Program
         switch (rest)
         {
             case ["--list"]:
-                return Print(string.Concat(Directory.GetFiles(folder).Select(f => $"{File.ReadAllText(f)} tcp:{Path.GetFileName(f)}\n")));
+                return Print(string.Concat(Directory.GetFiles(folder).Select(f => ReadRecord(f).Replace(" ", $" tcp:{Path.GetFileName(f)} ") + "\n")));
             case ["--remove", var local] when local.StartsWith("tcp:", StringComparison.Ordinal):
                 var record = Path.Combine(folder, local[4..]);
                 if (!File.Exists(record))
@@ -114,7 +114,7 @@ public static class Program
                 return 0;
             case [var local, var remote] when local.StartsWith("tcp:", StringComparison.Ordinal) && remote.StartsWith("localabstract:", StringComparison.Ordinal):
                 // A new forward to a socket replaces the older ones, so the agent listens on the newest port.
-                foreach (var old in Directory.GetFiles(folder).Where(f => File.ReadAllText(f).EndsWith(" " + remote, StringComparison.Ordinal)))
+                foreach (var old in Directory.GetFiles(folder).Where(f => ReadRecord(f).EndsWith(" " + remote, StringComparison.Ordinal)))
                 {
                     File.Delete(old);
                 }
@@ -123,6 +123,19 @@ public static class Program
                 return 0;
             default:
                 return Fail("adb: usage: forward [--list | --remove LOCAL | LOCAL REMOTE]");
+        }
+    }
+
+    /// <summary>A forward record (serial and device socket, named after the local port); empty once removed.</summary>
+    private static string ReadRecord(string path)
+    {
+        try
+        {
+            return File.ReadAllText(path);
+        }
+        catch (IOException)
+        {
+            return string.Empty;
         }
     }
 
@@ -267,7 +280,7 @@ public static class Program
         while (listener?.Pending() != true)
         {
             Thread.Sleep(50);
-            var forwarded = Directory.GetFiles(forwards).Where(f => File.ReadAllText(f) == serial + " " + remote).Select(Path.GetFileName).FirstOrDefault() ?? string.Empty;
+            var forwarded = Directory.GetFiles(forwards).Where(f => ReadRecord(f) == serial + " " + remote).Select(Path.GetFileName).FirstOrDefault() ?? string.Empty;
             if (forwarded != port)
             {
                 listener?.Stop();
