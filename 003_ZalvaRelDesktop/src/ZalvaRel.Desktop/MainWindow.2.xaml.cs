@@ -290,7 +290,7 @@ public partial class MainWindow : Window
 
         // 再次点击：以该点为右边界题材记录区间。
         handshakeViewModel.EndRecording(GetSessionDurationSeconds());
-        OnSessionStoppedAsync();
+        OnSessionStopped();
     }
 
     private async void LoadDataButton_Click(object sender, RoutedEventArgs e)

@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using ZalvaRel.Application.Analytics;
 using ZalvaRel.Application.Sessions;
 using ZalvaRel.Contracts.Devices;
 using ZalvaRel.Contracts.Resources;

@@ -13,18 +13,8 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using JsonContexts;
 using SessionExport;
-using ZalvaRel.Contracts.Client.Features.DeviceInitialization;
-using ZalvaRel.Contracts.Client.Features.GoogleDynamicAnalysis.Execution;
-using ZalvaRel.Contracts.Client.Features.GoogleDynamicAnalysis.Licensing;
-using ZalvaRel.Contracts.Client.Features.GoogleDynamicAnalysis.Shared;
-using ZalvaRel.Contracts.Client.Features.LanternAnalysis.Execution;
-using ZalvaRel.Contracts.Client.PerformanceAnalysis.Entitlements;
-using ZalvaRel.Contracts.Client.Updates;
-using ZalvaRel.Contracts.Maintenance;
 using ZalvaRel.Contracts.Devices;
-using ZalvaRel.Contracts.Licensing;
 using ZalvaRel.Contracts.Resources;
-using ZalvaRel.Infrastructure.Sessions;
 using static ZalvaRel.Desktop.HandshakeViewModel;
 
 namespace ZalvaRel.Desktop;
@@ -38,11 +28,10 @@ public partial class MainWindow : Window
 
         try
         {
-            handshakeViewModel.SetPackageRefreshInFlight(isInFlight: true);
+            handshakeViewModel.SetPackageRefreshInFlight(true);
             deviceIp = await Task.Run(delegate
             {
-                EnsureAndroidDebugBridgeRuntimeAvailable();
-                return androidDebugBridgeDeviceService.Value.GetDeviceIpAddress(deviceSerial);
+                return wirelessAdbService.DetectDeviceIp(deviceSerial);
             });
         }
         catch (Exception ex)
@@ -52,7 +41,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            handshakeViewModel.SetPackageRefreshInFlight(isInFlight: false);
+            handshakeViewModel.SetPackageRefreshInFlight(false);
         }
 
         if (string.IsNullOrWhiteSpace(deviceIp))
@@ -69,18 +58,17 @@ public partial class MainWindow : Window
 
         try
         {
-            handshakeViewModel.SetRefreshInFlight(isInFlight: true);
+            handshakeViewModel.SetRefreshInFlight(true);
             string text = await Task.Run(delegate
             {
-                EnsureAndroidDebugBridgeRuntimeAvailable();
-                return androidDebugBridgeDeviceService.Value.EnableWirelessTcpIp(deviceSerial, deviceIp);
+                return wirelessAdbService.Connect(deviceSerial, deviceIp);
             });
-            IReadOnlyList<ConnectedDevice> readOnlyList = await Task.Run(async () => await vk.A(DeviceSelectionRules.BA, CancellationToken.None));
+            IReadOnlyList<ConnectedDevice> readOnlyList = await Task.Run(GetConnectedDevices);
             isDeviceSelectionSuppressed = true;
             try
             {
-                handshakeViewModel.MergeDevicesPreservingExistingUsbOptions(readOnlyList, preserveSelection: false);
-                DeviceOption selectedDevice = handshakeViewModel.Devices.FirstOrDefault((DeviceOption option) => option.Selection.WithPreferredDevice(backend: false, endpoint: text).Kind == ConnectedDeviceConnectionKind.Ip && string.Equals(option.Selection.PayloadIdentifier, text, StringComparison.OrdinalIgnoreCase));
+                handshakeViewModel.MergeDevicesPreservingExistingUsbOptions(readOnlyList, false);
+                DeviceOption selectedDevice = handshakeViewModel.Devices.FirstOrDefault((DeviceOption option) => option.ConnectionKind == ConnectedDeviceConnectionKind.Ip && string.Equals(option.Serial, text, StringComparison.OrdinalIgnoreCase));
                 handshakeViewModel.SelectedDevice = selectedDevice ?? new DeviceOption(text, wirelessDevice.DisplayName, DevicePlatform.Android, ConnectedDeviceConnectionKind.Ip, false);
             }
             finally
@@ -97,7 +85,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            handshakeViewModel.SetRefreshInFlight(isInFlight: false);
+            handshakeViewModel.SetRefreshInFlight(false);
         }
     }
 
@@ -115,7 +103,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        await RefreshStartupStateAsync();
+        await RefreshDevicesAsync();
     }
 
     public async Task ApplyInstalledVersionMetadataAsync(string targetPackage)
@@ -129,7 +117,7 @@ public partial class MainWindow : Window
 
         try
         {
-            IReadOnlyList<InstalledPackage> targetPackages = await Task.Run(async () => await vk.j(selectedDevice, DefaultXcodeDevicechainDevicePaths, CancellationToken.None));
+            IReadOnlyList<InstalledPackage> targetPackages = await Task.Run(() => refreshPackagesUseCase.Execute(selectedDevice));
             InstalledPackage installedMetadata = targetPackages.FirstOrDefault((InstalledPackage candidate) => string.Equals(candidate.PackageName, selectedPackage.PackageName.Trim(), StringComparison.OrdinalIgnoreCase));
             if (installedMetadata == null)
             {
@@ -143,36 +131,6 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task HandleTargetPackageAsync(string targetPackage)
-    {
-        PackageOption selectedPackage = FindPackageOption(targetPackage);
-        DeviceSelection selectedDevice = handshakeViewModel.SelectedDevice?.Selection ?? new DeviceSelection(handshakeViewModel.DeviceSerial.Trim());
-        if (selectedPackage == null || captureService == null || string.IsNullOrWhiteSpace(connectedDeviceSerial) || !DeviceSelectionRules.IsDefaultPlatform(selectedDevice) || !NeedsPresentationResolution(selectedPackage))
-        {
-            return;
-        }
-
-        try
-        {
-            PackageInfoCache.PackageInfo presentation = await captureService.GetPackageInfo(connectedDeviceSerial, selectedPackage.PackageName, CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false);
-            await Dispatcher.InvokeAsync(delegate
-            {
-                OverallPresentation = presentation;
-                wZ.A(presentation);
-                if (handshakeViewModel.IsPackageRefreshInFlight)
-                {
-                    UpdateViewportVerificationWarningLayout();
-                    return;
-                }
-
-                SetState(HandshakeState.AuthorizationReview, ClientInvariantResourceRuntime.Get("MJCHxI3o"));
-            });
-        }
-        catch
-        {
-        }
-    }
-
     public async Task ConnectDeviceAsync(string deviceSerial, Guid? analyticsFlowId)
     {
         FileLogger.ClearLog();
@@ -180,7 +138,7 @@ public partial class MainWindow : Window
         bool hasPackages = false;
         string flowStage = ProductMessages.ProductText18;
         FileLogger.LogMessage(string.Format(CultureInfo.CurrentCulture, ClientInvariantResourceRuntime.Get(1467650167), deviceSerial));
-        handshakeViewModel.SetPackageRefreshInFlight(isInFlight: true);
+        handshakeViewModel.SetPackageRefreshInFlight(true);
         try
         {
             packageComboBox.IsDropDownOpen = false;
@@ -188,7 +146,7 @@ public partial class MainWindow : Window
             handshakeViewModel.ClearRecording();
             deviceRefreshCancellation?.Cancel();
             sessionRunner.StopActiveSession();
-            await activityLog.a(CancellationToken.None);
+            await activityLog.ReleaseAdmissionAsync(CancellationToken.None);
             FinishChartFlow(ClientInvariantResourceRuntime.Get(1573203127));
             sessionStore.Reset();
             connectedDeviceSerial = deviceSerial;
@@ -199,7 +157,7 @@ public partial class MainWindow : Window
             {
                 handshakeViewModel.SetConnectedDeviceDetails(null);
                 handshakeViewModel.ClearPackageSelection();
-                handshakeViewModel.SetPackages(Array.Empty<InstalledPackage>(), preserveSelection: false);
+                handshakeViewModel.SetPackages(Array.Empty<InstalledPackage>(), false);
                 ApplyPackageSearchFilter();
                 RefreshSessionView();
             }
@@ -211,15 +169,15 @@ public partial class MainWindow : Window
             DeviceSelection selectedDevice = handshakeViewModel.SelectedDevice?.Selection ?? new DeviceSelection(deviceSerial);
             if (selectedDevice.Platform == DevicePlatform.Ios)
             {
-                iosTunnelPrewarmService.A(selectedDevice.Id);
+                _ = iosTunnelPrewarmService.Prewarm(selectedDevice.Id);
             }
 
-            ConnectedDeviceDetails connectedDeviceDetails = await Task.Run(() => vo.A(selectedDevice.Platform == DevicePlatform.Android ? ResolveAdbExecutablePath() : null, selectedDevice.Platform, deviceSerial));
+            ConnectedDeviceDetails connectedDeviceDetails = await Task.Run(() => refreshDeviceDetailsUseCase.Execute(new DeviceSelection(deviceSerial, selectedDevice.Platform)));
             handshakeViewModel.SetConnectedDeviceDetails(connectedDeviceDetails);
             flowStage = ProductMessages.ProductText20;
 
             Stopwatch packageReadStopwatch = Stopwatch.StartNew();
-            IReadOnlyList<InstalledPackage> packages = await Task.Run(async () => await vk.j(new DeviceSelection(deviceSerial, selectedDevice.Platform), DefaultXcodeDevicechainDevicePaths, CancellationToken.None));
+            IReadOnlyList<InstalledPackage> packages = await Task.Run(() => refreshPackagesUseCase.Execute(new DeviceSelection(deviceSerial, selectedDevice.Platform)));
             packageReadStopwatch.Stop();
             FileLogger.LogMessage(string.Format(CultureInfo.CurrentCulture, ClientInvariantResourceRuntime.Get(1316049311), packages.Count, packageReadStopwatch.ElapsedMilliseconds));
 
@@ -232,7 +190,7 @@ public partial class MainWindow : Window
             isDeviceSelectionSuppressed = true;
             try
             {
-                handshakeViewModel.SetPackageOptions(mergedPackages, preserveSelection: false);
+                handshakeViewModel.SetPackageOptions(mergedPackages, false);
                 ApplyPackageSearchFilter();
             }
             finally
@@ -289,7 +247,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            handshakeViewModel.SetPackageRefreshInFlight(isInFlight: false);
+            handshakeViewModel.SetPackageRefreshInFlight(false);
         }
 
         if (hasPackages)
@@ -299,25 +257,4 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task ApplyPackagePresentationsAsync(string deviceSerial, IReadOnlyList<PackageOption> packageOptions, IDictionary<string, PackageInfoCache.PackageInfo> presentations, CancellationToken cancellationToken)
-    {
-        if (presentations.Count > 0)
-        {
-            return;
-        }
-
-        string[] bundleIdentifiers = packageOptions.Select((PackageOption candidate) => candidate.PackageName).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        _ = Stopwatch.StartNew();
-        try
-        {
-            IReadOnlyDictionary<string, PackageInfoCache.PackageInfo> readOnlyDictionary = await captureService.GetPackageInfos(deviceSerial, bundleIdentifiers, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            foreach (KeyValuePair<string, PackageInfoCache.PackageInfo> item in readOnlyDictionary)
-            {
-                presentations[item.Key] = item.Value;
-            }
-        }
-        catch
-        {
-        }
-    }
 }

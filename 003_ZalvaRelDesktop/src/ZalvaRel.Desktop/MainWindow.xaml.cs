@@ -58,7 +58,7 @@ public partial class MainWindow : Window
     private readonly Guid windowSessionId;
     private readonly SessionUploader shellTelemetry = new SessionUploader(null);
     private readonly QuotaSummaryClient diagnosticsLog = new QuotaSummaryClient(null);
-    private readonly AdmissionLeaseClient activityLog = new AdmissionLeaseClient(new SamplingAdmissionClient(null), null, null);
+    private readonly AdmissionLeaseClient activityLog;
     private readonly string instanceIdText = Guid.NewGuid().ToString(ClientInvariantResourceRuntime.Get(1616456927));
     private readonly MeteredQuotaTracker recordingTracker = new MeteredQuotaTracker();
     private TextBox? packageSearchBox;
@@ -121,6 +121,7 @@ public partial class MainWindow : Window
             this.appUpdateService = appUpdateService;
         }
         analyticsTracker = new ProductEventUploader(authenticatedSession, hardwareDeviceId, null);
+        activityLog = new AdmissionLeaseClient(new SamplingAdmissionClient(null), ShowDurationNoticeAsync, ShowWaitAsync);
         var runtime = AppServices.CreateSession(
             Dispatcher,
             RefreshSessionView,
@@ -138,7 +139,7 @@ public partial class MainWindow : Window
         handshakeViewModel = runtime.ViewModel;
         connectedDeviceGpuResolver = runtime.ConnectedDeviceGpuSemanticGroupResolver;
         iosSamplingHandshakeGate = runtime.IosSamplingHandshakeGate;
-        iosTunnelPrewarmService = new PrewarmCoordinator(runtime.IosTunnelPrewarmService);
+        iosTunnelPrewarmService = new PrewarmCoordinator(runtime.IosTunnelPrewarmService.Prewarm);
         deviceChangeTimer = new DispatcherTimer(
             DispatcherPriority.Background,
             Dispatcher)
@@ -206,12 +207,12 @@ public partial class MainWindow : Window
                 null);
         }
 
-        if (!await ConfirmDeviceAvailableAsync(true))
+        if (!await CheckSamplingEntitlementAsync(true))
         {
             return;
         }
 
-        await LoadPackagesAsync();
+        await ReloadDevicesAsync();
     }
 
     protected override void OnSourceInitialized(EventArgs e)
@@ -300,7 +301,7 @@ public partial class MainWindow : Window
 
     private async void RefreshDevicesButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!await ConfirmDeviceAvailableAsync(true))
+        if (!await CheckSamplingEntitlementAsync(true))
         {
             return;
         }
@@ -518,7 +519,7 @@ public partial class MainWindow : Window
 
         var package = openedPackageOption;
         ShowSubProcessDropDown(package, true);
-        await RestartPackageSessionAsync(package);
+        await LoadPackageDetailsAsync(package);
     }
 
     private bool IsDropDownSelectionCurrent(

@@ -11,6 +11,10 @@ namespace App.Resources
 
         public static string ResourceString14() => " / ";
 
+        public static string ResourceString32() => "/data/local/tmp";
+
+        public static string ResourceString33() => "android/agent/build/libs/zalvarel-console.jar";
+
         public static string ResourceString207() => "%";
 
         public static string ResourceString208() => "B/s";
@@ -80,6 +84,10 @@ namespace App.Resources
         public static string ResourceString285() => "Texture utilization";
 
         public static string ResourceString337() => "en-US";
+
+        public static string ResourceString339() => "subscription";
+
+        public static string ResourceString340() => "trial";
 
         public static string ResourceString341() => "metered";
 

@@ -92,27 +92,6 @@ public partial class MainWindow : Window
             .ToArray();
     }
 
-    private async Task<IReadOnlyDictionary<string, PackageInfoCache.PackageInfo>> LoadPackagePresentationsAsync(
-        string deviceSerial,
-        IReadOnlyList<HandshakeViewModel.PackageOption> packageOptions,
-        CancellationToken cancellationToken = default)
-    {
-        var presentations = await handshakeViewModel.EnrichPackagePresentationAsync(deviceSerial, packageOptions, cancellationToken);
-        await ApplyPackagePresentationsAsync(deviceSerial, packageOptions, presentations, cancellationToken);
-
-        return presentations;
-    }
-
-    private async Task ApplyPackagePresentationsAsync(
-        string deviceSerial,
-        IReadOnlyList<HandshakeViewModel.PackageOption> packageOptions,
-        IDictionary<string, PackageInfoCache.PackageInfo> presentations,
-        CancellationToken cancellationToken = default)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-        await handshakeViewModel.ApplyEnrichedPackagePresentationAsync(deviceSerial, packageOptions, presentations, cancellationToken);
-    }
-
     private void CancelPresentationLoad()
     {
         deviceCancellation?.Cancel();
@@ -145,50 +124,6 @@ public partial class MainWindow : Window
         presentationCaptureCancellation = cancellationSource;
         handshakeViewModel.SetSelectedPackagePresentationInFlight(true);
         _ = CapturePresentationAsync(option, connectedDeviceSerial, cancellationSource);
-    }
-
-    private async Task CapturePresentationAsync(
-        HandshakeViewModel.PackageOption option,
-        string deviceSerial,
-        CancellationTokenSource cancellationSource)
-    {
-        try
-        {
-            var refreshedPresentation = await handshakeViewModel.LoadPackagePresentationAsync(deviceSerial, option, cancellationSource.Token);
-            if (!ReferenceEquals(presentationCaptureCancellation, cancellationSource))
-            {
-                return;
-            }
-
-            handshakeViewModel.ApplyResolvedPackagePresentation(option, refreshedPresentation);
-        }
-        catch (OperationCanceledException) when (cancellationSource.IsCancellationRequested)
-        {
-        }
-        catch
-        {
-        }
-        finally
-        {
-            if (ReferenceEquals(presentationCaptureCancellation, cancellationSource))
-            {
-                presentationCaptureCancellation = null;
-            }
-
-            handshakeViewModel.SetSelectedPackagePresentationInFlight(false);
-            cancellationSource.Dispose();
-        }
-    }
-
-    private async Task HandleTargetPackageAsync(string? targetPackage)
-    {
-        var option = FindPackageOption(targetPackage);
-        var selectionRequest = await handshakeViewModel.PrepareSelectedPackageAsync(option);
-
-        if (selectionRequest.PackageOption is not null || selectionRequest.WasCleared)
-        {
-            await handshakeViewModel.SelectPackageAsync(selectionRequest.PackageOption);
-        }
     }
 
     private HandshakeViewModel.PackageOption? FindPackageOption(string? targetPackage)
@@ -284,10 +219,10 @@ public partial class MainWindow : Window
 
     private async Task<SessionExportPackage?> BuildExportPackageAsync()
     {
-        if (handshakeViewModel.Status == "Running")
+        if (handshakeViewModel.SessionState == "Running")
         {
-            handshakeViewModel.Status = MainWindowText.FlushingStatus;
-            await sessionStore.FlushAsync();
+            handshakeViewModel.SetSamplingStartStatus(MainWindowText.FlushingStatus);
+            await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Background);
         }
 
         if (sessionStore.Timeline.Samples.Count == 0)
@@ -296,10 +231,8 @@ public partial class MainWindow : Window
             return null;
         }
 
-        return sessionStore.CreateExportPackage(
-            handshakeViewModel.SelectedPackageOption?.DisplayName,
-            BuildExportMetadata,
-            handshakeViewModel.RemissionCommand);
+        var exportPackage = sessionStore.CreateExportPackage();
+        return exportPackage with { Metadata = BuildExportMetadata(exportPackage) };
     }
 
     private SessionExportMetadata BuildExportMetadata(SessionExportPackage package)
@@ -378,24 +311,6 @@ public partial class MainWindow : Window
         return capability.AndroidVersion.StartsWith("Android", StringComparison.OrdinalIgnoreCase)
             ? capability.AndroidVersion
             : $"Android {capability.AndroidVersion}";
-    }
-
-    private async Task SaveExportAsync(
-        SessionExportPackage package,
-        string filePath,
-        SessionExportFormat format,
-        Func<string> titleFactory)
-    {
-        try
-        {
-            var uploadedAt = DateTimeOffset.UtcNow;
-            await Task.Run(() => SessionExporter.WriteInFormat(package with { UploadedAt = uploadedAt }, filePath, format));
-        }
-        catch (Exception exception)
-        {
-            handshakeViewModel.DiagnosticLog($"{MainWindowText.SaveFailedStatePrefix}{exception.Message}");
-            ShowError(exception, titleFactory());
-        }
     }
 
     private static void WriteExportFile(
@@ -496,7 +411,7 @@ public partial class MainWindow : Window
     {
         if (deviceList.SelectedItem is ScreenshotFrameViewModel item)
         {
-            handshakeViewModel.SelectScreenshotFrame(item, ensureVisible: true);
+            handshakeViewModel.SelectScreenshotFrame(item, bringIntoView: true);
         }
         else
         {

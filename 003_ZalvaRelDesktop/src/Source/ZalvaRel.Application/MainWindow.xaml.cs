@@ -173,7 +173,7 @@ public partial class MainWindow : Window
             {
                 continuousScreenshotsOn = false;
                 stopSessionUseCase.Execute();
-                activityLog.a(CancellationToken.None);
+                _ = activityLog.ReleaseAdmissionAsync(CancellationToken.None);
                 FinishChartFlow(ProductMessages.ProductText08);
                 handshakeViewModel.SetSamplingEntitlement(false, message);
                 ResetDeviceState();
@@ -189,7 +189,7 @@ public partial class MainWindow : Window
         if (sender is Button { DataContext: HandshakeViewModel.PackageOption option } && handshakeViewModel.SelectedDevice?.Platform == DevicePlatform.Android && !isRetryInProgress)
         {
             ShowSubProcessDropDown(option, true);
-            await RestartPackageSessionAsync(option);
+            await LoadPackageDetailsAsync(option);
         }
     }
 
@@ -244,7 +244,7 @@ public partial class MainWindow : Window
         {
             throw new InvalidOperationException(GetLocalizedText(214037604));
         }
-        UploadRecord record = await shellTelemetry.A(authenticatedSession, request, CancellationToken.None);
+        UploadRecord record = await shellTelemetry.UploadSessionAsync(authenticatedSession, request, CancellationToken.None);
         WriteExportFile(filePath, format, package, record.UploadedAt);
         analyticsTracker.TrackEvent(UploadMessages.UploadText25, null, new Dictionary<string, string>
         {

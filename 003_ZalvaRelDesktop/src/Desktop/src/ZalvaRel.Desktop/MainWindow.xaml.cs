@@ -16,22 +16,10 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using JsonContexts;
 using SessionExport;
-using ZalvaRel.Application.Export;
-using ZalvaRel.Application.Sampling;
 using ZalvaRel.Application.Sessions;
 using ZalvaRel.Contracts.Devices;
-using ZalvaRel.Contracts.Android.Files;
-using ZalvaRel.Contracts.Collection;
-using ZalvaRel.Contracts.Export;
-using ZalvaRel.Contracts.Folders;
-using ZalvaRel.Contracts.Handshake;
-using ZalvaRel.Contracts.Report;
 using ZalvaRel.Contracts.Resources;
-using ZalvaRel.Contracts.Sampling;
 using ZalvaRel.Contracts.Sessions;
-using ZalvaRel.Contracts.Support;
-using ZalvaRel.Contracts.Telemetry;
-using ZalvaRel.Contracts.Versioning;
 using Point = System.Windows.Point;
 using Clipboard = System.Windows.Clipboard;
 using Button = System.Windows.Controls.Button;
@@ -51,7 +39,7 @@ public partial class MainWindow : Window
     private async Task<IReadOnlyDictionary<string, PackageInfoCache.PackageInfo>> LoadPackagePresentationsAsync(
         string? deviceSerial,
         IReadOnlyList<HandshakeViewModel.PackageOption> packageOptions,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         if (this.captureService is null || packageOptions.Count == 0)
         {
@@ -111,7 +99,7 @@ public partial class MainWindow : Window
         this.ApplyPackageSearchFilter();
         this.packageSearchBox?.Focus();
         this.packageSearchBox?.SelectAll();
-        await this.PollDevicesAsync();
+        await this.RefreshPackagesAsync();
     }
 
     private async Task RefreshDevicesAsync()
@@ -219,7 +207,7 @@ public partial class MainWindow : Window
         {
             var packages = await Task.Run<IReadOnlyList<InstalledPackage>>(() => selectedDevice is null
                 ? Array.Empty<InstalledPackage>()
-                : this._hostOperations.ListPackages(selectedDevice.Serial, selectedDevice.Platform == DevicePlatform.Ios, CancellationToken.None));
+                : this.refreshPackagesUseCase.Execute(selectedDevice));
 
             if (this.handshakeViewModel.SelectedDevice?.Selection != selectedDevice)
             {
@@ -260,7 +248,7 @@ public partial class MainWindow : Window
         var detailRequestId = ++this.dropDownToken;
         try
         {
-            var packages = await Task.Run(() => this._hostOperations.ListPackages(selection.Serial, selection.Platform == DevicePlatform.Ios, CancellationToken.None));
+            var packages = await Task.Run(() => this.refreshPackagesUseCase.Execute(selection));
             if (!this.IsDropDownSelectionCurrent(detailRequestId, package, selection))
             {
                 return;
@@ -296,10 +284,10 @@ public partial class MainWindow : Window
     {
         try
         {
-            var entitlement = await this.diagnosticsLog.A(this.authenticatedSession, CancellationToken.None);
+            var entitlement = await this.diagnosticsLog.GetQuotaSummaryAsync(this.authenticatedSession, CancellationToken.None);
             var unavailableReasonText = DescribeEntitlement(entitlement);
             var hasEntitlement = entitlement.ActiveEntitlement is not null;
-            this.recordingTracker.A(entitlement.ActiveEntitlement?.Kind);
+            this.recordingTracker.SetPlan(entitlement.ActiveEntitlement?.Kind);
             this.handshakeViewModel.SetSamplingEntitlement(hasEntitlement, unavailableReasonText);
             if (!hasEntitlement)
             {
@@ -315,7 +303,7 @@ public partial class MainWindow : Window
         catch (Exception exception)
         {
             var message = Localizer.Service.Get(380099835);
-            this.recordingTracker.A(null);
+            this.recordingTracker.SetPlan(null);
             this.handshakeViewModel.SetSamplingEntitlement(false, message);
             this.ResetDeviceState();
             if (showMessageWhenUnavailable)
