@@ -55,7 +55,11 @@ public partial class MainWindow : Window
 
     private async void SaveSession(bool selectionRangeOnly)
     {
-        SessionExportPackage sessionExportPackage = SessionExporter.AttachChartValues(await BuildExportPackageAsync(), handshakeViewModel.CreateSelectedChartExportPaths(), handshakeViewModel.CurrentTimelinePlatform);
+        if (await BuildExportPackageAsync() is not { } exportedPackage)
+        {
+            return;
+        }
+        SessionExportPackage sessionExportPackage = SessionExporter.AttachChartValues(exportedPackage, handshakeViewModel.CreateSelectedChartExportPaths(), handshakeViewModel.CurrentTimelinePlatform);
         if (selectionRangeOnly)
         {
             if (!TryGetSelectionRange(out double startSeconds, out double endSeconds))
@@ -110,7 +114,11 @@ public partial class MainWindow : Window
         }
         double rangeStart = handshakeViewModel.RecordingStartSeconds.Value;
         double rangeEnd = handshakeViewModel.RecordingEndSeconds.Value;
-        SessionExportPackage sessionExportPackage = SessionExporter.TrimToRange(SessionExporter.AttachChartValues(await BuildExportPackageAsync(), handshakeViewModel.CreateSelectedChartExportPaths(), handshakeViewModel.CurrentTimelinePlatform), rangeStart, rangeEnd);
+        if (await BuildExportPackageAsync() is not { } exportedPackage)
+        {
+            return;
+        }
+        SessionExportPackage sessionExportPackage = SessionExporter.TrimToRange(SessionExporter.AttachChartValues(exportedPackage, handshakeViewModel.CreateSelectedChartExportPaths(), handshakeViewModel.CurrentTimelinePlatform), rangeStart, rangeEnd);
         SessionSaveDialog val = new SessionSaveDialog(GetLocalizedText(309790113), GetLocalizedText(336334931), BuildExportFilePath(true))
         {
             Owner = this
