@@ -55,7 +55,11 @@ public partial class MainWindow : Window
 
     private async void SaveSession(bool selectionRangeOnly)
     {
-        SessionExportPackage sessionExportPackage = SessionExporter.AttachChartValues(await BuildExportPackageAsync(), handshakeViewModel.CreateSelectedChartExportPaths(), handshakeViewModel.CurrentTimelinePlatform);
+        if (await BuildExportPackageAsync() is not { } exportedPackage)
+        {
+            return;
+        }
+        SessionExportPackage sessionExportPackage = SessionExporter.AttachChartValues(exportedPackage, handshakeViewModel.CreateSelectedChartExportPaths(), handshakeViewModel.CurrentTimelinePlatform);
         if (selectionRangeOnly)
         {
             if (!TryGetSelectionRange(out double startSeconds, out double endSeconds))
@@ -110,7 +114,11 @@ public partial class MainWindow : Window
         }
         double rangeStart = handshakeViewModel.RecordingStartSeconds.Value;
         double rangeEnd = handshakeViewModel.RecordingEndSeconds.Value;
-        SessionExportPackage sessionExportPackage = SessionExporter.TrimToRange(SessionExporter.AttachChartValues(await BuildExportPackageAsync(), handshakeViewModel.CreateSelectedChartExportPaths(), handshakeViewModel.CurrentTimelinePlatform), rangeStart, rangeEnd);
+        if (await BuildExportPackageAsync() is not { } exportedPackage)
+        {
+            return;
+        }
+        SessionExportPackage sessionExportPackage = SessionExporter.TrimToRange(SessionExporter.AttachChartValues(exportedPackage, handshakeViewModel.CreateSelectedChartExportPaths(), handshakeViewModel.CurrentTimelinePlatform), rangeStart, rangeEnd);
         SessionSaveDialog val = new SessionSaveDialog(GetLocalizedText(309790113), GetLocalizedText(336334931), BuildExportFilePath(true))
         {
             Owner = this
@@ -173,7 +181,7 @@ public partial class MainWindow : Window
             {
                 continuousScreenshotsOn = false;
                 stopSessionUseCase.Execute();
-                activityLog.a(CancellationToken.None);
+                _ = activityLog.ReleaseAdmissionAsync(CancellationToken.None);
                 FinishChartFlow(ProductMessages.ProductText08);
                 handshakeViewModel.SetSamplingEntitlement(false, message);
                 ResetDeviceState();
@@ -189,7 +197,7 @@ public partial class MainWindow : Window
         if (sender is Button { DataContext: HandshakeViewModel.PackageOption option } && handshakeViewModel.SelectedDevice?.Platform == DevicePlatform.Android && !isRetryInProgress)
         {
             ShowSubProcessDropDown(option, true);
-            await RestartPackageSessionAsync(option);
+            await LoadPackageDetailsAsync(option);
         }
     }
 
@@ -244,7 +252,7 @@ public partial class MainWindow : Window
         {
             throw new InvalidOperationException(GetLocalizedText(214037604));
         }
-        UploadRecord record = await shellTelemetry.A(authenticatedSession, request, CancellationToken.None);
+        UploadRecord record = await shellTelemetry.UploadSessionAsync(authenticatedSession, request, CancellationToken.None);
         WriteExportFile(filePath, format, package, record.UploadedAt);
         analyticsTracker.TrackEvent(UploadMessages.UploadText25, null, new Dictionary<string, string>
         {
