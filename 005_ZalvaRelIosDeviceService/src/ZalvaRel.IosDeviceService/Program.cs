@@ -3,6 +3,7 @@ using ZalvaRel.IosDeviceService.Commands;
 using ZalvaRel.IosDeviceService.Contracts;
 using ZalvaRel.IosDeviceService.DeviceQuery;
 using ZalvaRel.IosDeviceService.Sampling;
+using ZalvaRel.IosDeviceService.StandIn;
 
 namespace ZalvaRel.IosDeviceService;
 
@@ -17,12 +18,15 @@ internal static class Program
         try
         {
             var command = DeviceServiceCommandParser.Parse(args);
+            var standIn = Environment.GetEnvironmentVariable("ZALVAREL_IOS_STANDIN") == "1";
             if (command is SampleCommand sample)
             {
-                return SampleStream.Run(sample, new AppleMobileDeviceQuery(), Console.OpenStandardInput(), Console.OpenStandardOutput());
+                return standIn
+                    ? IosStandIn.Sample(sample, Console.OpenStandardInput(), Console.OpenStandardOutput())
+                    : SampleStream.Run(sample, new AppleMobileDeviceQuery(), Console.OpenStandardInput(), Console.OpenStandardOutput());
             }
 
-            response = new DeviceServiceCommandRunner(new AppleMobileDeviceQuery()).Run(command);
+            response = (standIn ? IosStandIn.CreateRunner() : new DeviceServiceCommandRunner(new AppleMobileDeviceQuery())).Run(command);
         }
         catch (Exception exception)
         {

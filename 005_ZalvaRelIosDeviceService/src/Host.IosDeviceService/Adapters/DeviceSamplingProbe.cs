@@ -8,9 +8,9 @@ internal sealed class DeviceSamplingProbe : IIosSamplingProbe
 {
     private readonly AppleMobileDeviceMetricCollector _collector;
 
-    public DeviceSamplingProbe()
+    public DeviceSamplingProbe(AppleMobileDeviceMetricCollector? collector = null)
     {
-        _collector = new AppleMobileDeviceMetricCollector(new AppleMobileDeviceQuery());
+        _collector = collector ?? new AppleMobileDeviceMetricCollector(new AppleMobileDeviceQuery());
     }
 
     public IosSamplingProbeReport Probe(ProbeSamplingCommand command)

@@ -16,17 +16,17 @@ internal static class SampleStream
 {
     private static readonly TimeSpan SampleInterval = TimeSpan.FromSeconds(1);
 
-    public static int Run(SampleCommand command, IAppleDeviceQuery query, Stream input, Stream output)
+    public static int Run(SampleCommand command, IAppleDeviceQuery query, Stream input, Stream output, RuntimeMetricsHub? hub = null, IBinaryChannel? screenshotChannel = null)
     {
         var writer = new IosHelperMessageWriter(output);
         var sink = new ForwardingSink(writer);
         using var stop = new CancellationTokenSource();
         var context = IosSamplingContext.ForCollect(command);
         var startedMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        using var collector = new AppleMobileDeviceMetricCollector(query);
+        using var collector = new AppleMobileDeviceMetricCollector(query, hub);
         var sampler = new IosMetricSampler(new IosMetricMerger(), new SnapshotResolver());
         using var metrics = new MetricSampler(() => sampler.Sample(collector.Execute(context, SamplingPhase.Running)), command.TargetSessionId, SampleInterval, stop.Token);
-        using var screenshots = new ScreenshotService(query);
+        using var screenshots = new ScreenshotService(query, null, screenshotChannel, screenshotChannel);
         var requests = Task.Run(() => ReadRequests(input, command, screenshots, writer, startedMs, stop));
 
         sink.PublishStatus(new IosHelperStatusPayload(IosSamplingConfiguration.Load(AppContext.BaseDirectory).RuntimeBackend, "started", command.TargetBundleId)).Wait();
