@@ -18,15 +18,12 @@ internal static class Program
         try
         {
             var command = DeviceServiceCommandParser.Parse(args);
-            var standIn = Environment.GetEnvironmentVariable("ZALVAREL_IOS_STANDIN") == "1";
             if (command is SampleCommand sample)
             {
-                return standIn
-                    ? IosStandIn.Sample(sample, Console.OpenStandardInput(), Console.OpenStandardOutput())
-                    : SampleStream.Run(sample, new AppleMobileDeviceQuery(), Console.OpenStandardInput(), Console.OpenStandardOutput());
+                return RunSample(sample, Console.OpenStandardInput(), Console.OpenStandardOutput());
             }
 
-            response = (standIn ? IosStandIn.CreateRunner() : new DeviceServiceCommandRunner(new AppleMobileDeviceQuery())).Run(command);
+            response = CreateRunner().Run(command);
         }
         catch (Exception exception)
         {
@@ -36,4 +33,11 @@ internal static class Program
         Console.Out.Write(JsonSerializer.Serialize(response, JsonOptions));
         return response.Ok ? 0 : 1;
     }
+
+    /// <summary>With ZALVAREL_IOS_STANDIN=1 the commands run against the stand-in iPhone (stubs/IosDevice) instead of Apple's libraries.</summary>
+    private static bool StandIn => Environment.GetEnvironmentVariable("ZALVAREL_IOS_STANDIN") == "1";
+
+    internal static DeviceServiceCommandRunner CreateRunner() => StandIn ? IosStandIn.CreateRunner() : new DeviceServiceCommandRunner(new AppleMobileDeviceQuery());
+
+    internal static int RunSample(SampleCommand sample, Stream input, Stream output) => StandIn ? IosStandIn.Sample(sample, input, output) : SampleStream.Run(sample, new AppleMobileDeviceQuery(), input, output);
 }

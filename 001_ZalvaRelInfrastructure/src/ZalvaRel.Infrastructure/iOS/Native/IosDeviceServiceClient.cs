@@ -73,7 +73,7 @@ public sealed class IosDeviceServiceClient
     {
         try
         {
-            var response = new DeviceServiceCommandRunner(new AppleMobileDeviceQuery()).Run(DeviceServiceCommandParser.Parse([.. arguments]));
+            var response = ZalvaRel.IosDeviceService.Program.CreateRunner().Run(DeviceServiceCommandParser.Parse([.. arguments]));
             return new IosDeviceServiceResult(response.Ok ? 0 : 1, JsonSerializer.Serialize(response, HelperJsonOptions), string.Empty);
         }
         catch (Exception exception)
@@ -233,7 +233,7 @@ public sealed class IosDeviceServiceClient
                 {
                     try
                     {
-                        return SampleStream.Run(command, new AppleMobileDeviceQuery(), input, output);
+                        return ZalvaRel.IosDeviceService.Program.RunSample(command, input, output);
                     }
                     catch (Exception exception)
                     {
