@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Text.Json;
 using Google.Protobuf;
+using ZalvaRel.Contracts.Resources;
 using ZalvaRel.Contracts.Messages;
 using Envelope = ZalvaRel.Contracts.iOS.Protocol.Proto.Envelope;
 
@@ -86,5 +87,68 @@ public class IosStandInTests
         args.ToList().ForEach(start.ArgumentList.Add);
         start.Environment["ZALVAREL_IOS_STANDIN"] = "1";
         return Process.Start(start)!;
+    }
+}
+
+/// <summary>The command-line program's iOS path, CLI -> 001's IosDeviceServiceClient -> the helper -> the stand-in iPhone, signed in at the stand-in server.</summary>
+public sealed class IosStandInCliTests : IDisposable
+{
+    private const string Udid = "00008110-001A2B3C4D5E6F70";
+    private readonly string home = Directory.CreateTempSubdirectory("zalvarel-ios-cli-").FullName;
+    private readonly Process server = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "ZalvaRel.StubServer.dll"), "0"]) { RedirectStandardOutput = true })!;
+    private readonly string serverUrl;
+
+    public IosStandInCliTests()
+    {
+        serverUrl = server.StandardOutput.ReadLine()!;
+        Data("auth", "login");
+    }
+
+    public void Dispose()
+    {
+        server.Kill();
+        server.WaitForExit();
+        server.Dispose();
+        Directory.Delete(home, true);
+    }
+
+    [Fact]
+    public void DevicesPackagesAndProbeReachTheStandInIphone()
+    {
+        // An adb with no Android device attached, so that `devices list` covers both platforms.
+        var adb = Path.Combine(home, "adb");
+        File.WriteAllText(adb, "#!/bin/sh\necho 'List of devices attached'\n");
+        File.SetUnixFileMode(adb, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var device = Assert.Single(Data("devices", "list", "--adb", adb).EnumerateArray());
+        Assert.Equal((Udid, "Stand-in iPhone"), (device.GetProperty("id").GetString(), device.GetProperty("displayName").GetString()));
+        Assert.Equal("iOS 17.4", Data("devices", "info", "--platform", "ios", "--device", Udid).GetProperty("deviceSystem").GetString());
+        Assert.Equal(["com.example.game", "com.example.shop"], Data("packages", "list", "--platform", "ios", "--device", Udid).EnumerateArray().Select(app => app.GetProperty("packageName").GetString()));
+        Assert.Equal("ok", Data("capability", "probe", "--platform", "ios", "--device", Udid, "--package", "com.example.game").GetProperty("capability").GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public void SessionStartSamplesTheAppAndSavesTheSession()
+    {
+        var saved = Path.Combine(home, "session.json");
+        var session = Data("session", "start", "--platform", "ios", "--device", Udid, "--package", "com.example.game", "--duration", "3", "--save", saved);
+
+        Assert.True(session.GetProperty("sampleCount").GetInt32() >= 2);
+        Assert.Equal(saved, session.GetProperty("exportedPath").GetString());
+        Assert.Contains("\"com.example.game\"", File.ReadAllText(saved));
+    }
+
+    private JsonElement Data(params string[] args)
+    {
+        var info = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "ZalvaRel.CLI.dll"), .. args, "--output", "json", "--config", Path.Combine(home, "config.json")]) { RedirectStandardOutput = true };
+        info.Environment["HOME"] = home;
+        info.Environment["XDG_DATA_HOME"] = Path.Combine(home, "data");
+        info.Environment["PATH"] = Path.Combine(AppContext.BaseDirectory, "browser") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+        info.Environment[ClientInvariantResourceRuntime.Get(1396672100)] = serverUrl;
+        info.Environment["ZALVAREL_IOS_STANDIN"] = "1";
+        using var cli = Process.Start(info)!;
+        var json = JsonDocument.Parse(cli.StandardOutput.ReadToEnd()).RootElement.Clone();
+        cli.WaitForExit();
+        Assert.True(cli.ExitCode == 0, json.ToString());
+        return json.GetProperty("data");
     }
 }
