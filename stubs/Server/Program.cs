@@ -21,7 +21,8 @@ internal static class Program
     {
         static string R(int id) => ClientInvariantResourceRuntime.Get(id);
         static string RouteOf(int id) => string.Format(CultureInfo.InvariantCulture, R(id), "{id}");
-        static string NewToken() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).Replace('+', '-').Replace('/', '_').TrimEnd('=');
+        // Hex, as a real code is: a code that began with - would read as an option on the command line (auth authing --code).
+        static string NewToken() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
         static IResult Error(int status, string message) => Results.Json(new { message }, statusCode: status);
 
         var builder = WebApplication.CreateSlimBuilder(args);
