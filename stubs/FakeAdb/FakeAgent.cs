@@ -4,8 +4,6 @@
 // screenshots on request (single, or live until ScreenshotStop) as a small PNG drawn here, and the end on StopSession.
 using System.Buffers.Binary;
 using System.Diagnostics;
-using System.IO.Compression;
-using System.Text;
 using Google.Protobuf;
 using ZalvaRel.Contracts.Messages;
 using ZalvaRel.Infrastructure.Android.Protocol.Proto;
@@ -133,58 +131,10 @@ public static class FakeAgent
         ScreenshotNotification = new ScreenshotNotification
         {
             DeviceId = deviceId, TimestampUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), RelativeMs = clock.ElapsedMilliseconds,
-            ImageData = ByteString.CopyFrom(Png(64, 36, (int)(clock.ElapsedMilliseconds / 10 % 256))), Format = (int)ScreenshotImageFormat.Png,
+            ImageData = ByteString.CopyFrom(StandInPng.Encode(64, 36, (int)(clock.ElapsedMilliseconds / 10 % 256))), Format = (int)ScreenshotImageFormat.Png,
             Kind = request.Kind, MaxLongEdge = request.MaxLongEdge,
         },
     };
-
-    /// <summary>An RGB gradient whose blue channel changes with <paramref name="shade"/>.</summary>
-    internal static byte[] Png(int width, int height, int shade)
-    {
-        var pixels = new MemoryStream();
-        using (var zlib = new ZLibStream(pixels, CompressionLevel.Fastest, leaveOpen: true))
-        {
-            for (var y = 0; y < height; y++)
-            {
-                zlib.WriteByte(0);
-                for (var x = 0; x < width; x++)
-                {
-                    zlib.Write([(byte)(x * 255 / width), (byte)(y * 255 / height), (byte)shade]);
-                }
-            }
-        }
-
-        var header = new byte[13];
-        BinaryPrimitives.WriteInt32BigEndian(header, width);
-        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
-        header[8] = 8;
-        header[9] = 2;
-        var png = new MemoryStream();
-        png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
-        foreach (var (type, data) in new[] { ("IHDR", header), ("IDAT", pixels.ToArray()), ("IEND", Array.Empty<byte>()) })
-        {
-            byte[] body = [.. Encoding.ASCII.GetBytes(type), .. data];
-            var crc = 0xFFFFFFFFu;
-            foreach (var b in body)
-            {
-                crc ^= b;
-                for (var k = 0; k < 8; k++)
-                {
-                    crc = (crc & 1) != 0 ? 0xEDB88320u ^ (crc >> 1) : crc >> 1;
-                }
-            }
-
-            var length = new byte[4];
-            var check = new byte[4];
-            BinaryPrimitives.WriteInt32BigEndian(length, data.Length);
-            BinaryPrimitives.WriteUInt32BigEndian(check, ~crc);
-            png.Write(length);
-            png.Write(body);
-            png.Write(check);
-        }
-
-        return png.ToArray();
-    }
 
     /// <summary>Computes one sample per tick: load curves over time, cumulative Adreno counters over the GPU clock.</summary>
     private sealed class Sampler(string deviceId, StartSessionRequest request)

@@ -199,7 +199,7 @@ public static class Program
             return words.Contains("com.example.zalvarel.PackagePresentationMain")
                 ? Print(string.Concat(words.SkipWhile(w => w != serial).Skip(1).Intersect(FakePhone.Packages).Select(p => JsonSerializer.Serialize(new
                 {
-                    packageName = p, label = p.Split('.')[^1], versionName = "1.0", versionCode = "1", icon = Convert.ToBase64String(FakeAgent.Png(16, 16, p.Length * 20)),
+                    packageName = p, label = p.Split('.')[^1], versionName = "1.0", versionCode = "1", icon = Convert.ToBase64String(StandInPng.Encode(16, 16, p.Length * 20)),
                 }) + "\n")))
                 : RunAgent(serial, words);
         }

@@ -1,12 +1,12 @@
 // Stand-in for an iPhone reached through Apple's MobileDevice/CoreFoundation libraries: the device list, the device
 // details and the installed apps (AppleMobileDeviceQuery), the instruments services the DVT transport opens
 // (AppleMobileDeviceDvtTransport) and the screenshot service (ScreenshotClient2). Chosen by ZALVAREL_IOS_STANDIN=1.
-using System.IO.Compression;
 using App.Capture;
 using ZalvaRel.Contracts.Resources;
 using ZalvaRel.IosDeviceService.Contracts;
 using ZalvaRel.IosDeviceService.DeviceQuery;
 using ZalvaRel.IosDeviceService.Sampling.Dvt;
+using ZalvaRel.Stubs;
 
 namespace ZalvaRel.IosDeviceService.StandIn;
 
@@ -17,8 +17,8 @@ internal sealed class StandInIosDevice : IAppleDeviceQuery, IIosDvtTransport, IB
 
     public static readonly AppInfoDto[] Apps =
     [
-        new("com.example.game", "Example Game", true, "1.2.0", Convert.ToBase64String(Png(4, 4, 0)), ExecutableName: "ExampleGame", Architecture: "arm64"),
-        new("com.example.shop", "Example Shop", true, "3.0.1", Convert.ToBase64String(Png(4, 4, 128)), ExecutableName: "ExampleShop", Architecture: "arm64"),
+        new("com.example.game", "Example Game", true, "1.2.0", Convert.ToBase64String(StandInPng.Encode(4, 4, 0)), ExecutableName: "ExampleGame", Architecture: "arm64"),
+        new("com.example.shop", "Example Shop", true, "3.0.1", Convert.ToBase64String(StandInPng.Encode(4, 4, 128)), ExecutableName: "ExampleShop", Architecture: "arm64"),
     ];
 
     public IReadOnlyList<DeviceSummaryDto> ListDevices() => [new(Udid, "Stand-in iPhone", ClientInvariantResourceRuntime.Get(1366203987), true, true)];
@@ -35,54 +35,10 @@ internal sealed class StandInIosDevice : IAppleDeviceQuery, IIosDvtTransport, IB
 
     /// <summary>A screenshot: a small PNG whose colour changes with the time of the capture.</summary>
     public byte[] ReadBytes(string serviceName, CancellationToken cancellationToken) => serviceName == Udid
-        ? Png(39, 84, (int)(Environment.TickCount64 / 100 % 256))
+        ? StandInPng.Encode(39, 84, (int)(Environment.TickCount64 / 100 % 256))
         : throw new InvalidOperationException("DeviceNotConnected");
 
     public void Dispose()
     {
     }
-
-    /// <summary>Encodes a width x height RGB PNG, a vertical gradient tinted by <paramref name="tint"/>.</summary>
-    internal static byte[] Png(int width, int height, int tint)
-    {
-        var rows = new MemoryStream();
-        using (var zlib = new ZLibStream(rows, CompressionLevel.Fastest, leaveOpen: true))
-        {
-            for (var y = 0; y < height; y++)
-            {
-                zlib.WriteByte(0);
-                for (var x = 0; x < width; x++)
-                {
-                    zlib.Write([(byte)tint, (byte)(255 * y / height), (byte)(255 * x / width)]);
-                }
-            }
-        }
-
-        var png = new MemoryStream();
-        png.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10]);
-        WriteChunk(png, "IHDR", [.. BigEndian(width), .. BigEndian(height), 8, 2, 0, 0, 0]);
-        WriteChunk(png, "IDAT", rows.ToArray());
-        WriteChunk(png, "IEND", []);
-        return png.ToArray();
-    }
-
-    private static void WriteChunk(Stream png, string type, byte[] data)
-    {
-        byte[] typed = [.. System.Text.Encoding.ASCII.GetBytes(type), .. data];
-        var crc = 0xFFFFFFFFu;
-        foreach (var b in typed)
-        {
-            crc ^= b;
-            for (var k = 0; k < 8; k++)
-            {
-                crc = (crc >> 1) ^ (0xEDB88320u & (0u - (crc & 1)));
-            }
-        }
-
-        png.Write(BigEndian(data.Length));
-        png.Write(typed);
-        png.Write(BigEndian((int)~crc));
-    }
-
-    private static byte[] BigEndian(int value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
 }
