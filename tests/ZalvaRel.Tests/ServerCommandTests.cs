@@ -90,13 +90,7 @@ public sealed class ServerCommandTests : IDisposable
     private string Upload()
     {
         SignIn();
-        var request = new SessionUploadRequest("level 1", "com.example.game", "level 1", "Android", "14", "1.2.3", "Pixel 8", "dev1",
-            "Adreno 740", 2, 2, 59.25, 200, 12.25, 0, DateTimeOffset.UnixEpoch,
-            [new MetricKey(0, "Performance|FPS|FPS", "Performance", "FPS", "FPS", null)],
-            [new MetricSnapshot(1, new Dictionary<int, double> { [0] = 60 })],
-            [new FrameTimeSample(1, 10, [166, 170])],
-            new MetricSet([new Metric("fps.avg", "Average FPS", "FPS", 59.25)]),
-            null);
+        var request = SessionUploadTests.Request();
         return new SessionUploader().UploadSessionAsync(Session(), request, CancellationToken.None).Result.Id.ToString();
     }
 

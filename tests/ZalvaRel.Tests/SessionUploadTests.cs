@@ -9,18 +9,21 @@ namespace ZalvaRel.Tests;
 
 public class SessionUploadTests
 {
+    // A report of one sample, as SessionReportBuilder builds it.
+    internal static SessionUploadRequest Request() => new SessionUploadRequest("level 1", "com.example.game", "level 1", "Android", "14", "1.2.3", "Pixel 8", "dev1",
+        "Adreno 740", 2, 2, 59.25, 200, 12.25, 0, DateTimeOffset.UnixEpoch,
+        [new MetricKey(0, "Performance|FPS|FPS", "Performance", "FPS", "FPS", null)],
+        [new MetricSnapshot(1, new Dictionary<int, double> { [0] = 60 })],
+        [new FrameTimeSample(1, 10, [166, 170])],
+        new MetricSet([new Metric("fps.avg", "Average FPS", "FPS", 59.25)]),
+        null);
+
     [Fact]
     public async Task TheUploaderPostsTheReportAndReturnsTheServerRecord()
     {
         var recordId = Guid.NewGuid();
         var (baseUrl, received) = Serve(HttpStatusCode.OK, $"{{\"id\":\"{recordId}\",\"uploadedAt\":\"2026-12-10T18:06:00+00:00\"}}");
-        var request = new SessionUploadRequest("level 1", "com.example.game", "level 1", "Android", "14", "1.2.3", "Pixel 8", "dev1",
-            "Adreno 740", 2, 2, 59.25, 200, 12.25, 0, DateTimeOffset.UnixEpoch,
-            [new MetricKey(0, "Performance|FPS|FPS", "Performance", "FPS", "FPS", null)],
-            [new MetricSnapshot(1, new Dictionary<int, double> { [0] = 60 })],
-            [new FrameTimeSample(1, 10, [166, 170])],
-            new MetricSet([new Metric("fps.avg", "Average FPS", "FPS", 59.25)]),
-            null);
+        var request = Request();
 
         var record = await new SessionUploader().UploadSessionAsync(Session(baseUrl), request, CancellationToken.None);
 
