@@ -86,7 +86,7 @@ internal sealed class ProductEventUploader : IAsyncDisposable
     /// <summary>Sends every pending event.</summary>
     public async Task FlushAsync()
     {
-        await sendLock.WaitAsync();
+        await sendLock.WaitAsync().ConfigureAwait(false);
         try
         {
             while (true)
@@ -103,7 +103,7 @@ internal sealed class ProductEventUploader : IAsyncDisposable
                     return;
                 }
 
-                await SendAsync(batch);
+                await SendAsync(batch).ConfigureAwait(false);
             }
         }
         finally
@@ -124,8 +124,8 @@ internal sealed class ProductEventUploader : IAsyncDisposable
             disposed = true;
         }
 
-        await flushTimer.DisposeAsync();
-        await FlushAsync();
+        await flushTimer.DisposeAsync().ConfigureAwait(false);
+        await FlushAsync().ConfigureAwait(false);
         if (ownsHttpClient)
         {
             httpClient.Dispose();
@@ -145,7 +145,7 @@ internal sealed class ProductEventUploader : IAsyncDisposable
             request.Content = JsonContent.Create(
                 new ProductEventsBatchUpload(analyticsSessionId, clientVersion, CultureInfo.CurrentUICulture.Name, events, installationId),
                 AppJsonContext.Default.ProductEventsBatchUpload);
-            using HttpResponseMessage response = await httpClient.SendAsync(request);
+            using HttpResponseMessage response = await httpClient.SendAsync(request).ConfigureAwait(false);
         }
         catch (Exception exception)
         {
