@@ -9,5 +9,6 @@ namespace SessionExport
         long ActiveCount,
         int Maximum,
         TimeSpan RetryAfter,
-        TimeSpan HeartbeatInterval);
+        TimeSpan HeartbeatInterval,
+        TimeSpan LeaseExpiry = default);
 }

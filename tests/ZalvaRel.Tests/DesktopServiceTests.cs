@@ -110,6 +110,22 @@ public sealed class DesktopServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task HeartbeatsRefusedUntilTheLeaseExpiresEndTheLease()
+    {
+        server.Answer = request => request.EndsWith(ClientInvariantResourceRuntime.Get(1434336810))
+            ? (200, $$"""{"admissionId":"{{Guid.NewGuid()}}","activeCount":1,"maximum":2,"expiresInSeconds":2,"heartbeatIntervalSeconds":1}""", null)
+            : (500, "", null);
+        var lost = new TaskCompletionSource<TimeSpan>();
+        var held = System.Diagnostics.Stopwatch.StartNew();
+        var lease = new AdmissionLeaseClient(new SamplingAdmissionClient(), null, _ => { lost.TrySetResult(held.Elapsed); return Task.CompletedTask; });
+
+        await lease.AcquireAdmissionAsync(Session, "cs-1", CancellationToken.None);
+
+        Assert.True(await lost.Task.WaitAsync(TimeSpan.FromSeconds(10)) >= TimeSpan.FromSeconds(2));
+        Assert.False(lease.HasAdmission);
+    }
+
+    [Fact]
     public async Task UpdateCheckReportsAForcedAndAnOptionalNewerVersion()
     {
         var checker = new UpdateChecker(new HttpClient(), Session, new Uri("https://example.com/download"), new Version(1, 2, 0), "1.2.0");
@@ -155,6 +171,25 @@ public sealed class DesktopServiceTests : IDisposable
     }
 
     [Fact]
+    public void DisposeOnTheBlockedUiThreadStillPostsTheQueuedEvent()
+    {
+        server.Answer = _ => (202, "", null);
+        var uploader = ProductEventUploader.Create(server.BaseUrl, Guid.NewGuid());
+        uploader.TrackEvent("app_closed", null, null);
+
+        // As App.OnExit: the UI thread blocks on the dispose, so nothing posted back to it can run.
+        var closing = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedThreadContext());
+            uploader.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        }) { IsBackground = true };
+        closing.Start();
+
+        Assert.True(closing.Join(TimeSpan.FromSeconds(10)), "dispose hung");
+        Assert.Equal("app_closed", (string?)JsonNode.Parse(server.Bodies.Single())!["events"]![0]!["eventName"]);
+    }
+
+    [Fact]
     public async Task McpClientConfigIsWrittenForTheAccountsKey()
     {
         server.Answer = request => request.StartsWith("GET")
@@ -174,6 +209,14 @@ public sealed class DesktopServiceTests : IDisposable
         Assert.Equal(installer.BuildApiBaseUrl(Session), (string?)servers["zalvarel"]!["url"]);
         Assert.Equal("zr-key-1", (string?)servers["zalvarel"]!["headers"]!["X-API-Key"]);
         Assert.True(installer.IsConfigured(client, installer.BuildApiBaseUrl(Session)));
+    }
+
+    // The context of a single UI thread that is blocked: what is posted to it never runs.
+    private sealed class BlockedThreadContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state)
+        {
+        }
     }
 
     // Answers every request with Answer("METHOD /path"): status, body, optional Retry-After seconds.

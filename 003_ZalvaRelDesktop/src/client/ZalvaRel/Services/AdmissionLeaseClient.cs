@@ -65,7 +65,7 @@ internal sealed class AdmissionLeaseClient
             heartbeatCancellation = cancellation;
         }
 
-        _ = RunHeartbeatAsync(session, id, decision.HeartbeatInterval, cancellation.Token);
+        _ = RunHeartbeatAsync(session, id, decision.HeartbeatInterval, decision.LeaseExpiry, cancellation.Token);
         return decision;
     }
 
@@ -124,8 +124,9 @@ internal sealed class AdmissionLeaseClient
         }
     }
 
-    private async Task RunHeartbeatAsync(AuthenticatedSession session, Guid id, TimeSpan interval, CancellationToken cancellationToken)
+    private async Task RunHeartbeatAsync(AuthenticatedSession session, Guid id, TimeSpan interval, TimeSpan expiry, CancellationToken cancellationToken)
     {
+        DateTimeOffset lastSuccess = DateTimeOffset.UtcNow;
         while (!cancellationToken.IsCancellationRequested)
         {
             try
@@ -136,6 +137,8 @@ internal sealed class AdmissionLeaseClient
                 {
                     return;
                 }
+
+                lastSuccess = DateTimeOffset.UtcNow;
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
@@ -143,8 +146,13 @@ internal sealed class AdmissionLeaseClient
             }
             catch (Exception exception)
             {
-                // A failed heartbeat is tried again at the next interval; the server decides when the lease is gone.
+                // A failed heartbeat is tried again at the next interval, until the server has let the lease expire.
                 FileLogger.LogMessage(exception.Message);
+                if (DateTimeOffset.UtcNow - lastSuccess >= expiry)
+                {
+                    await ApplyAsync(id, new LeaseCheckResult(false, false, 0, null, null), CancellationToken.None);
+                    return;
+                }
             }
         }
     }

@@ -52,7 +52,8 @@ internal sealed class SamplingAdmissionClient : ISessionGateway {
             AppJsonContext.Default.SamplingAdmissionStartResponse,
             cancellationToken) ?? throw new InvalidOperationException(ClientInvariantResourceRuntime.Get(1503315420));
         return new AdmissionDecision(true, result.AdmissionId, result.ActiveCount, result.Maximum,
-            TimeSpan.Zero, TimeSpan.FromSeconds(Math.Max(1, result.HeartbeatIntervalSeconds)));
+            TimeSpan.Zero, TimeSpan.FromSeconds(Math.Max(1, result.HeartbeatIntervalSeconds)),
+            TimeSpan.FromSeconds(result.ExpiresInSeconds));
     }
 
     public async Task<LeaseCheckResult> GetSessionDataAsync(AuthenticatedSession session,
