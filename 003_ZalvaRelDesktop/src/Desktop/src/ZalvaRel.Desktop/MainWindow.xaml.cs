@@ -72,7 +72,17 @@ public partial class MainWindow : Window
             packageNames.Length,
             packageNames.FirstOrDefault() ?? global::App.Resources.StringTable.ResourceString377()));
 
-        var resolved = await this.captureService.GetPackageInfos(deviceSerial, packageNames, cancellationToken).ConfigureAwait(false);
+        IReadOnlyDictionary<string, PackageInfoCache.PackageInfo> resolved;
+        try
+        {
+            resolved = await this.captureService.GetPackageInfos(deviceSerial, packageNames, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            // A failed name/icon lookup leaves the list with the apps it has.
+            FileLogger.LogMessage(exception.Message);
+            return;
+        }
 
         stopwatch.Stop();
         FileLogger.LogMessage(string.Format(
