@@ -66,7 +66,7 @@ public partial class MainWindow : Window
             }
             else if (stage == SamplingStartStage.AdmissionRefused)
             {
-                ShowNotice(GetLocalizedText(427524354), GetLocalizedText(115219308));
+                ShowNotice(GetLocalizedText(115219308), GetLocalizedText(427524354));
             }
             else if (stage != SamplingStartStage.NotEntitled)
             {
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
                     stopSessionUseCase.Execute();
                 }
 
-                ShowNotice(attempt?.Result.ErrorText ?? handshakeViewModel.SamplingStartStatusMessage, GetLocalizedText(115219308));
+                ShowNotice(GetLocalizedText(115219308), attempt?.Result.ErrorText ?? handshakeViewModel.SamplingStartStatusMessage);
             }
         }
         catch (OperationCanceledException)
