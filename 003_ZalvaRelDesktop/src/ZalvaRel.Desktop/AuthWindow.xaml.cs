@@ -38,6 +38,7 @@ public partial class AuthWindow : Window
         this.viewModel = new AuthWindowViewModel(initialServerApiBaseUrl);
         this.InitializeComponent();
         this.DataContext = this.viewModel;
+        this.SetBusy(false);
     }
 
     public AuthenticatedSession? AuthenticatedSession

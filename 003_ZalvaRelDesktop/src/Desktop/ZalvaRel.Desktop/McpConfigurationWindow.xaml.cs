@@ -25,6 +25,11 @@ internal partial class McpConfigurationWindow : Window
         this.session = session ?? throw new ArgumentNullException(StringTable.ResourceString375());
         this.configurationService = configurationService ?? new McpClientInstaller(null);
         InitializeComponent();
+        applyKeyButton.Content = Localizer.Service.Get(365064196);
+        copyPathButton.Content = Localizer.Service.Get(339097713);
+        openPathButton.Content = Localizer.Service.Get(371977777);
+        copyConfigButton.Content = Localizer.Service.Get(444678870);
+        configureAllButton.Content = Localizer.Service.Get(312485650);
         clientComboBox.ItemsSource = this.configurationService.Clients;
         clientComboBox.SelectedIndex = 0;
         toolsListView.ItemsSource = this.configurationService.Tools;
