@@ -137,6 +137,24 @@ public class IosDeviceServiceTests
     }
 
     [Fact]
+    public void Pymobiledevice3BackendFindsTheAppUnderItsExecutableNameInSysmonProcessSingle()
+    {
+        // A "python" that prints what `pymobiledevice3 developer dvt sysmon process single` prints: a JSON list of processes.
+        var python = Path.GetTempFileName();
+        File.WriteAllText(python, """
+            #!/bin/sh
+            echo '[{"pid":90,"name":"gamed","cpuUsage":0.5},{"pid":4242,"name":"Runner","cpuUsage":30.5}]'
+            """);
+        File.SetUnixFileMode(python, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var provider = new Pymobiledevice3IosRuntimeMetricsProvider("sysmontap", "available", "collector", "error", python, null, new IosSamplingConfiguration(), new OneDevice());
+
+        var snapshot = provider.Collect(new IosSamplingContext(IosCollectionMode.LiveSample, "U1", "com.example.game", "S1"));
+
+        File.Delete(python);
+        Assert.Equal((4242, "ok"), (snapshot.AppPid, provider.LastStatusPhase));
+    }
+
+    [Fact]
     public async Task SampleStreamsStatusSamplesAndScreenshotAnswersUntilItsInputCloses()
     {
         using var input = new AnonymousPipeServerStream(PipeDirection.Out);
@@ -174,6 +192,6 @@ public class IosDeviceServiceTests
 
         public DeviceDetailsDto ReadDevice(string udid) => new(udid, "Phone", "iPhone14,5", "16.0", "SN", "arm64", "1170x2532");
 
-        public IReadOnlyList<AppInfoDto> ListApps(string udid) => [];
+        public IReadOnlyList<AppInfoDto> ListApps(string udid) => [new("com.example.game", "Example Game", true, "1.0", ExecutableName: "Runner")];
     }
 }

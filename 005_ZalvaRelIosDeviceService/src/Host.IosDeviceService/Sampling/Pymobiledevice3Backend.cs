@@ -4,6 +4,7 @@ using System.Text.Json;
 using Adapters;
 using ZalvaRel.Contracts.Resources;
 using ZalvaRel.IosDeviceService.Commands;
+using ZalvaRel.IosDeviceService.DeviceQuery;
 
 namespace ZalvaRel.IosDeviceService.Sampling;
 
@@ -73,8 +74,9 @@ internal sealed class Pymobiledevice3IosRuntimeMetricsProvider : IIosRuntimeMetr
     private readonly string _errorKey;
     private readonly string? _pythonExecutablePath;
     private readonly string? _scriptsDirectory;
+    private readonly SysmonTapSampler _sysmontap; // only for its app-to-process matching (app list aliases)
 
-    public Pymobiledevice3IosRuntimeMetricsProvider(string providerName, string availabilityKey, string collectorKey, string errorKey, string? pythonExecutablePath, string? scriptsDirectory, IosSamplingConfiguration configuration)
+    public Pymobiledevice3IosRuntimeMetricsProvider(string providerName, string availabilityKey, string collectorKey, string errorKey, string? pythonExecutablePath, string? scriptsDirectory, IosSamplingConfiguration configuration, IAppleDeviceQuery? query = null)
     {
         ProviderName = providerName;
         _availabilityKey = availabilityKey;
@@ -82,6 +84,7 @@ internal sealed class Pymobiledevice3IosRuntimeMetricsProvider : IIosRuntimeMetr
         _errorKey = errorKey;
         _pythonExecutablePath = pythonExecutablePath;
         _scriptsDirectory = scriptsDirectory;
+        _sysmontap = new SysmonTapSampler(query ?? new AppleMobileDeviceQuery());
     }
 
     public string ProviderName { get; }
@@ -105,22 +108,17 @@ internal sealed class Pymobiledevice3IosRuntimeMetricsProvider : IIosRuntimeMetr
             }
 
             var processes = new Dictionary<string, object?>(StringComparer.Ordinal);
-            string? processKey = null;
-            var appName = context.BundleId[(context.BundleId.LastIndexOf('.') + 1)..];
             foreach (var item in JsonDocument.Parse(output.Result).RootElement.EnumerateArray())
             {
                 var values = item.EnumerateObject().ToDictionary(property => property.Name, property => ToValue(property.Value), StringComparer.Ordinal);
                 var pid = Convert.ToString(values.GetValueOrDefault("pid"), CultureInfo.InvariantCulture) ?? string.Empty;
                 processes[pid] = values;
-                if (string.Equals(values.GetValueOrDefault("name") as string, appName, StringComparison.OrdinalIgnoreCase))
-                {
-                    processKey = pid;
-                }
             }
 
+            var payload = new Dictionary<string, object?>(StringComparer.Ordinal) { [ClientInvariantResourceRuntime.Get(1697933401)] = processes };
+            var processKey = SysmonTapSampler.SelectProcess(payload, _sysmontap.ResolveAliasSet(context), new HashSet<string>()).ProcessId;
             LastStatusPhase = LastStatusText = processKey is null ? "process_not_found" : "ok";
             LastErrorText = processKey is null ? context.BundleId : string.Empty;
-            var payload = new Dictionary<string, object?>(StringComparer.Ordinal) { [ClientInvariantResourceRuntime.Get(1697933401)] = processes };
             return IosMetricSnapshotBuilder.BuildSnapshot(payload, processKey ?? context.BundleId);
         }
         catch (Exception exception)

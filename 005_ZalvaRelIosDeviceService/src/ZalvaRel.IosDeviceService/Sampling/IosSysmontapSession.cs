@@ -434,7 +434,7 @@ internal sealed class SysmonTapSampler : IDisposable
         throw new TimeoutException(string.Format(CultureInfo.CurrentCulture, ClientInvariantResourceRuntime.Get(1442514548), label, timeout.TotalMilliseconds));
     }
 
-    private IReadOnlySet<string> ResolveAliasSet(IosSamplingContext context)
+    internal IReadOnlySet<string> ResolveAliasSet(IosSamplingContext context)
     {
         var cacheKey = string.Format(CultureInfo.CurrentCulture, ClientInvariantResourceRuntime.Get(1365647534), context.Udid, context.BundleId);
         return _aliasCache.GetOrAdd(cacheKey, _ =>
@@ -473,7 +473,7 @@ internal sealed class SysmonTapSampler : IDisposable
         aliases.Add(value.Trim());
     }
 
-    private static ProcessMatch SelectProcess(
+    internal static ProcessMatch SelectProcess(
         IReadOnlyDictionary<string, object?> payload,
         IReadOnlySet<string> aliases,
         IReadOnlySet<string> pidCandidates)
@@ -1537,7 +1537,7 @@ internal sealed class SysmonTapSampler : IDisposable
         IReadOnlyList<string> SystemAttributes,
         IReadOnlySet<string> PidCandidates);
 
-    private readonly record struct ProcessMatch(
+    internal readonly record struct ProcessMatch(
         string? ProcessId,
         int ProcessCount,
         int PidCandidateCount,
