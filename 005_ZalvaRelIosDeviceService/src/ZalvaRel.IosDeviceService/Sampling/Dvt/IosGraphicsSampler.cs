@@ -5,9 +5,11 @@ using ZalvaRel.IosDeviceService.Sampling;
 namespace Adapters;
 
 /// <summary>
-/// Reads one sample of the instruments graphics.opengl channel: a dictionary of frame rate and GPU utilization values.
+/// The instruments graphics.opengl channel of a device, opened as the other DTX clients open theirs (capabilities
+/// exchange, channel request and its reply) and kept open: each sample is one dictionary of frame rate and GPU
+/// utilization values that the device sends on it.
 /// </summary>
-internal static class GraphicsChannel
+internal sealed class GraphicsChannel : IDisposable
 {
     private const int ChannelCode = 1;
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
@@ -17,19 +19,60 @@ internal static class GraphicsChannel
         ClientInvariantResourceRuntime.Get(1446800456),
         ClientInvariantResourceRuntime.Get(1460844079)
     ];
+    private static readonly IReadOnlyDictionary<string, object?> Capabilities = new Dictionary<string, object?>(StringComparer.Ordinal)
+    {
+        [ClientInvariantResourceRuntime.Get(1312170938)] = 0L,
+        [ClientInvariantResourceRuntime.Get(1570150207)] = 1L,
+        [ClientInvariantResourceRuntime.Get(1632666516)] = 1L
+    };
+    private readonly Stream _stream;
+    private readonly IDisposable? _service;
 
-    public static IReadOnlyDictionary<string, double> ReadSample(string udid, ServiceOpener opener)
+    private GraphicsChannel(string udid, Stream stream, IDisposable? service)
+    {
+        Udid = udid;
+        _stream = stream;
+        _service = service;
+    }
+
+    public string Udid { get; }
+
+    /// <summary>Reads a sample on the device's open channel, opening it first; a failed channel is closed so that the next sample opens it again.</summary>
+    public static IReadOnlyDictionary<string, double> ReadSample(ref GraphicsChannel? channel, string udid, ServiceOpener opener)
+    {
+        try
+        {
+            if (channel?.Udid != udid)
+            {
+                channel?.Dispose();
+                channel = null;
+                channel = Open(udid, opener);
+            }
+
+            return channel.ReadSample();
+        }
+        catch
+        {
+            channel?.Dispose();
+            channel = null;
+            throw;
+        }
+    }
+
+    public static GraphicsChannel Open(string udid, ServiceOpener opener)
     {
         Exception? lastFailure = null;
         foreach (var serviceName in ServiceNames)
         {
+            ServiceOpener.OpenedService? service = null;
             try
             {
-                using var service = opener.OpenService(udid, serviceName, Timeout);
-                return ReadSample(service.Stream);
+                service = opener.OpenService(udid, serviceName, Timeout);
+                return Open(udid, service.Stream, service);
             }
             catch (Exception exception)
             {
+                service?.Dispose();
                 lastFailure = exception;
             }
         }
@@ -37,15 +80,34 @@ internal static class GraphicsChannel
         throw new InvalidOperationException($"graphics.opengl unavailable for {udid}: {lastFailure?.Message}", lastFailure);
     }
 
-    internal static IReadOnlyDictionary<string, double> ReadSample(Stream stream)
+    internal static GraphicsChannel Open(string udid, Stream stream, IDisposable? service = null)
     {
-        uint identifier = 1;
-        Send(stream, PacketBuilder.CreateTextRequest(identifier++, ChannelCode, StringTable.Text195()));
-        Send(stream, PacketBuilder.CreateNamedRequest(identifier++, ChannelCode, "setSamplingRate:", [DtxArgument.A(ObjectEncoder.SerializeDocument(5.0))]));
-        Send(stream, PacketBuilder.CreateNamedRequest(identifier++, ChannelCode, "startSamplingAtTimeInterval:", [DtxArgument.A(ObjectEncoder.SerializeDocument(0.0))]));
+        if (stream.CanTimeout)
+        {
+            stream.ReadTimeout = stream.WriteTimeout = (int)Timeout.TotalMilliseconds;
+        }
+
+        Send(stream, PacketBuilder.CreateCapabilitiesRequest(1, Capabilities));
+        while (!SelectorParser.TryParse(PacketReader.ReadPacket(stream), out string selector) || selector != ClientInvariantResourceRuntime.Get(1398861651))
+        {
+        }
+
+        Send(stream, PacketBuilder.CreateTextRequest(2, ChannelCode, StringTable.Text195()));
+        while (PacketReader.ReadPacket(stream).Header is not { Identifier: 2, ConversationIndex: not 0 })
+        {
+        }
+
+        Send(stream, PacketBuilder.CreateNamedRequest(3, ChannelCode, "setSamplingRate:", [DtxArgument.A(ObjectEncoder.SerializeDocument(5.0))]));
+        Send(stream, PacketBuilder.CreateNamedRequest(4, ChannelCode, "startSamplingAtTimeInterval:", [DtxArgument.A(ObjectEncoder.SerializeDocument(0.0))]));
+        return new GraphicsChannel(udid, stream, service);
+    }
+
+    /// <summary>Reads up to the next sample the device sends on the channel.</summary>
+    public IReadOnlyDictionary<string, double> ReadSample()
+    {
         while (true)
         {
-            var packet = PacketReader.ReadPacket(stream);
+            var packet = PacketReader.ReadPacket(_stream);
             if (packet.Header.ChannelCode == 0 || !SelectorParser.TryParse(packet, out IReadOnlyList<object> payloads))
             {
                 continue;
@@ -53,13 +115,14 @@ internal static class GraphicsChannel
 
             if (payloads[0] is IReadOnlyDictionary<string, object?> values)
             {
-                Send(stream, PacketBuilder.CreateNamedRequest(identifier, ChannelCode, "stopSampling"));
                 return values
                     .Where(pair => pair.Value is long or double or int)
                     .ToDictionary(pair => pair.Key, pair => Convert.ToDouble(pair.Value, System.Globalization.CultureInfo.InvariantCulture), StringComparer.Ordinal);
             }
         }
     }
+
+    public void Dispose() => _service?.Dispose();
 
     private static void Send(Stream stream, DtxRequest request)
     {
@@ -74,6 +137,7 @@ internal sealed class IosGraphicsSampler
 {
     private readonly bool _includeRawCounters;
     private readonly ServiceOpener _opener = new();
+    private GraphicsChannel? _channel;
 
     public IosGraphicsSampler(bool includeRawCounters)
     {
@@ -82,7 +146,7 @@ internal sealed class IosGraphicsSampler
 
     public IosMetricSnapshot Sample(IosSamplingContext context)
     {
-        var values = GraphicsChannel.ReadSample(context.Udid, _opener);
+        var values = GraphicsChannel.ReadSample(ref _channel, context.Udid, _opener);
         var keys = App.Capture.ProviderKeys.Create(StringTable.Text105());
         var counters = new Dictionary<string, double>(StringComparer.Ordinal) { [keys.ProviderAvailabilityKey] = 1 };
         if (_includeRawCounters)
@@ -110,10 +174,11 @@ internal sealed class IosGraphicsSampler
 internal sealed class GpuSampler
 {
     private readonly ServiceOpener _opener = new();
+    private GraphicsChannel? _channel;
 
     public IosMetricSnapshot Sample(IosSamplingContext context)
     {
-        var counters = GraphicsChannel.ReadSample(context.Udid, _opener)
+        var counters = GraphicsChannel.ReadSample(ref _channel, context.Udid, _opener)
             .ToDictionary(pair => "ios.gpu.dtx." + pair.Key, pair => pair.Value, StringComparer.Ordinal);
         counters["ios.gpu.dtx.enabled"] = 1;
         return IosMetricSnapshot.Unavailable(StringTable.Text201()) with { GpuCounters = counters };
