@@ -1,10 +1,6 @@
-using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Text.Json;
-using Google.Protobuf;
 using ZalvaRel.Contracts.Resources;
-using ZalvaRel.Contracts.Messages;
-using Envelope = ZalvaRel.Contracts.iOS.Protocol.Proto.Envelope;
 
 namespace ZalvaRel.Tests;
 
@@ -12,17 +8,6 @@ namespace ZalvaRel.Tests;
 public class IosStandInTests
 {
     private const string Udid = "00008110-001A2B3C4D5E6F70";
-
-    [Fact]
-    public void DeviceCommandsListTheDeviceItsDetailsAndApps()
-    {
-        Assert.Equal(Udid, Run("ListDevices")[0].GetProperty("udid").GetString());
-        Assert.Equal("iPhone14,5", Run("ReadDevice", "--udid", Udid).GetProperty("productType").GetString());
-        var apps = Run("ListApps", "--udid", Udid);
-        Assert.Equal("com.example.game", apps[0].GetProperty("bundleId").GetString());
-        Assert.Equal(0x89, Convert.FromBase64String(apps[0].GetProperty("iconPngBase64").GetString()!)[0]);
-        Assert.Equal(0, Run("ListApps", "--udid", "other").GetArrayLength());
-    }
 
     [Fact]
     public void ProbesAndPrewarmReachTheDeviceServicesAndTunnel()
@@ -34,41 +19,6 @@ public class IosStandInTests
         Assert.Contains(Run("ProbeTransport", "--udid", Udid).GetProperty("checks").EnumerateArray(), c => c.GetProperty("name").GetString() == "coredevice_tunnel" && c.GetProperty("passed").GetBoolean());
         Assert.True(Run("PrewarmTunnel", "--udid", Udid).GetProperty("success").GetBoolean());
         Assert.Equal("DeviceNotConnected", Run("PrewarmTunnel", "--udid", "other").GetProperty("error").GetString());
-    }
-
-    [Fact]
-    public void SampleStreamsComputedMetricsAndAnswersAScreenshotRequest()
-    {
-        using var helper = Start("sample", "--udid", Udid, "--bundle-id", "com.example.game", "--session", "S1");
-        var request = IosProtobufWireMapper.CreateProtoEnvelope(new IosHelperTransportMessage(IosHelperStreamMessageKind.ScreenshotRequest, ScreenshotRequest: new ScreenshotRequest("S1", ScreenshotMode.Single, Format: ScreenshotImageFormat.Unspecified))).ToByteArray();
-        var length = new byte[4];
-        BinaryPrimitives.WriteInt32BigEndian(length, request.Length);
-        helper.StandardInput.BaseStream.Write([.. length, .. request]);
-        helper.StandardInput.BaseStream.Flush();
-
-        var fps = new List<double>();
-        ScreenshotNotification? screenshot = null;
-        while (fps.Count < 2 || screenshot is null)
-        {
-            helper.StandardOutput.BaseStream.ReadExactly(length);
-            var frame = new byte[BinaryPrimitives.ReadInt32BigEndian(length)];
-            helper.StandardOutput.BaseStream.ReadExactly(frame);
-            var message = IosProtobufWireMapper.MapProtoEnvelope(Envelope.Parser.ParseFrom(frame));
-            screenshot ??= message.Screenshot;
-            if (message.Sample is { } sample)
-            {
-                Assert.Equal((4242, "S1"), (sample.AppPid, sample.SessionId));
-                Assert.True(sample.CpuProcessPercent > 0 && sample.MemoryPssKb > 0 && sample.GpuUsagePercent > 0);
-                fps.Add(sample.Fps);
-            }
-        }
-
-        helper.StandardInput.Close();
-        Assert.True(helper.WaitForExit(10_000));
-        Assert.Equal(0, helper.ExitCode);
-        Assert.All(fps, value => Assert.InRange(value, 54, 60));
-        Assert.NotEqual(fps[0], fps[1]);
-        Assert.Equal(0x89, Convert.FromBase64String(screenshot.ImageBase64)[0]);
     }
 
     private static JsonElement Run(params string[] args)

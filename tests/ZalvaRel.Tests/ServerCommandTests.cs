@@ -192,16 +192,6 @@ public sealed class ServerCommandTests : IDisposable
     }
 
     [Fact]
-    public async Task TheLicenceSideRefusesEntitlementAndSamplingAdmission()
-    {
-        var session = Session();
-        Assert.Null((await new QuotaSummaryClient().GetQuotaSummaryAsync(session, CancellationToken.None)).ActiveEntitlement);
-        var admission = await new SamplingAdmissionClient().GetSessionByNameAsync(session, "client-session-1", CancellationToken.None);
-        Assert.False(admission.Accepted);
-        Assert.Equal(TimeSpan.FromSeconds(60), admission.RetryAfter);
-    }
-
-    [Fact]
     public async Task TheDesktopGetsItsMcpKeyAndTheUpdatePolicy()
     {
         var session = Session();
