@@ -137,6 +137,57 @@ public class IosDeviceServiceTests
     }
 
     [Fact]
+    public void Pymobiledevice3BackendFindsTheAppUnderItsExecutableNameInSysmonProcessSingle()
+    {
+        // A "python" that prints what `pymobiledevice3 developer dvt sysmon process single` prints: a JSON list of processes.
+        var python = Path.GetTempFileName();
+        File.WriteAllText(python, """
+            #!/bin/sh
+            echo '[{"pid":90,"name":"gamed","cpuUsage":0.5},{"pid":4242,"name":"Runner","cpuUsage":30.5}]'
+            """);
+        File.SetUnixFileMode(python, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var provider = new Pymobiledevice3IosRuntimeMetricsProvider("sysmontap", "available", "collector", "error", python, null, new IosSamplingConfiguration(), new OneDevice());
+
+        var snapshot = provider.Collect(new IosSamplingContext(IosCollectionMode.LiveSample, "U1", "com.example.game", "S1"));
+
+        File.Delete(python);
+        Assert.Equal((4242, "ok"), (snapshot.AppPid, provider.LastStatusPhase));
+    }
+
+    [Fact]
+    public void GraphicsChannelOpensOnceAndDecodesEachRecordedSample()
+    {
+        // What the device sends: its capabilities, the reply to the channel request, then a sample per interval.
+        byte[] capabilities = Frame(1, 0, 0, ObjectEncoder.SerializeDocument("_notifyOfPublishedCapabilities:")), reply = Frame(2, 1, 0, []);
+        var device = new RecordedDevice([
+            .. capabilities,
+            .. reply,
+            .. Frame(5, 0, -1, ObjectEncoder.SerializeDocument(new Dictionary<string, object?> { ["CoreAnimationFramesPerSecond"] = 58L, ["Device Utilization %"] = 41L, ["IOGLBundleName"] = "AGXMetal" })),
+            .. Frame(6, 0, -1, ObjectEncoder.SerializeDocument(new Dictionary<string, object?> { ["CoreAnimationFramesPerSecond"] = 60L })),
+        ]);
+
+        using var channel = GraphicsChannel.Open("U1", device);
+
+        Assert.Equal(new Dictionary<string, double> { ["CoreAnimationFramesPerSecond"] = 58, ["Device Utilization %"] = 41 }, channel.ReadSample());
+        Assert.Equal(60, channel.ReadSample()["CoreAnimationFramesPerSecond"]);
+        // Sent once, each after the device's answer to the one before; the samples are read on the channel left open.
+        long handshake = capabilities.Length + reply.Length;
+        Assert.Equal([("_notifyOfPublishedCapabilities:", 0), ("_requestChannelWithCode:identifier:", capabilities.Length), ("setSamplingRate:", handshake), ("startSamplingAtTimeInterval:", handshake)], device.Sent);
+    }
+
+    private static byte[] Frame(uint identifier, uint conversationIndex, int channelCode, byte[] body) =>
+        PacketBuilder.Serialize(new DtxRequest("", new DtxHeader(0x1F3D5B79, 32, 0, 1, 0, identifier, conversationIndex, channelCode, 0), new DtxPayloadHeader(2, 0, 0, 0, 0, 0, 0), [], body));
+
+    // A device connection that replays recorded frames; each message the helper writes is kept with how far it had read.
+    private sealed class RecordedDevice(byte[] frames) : MemoryStream(frames)
+    {
+        public List<(string Selector, long ReadBytes)> Sent { get; } = [];
+
+        public override void Write(byte[] buffer, int offset, int count) =>
+            Sent.Add((SelectorParser.TryParse(PacketReader.ReadPacket(new MemoryStream(buffer, offset, count)), out string selector) ? selector : "", Position));
+    }
+
+    [Fact]
     public async Task SampleStreamsStatusSamplesAndScreenshotAnswersUntilItsInputCloses()
     {
         using var input = new AnonymousPipeServerStream(PipeDirection.Out);
@@ -174,6 +225,6 @@ public class IosDeviceServiceTests
 
         public DeviceDetailsDto ReadDevice(string udid) => new(udid, "Phone", "iPhone14,5", "16.0", "SN", "arm64", "1170x2532");
 
-        public IReadOnlyList<AppInfoDto> ListApps(string udid) => [];
+        public IReadOnlyList<AppInfoDto> ListApps(string udid) => [new("com.example.game", "Example Game", true, "1.0", ExecutableName: "Runner")];
     }
 }
