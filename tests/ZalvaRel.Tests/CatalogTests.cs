@@ -36,6 +36,14 @@ public class CatalogTests
         new(@"(?:GetLocalizedText|FormatLocalizedText)\(\s*(\d+)"),
     ];
 
+    // Ids that reach a lookup through a constant, a record or a helper (SettingsWindow's keys, MessageIds, InfoRow,
+    // ReadCounter) rather than as the argument of a lookup: every literal of an id's shape (9 or 10 digits) needs a row
+    // in a catalog. Not ids: negative literals (record hash multipliers, device status codes) and numbers beyond int.
+    private static readonly Regex IdShapedLiterals = new(@"(?<![\w.-])\d{9,10}(?![\w.])");
+
+    // ResourceIds declares a constant for every localized id and nothing reads it; the ids in use are found where used.
+    private static readonly string UnreadIdList = Path.Combine("003_ZalvaRelDesktop", "src", "ZalvaRel.Desktop", "ResourceIds.Generated.cs");
+
     [Fact]
     public void EveryIdUsedByCompiledFilesHasARow()
     {
@@ -50,6 +58,10 @@ public class CatalogTests
                 .Select(id => $"invariant {id} in {Path.GetRelativePath(root, file)}"));
             missing.AddRange(Uses(text, LocalizedUses).Where(id => !localized.Contains(id))
                 .Select(id => $"localized {id} in {Path.GetRelativePath(root, file)}"));
+            missing.AddRange(IdShapedLiterals.Matches(Path.GetRelativePath(root, file) == UnreadIdList ? string.Empty : text)
+                .Select(match => long.Parse(match.Value))
+                .Where(id => id <= int.MaxValue && !invariant.Contains((int)id) && !localized.Contains((int)id))
+                .Select(id => $"id {id} in {Path.GetRelativePath(root, file)}"));
         }
 
         Assert.Empty(missing.Distinct());
@@ -78,9 +90,18 @@ public class CatalogTests
             .OfType<string>()
             .Select(path => Path.GetFullPath(Path.Combine(partDirectory, path.Replace('\\', '/'))))
             .ToHashSet();
+        // Files from outside the folder that the part compiles in (the stand-in iPhone in the iOS helper).
+        var included = XDocument.Load(project).Descendants("Compile")
+            .Select(item => (string?)item.Attribute("Include"))
+            .OfType<string>()
+            .Select(path => Path.GetFullPath(Path.Combine(partDirectory, path.Replace('\\', '/'))))
+            .SelectMany(path => path.Contains("**")
+                ? Directory.EnumerateFiles(path[..path.IndexOf("**")], Path.GetFileName(path), System.IO.SearchOption.AllDirectories)
+                : [path]);
         return Directory.EnumerateFiles(partDirectory, "*.cs", System.IO.SearchOption.AllDirectories)
             .Where(file => !removed.Contains(Path.GetFullPath(file)))
-            .Where(file => !Path.GetRelativePath(partDirectory, file).Split('/', '\\').Any(part => part is "bin" or "obj"));
+            .Where(file => !Path.GetRelativePath(partDirectory, file).Split('/', '\\').Any(part => part is "bin" or "obj"))
+            .Concat(included);
     }
 
     // Ids of a catalog file, read the way the programs read it (unique ids are checked by the loaders).
