@@ -71,7 +71,7 @@ namespace App.Resources
 
         public static string ResourceString278() => "IsSelectionInProgress";
 
-        public static string ResourceString280() => "Shader";
+        public static string ResourceString280() => "GPU";
 
         public static string ResourceString281() => "GPU counters";
 
