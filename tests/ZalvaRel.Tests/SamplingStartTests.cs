@@ -1,6 +1,7 @@
 using JsonContexts;
 using SessionExport;
 using ZalvaRel.Application.Sessions;
+using ZalvaRel.Contracts.Messages;
 using ZalvaRel.Desktop;
 using ZalvaRel.Infrastructure.Auth;
 
@@ -55,6 +56,26 @@ public sealed class SamplingStartTests
         Assert.Equal("no device", attempt!.Result.ErrorText);
         Assert.Equal(["entitlement", "admission", "start", "release"], calls);
         Assert.False(admission.HasAdmission);
+    }
+
+    [Fact]
+    public void AnIosSampleWithGpuCountersOpensTheIosStartGate()
+    {
+        // With GPU selected, the iOS start waits in GpuSampleAggregator for a sample with the GPU counters the helper
+        // sends (IosGraphicsSampler.cs: the graphics.opengl values as "ios.gpu.dtx.<name>", then "ios.gpu.dtx.enabled").
+        var gate = new GpuSampleAggregator();
+        gate.Reset(SamplingSelection.Gpu);
+        gate.Arm();
+        var sample = new SampleNotification("S1", "00008110-001A2B3C4D5E6F70", 4242, 58, 17.2, 25, 40, "ios_native", 350000, 0, 0,
+            GpuUsagePercent: 42, RelativeMs: 1000, GpuCounters: new Dictionary<string, double>
+            {
+                ["ios.graphics.opengl.available"] = 1,
+                ["ios.gpu.dtx.Device Utilization %"] = 42,
+                ["ios.gpu.dtx.enabled"] = 1,
+            });
+
+        Assert.Equal(0, gate.CaptureSample(sample)?.RelativeMs);
+        Assert.Empty(gate.Evaluate(sample).PendingMetrics);
     }
 
     private Task<(SamplingStartStage, AdmissionDecision?, SessionStartAttempt?)> RunAsync(

@@ -233,7 +233,7 @@ namespace App.Resources
 
         public static string ResourceString427() => "count";
 
-        public static string ResourceString428() => "gpu_";
+        public static string ResourceString428() => "gpu.";
 
         public static string ResourceString429() => "POWER";
 

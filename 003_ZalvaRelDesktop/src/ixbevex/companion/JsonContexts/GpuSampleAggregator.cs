@@ -196,7 +196,7 @@ internal sealed class GpuSampleAggregator
 
         if (sample.GpuCounters is not null &&
             sample.GpuCounters.Any(entry => entry.Key.StartsWith(
-                AppResources.StringTable.ResourceString428(), StringComparison.Ordinal)))
+                EnabledCounterKey, StringComparison.Ordinal)))
         {
             _gpuSample = sample;
             _gpuUnavailableSample = null;
