@@ -71,7 +71,7 @@ namespace App.Resources
 
         public static string ResourceString278() => "IsSelectionInProgress";
 
-        public static string ResourceString280() => "Shader";
+        public static string ResourceString280() => "GPU";
 
         public static string ResourceString281() => "GPU counters";
 
@@ -233,7 +233,7 @@ namespace App.Resources
 
         public static string ResourceString427() => "count";
 
-        public static string ResourceString428() => "gpu_";
+        public static string ResourceString428() => "gpu.";
 
         public static string ResourceString429() => "POWER";
 
