@@ -493,6 +493,7 @@ public sealed class AppleMobileDeviceQuery : IAppleDeviceQuery
                 string.Equals(appType, ClientInvariantResourceRuntime.Get(1541664808), StringComparison.OrdinalIgnoreCase),
                 version,
                 icon is null ? null : Convert.ToBase64String(icon),
+                ExecutableName: GetDictionaryValue(appInfo, ClientInvariantResourceRuntime.Get(1419352617)),
                 IsPerfSdkInstalled: false,
                 IsPerfSdkInitialized: false,
                 Architecture: architecture,
