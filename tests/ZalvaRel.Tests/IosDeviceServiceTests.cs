@@ -155,21 +155,21 @@ public class IosDeviceServiceTests
     }
 
     [Fact]
-    public void GraphicsChannelOpensOnceAndDecodesEachRecordedSample()
+    public void GraphicsChannelOpensOnceAndGivesTheLatestRecordedSample()
     {
-        // What the device sends: its capabilities, the reply to the channel request, then a sample per interval.
+        // What the device sends: its capabilities, the reply to the channel request, then samples faster than they are read.
         byte[] capabilities = Frame(1, 0, 0, ObjectEncoder.SerializeDocument("_notifyOfPublishedCapabilities:")), reply = Frame(2, 1, 0, []);
-        var device = new RecordedDevice([
+        using var device = new RecordedDevice([
             .. capabilities,
             .. reply,
-            .. Frame(5, 0, -1, ObjectEncoder.SerializeDocument(new Dictionary<string, object?> { ["CoreAnimationFramesPerSecond"] = 58L, ["Device Utilization %"] = 41L, ["IOGLBundleName"] = "AGXMetal" })),
-            .. Frame(6, 0, -1, ObjectEncoder.SerializeDocument(new Dictionary<string, object?> { ["CoreAnimationFramesPerSecond"] = 60L })),
+            .. Frame(5, 0, -1, ObjectEncoder.SerializeDocument(new Dictionary<string, object?> { ["CoreAnimationFramesPerSecond"] = 58L })),
+            .. Frame(6, 0, -1, ObjectEncoder.SerializeDocument(new Dictionary<string, object?> { ["CoreAnimationFramesPerSecond"] = 60L, ["Device Utilization %"] = 41L, ["IOGLBundleName"] = "AGXMetal" })),
         ]);
 
         using var channel = GraphicsChannel.Open("U1", device);
 
-        Assert.Equal(new Dictionary<string, double> { ["CoreAnimationFramesPerSecond"] = 58, ["Device Utilization %"] = 41 }, channel.ReadSample());
-        Assert.Equal(60, channel.ReadSample()["CoreAnimationFramesPerSecond"]);
+        Assert.True(device.Drained.Wait(TimeSpan.FromSeconds(10)));
+        Assert.Equal(new Dictionary<string, double> { ["CoreAnimationFramesPerSecond"] = 60, ["Device Utilization %"] = 41 }, channel.ReadSample());
         // Sent once, each after the device's answer to the one before; the samples are read on the channel left open.
         long handshake = capabilities.Length + reply.Length;
         Assert.Equal([("_notifyOfPublishedCapabilities:", 0), ("_requestChannelWithCode:identifier:", capabilities.Length), ("setSamplingRate:", handshake), ("startSamplingAtTimeInterval:", handshake)], device.Sent);
@@ -178,10 +178,31 @@ public class IosDeviceServiceTests
     private static byte[] Frame(uint identifier, uint conversationIndex, int channelCode, byte[] body) =>
         PacketBuilder.Serialize(new DtxRequest("", new DtxHeader(0x1F3D5B79, 32, 0, 1, 0, identifier, conversationIndex, channelCode, 0), new DtxPayloadHeader(2, 0, 0, 0, 0, 0, 0), [], body));
 
-    // A device connection that replays recorded frames; each message the helper writes is kept with how far it had read.
+    // A device connection that replays recorded frames, then stays open; each message the helper writes is kept with how far it had read.
     private sealed class RecordedDevice(byte[] frames) : MemoryStream(frames)
     {
         public List<(string Selector, long ReadBytes)> Sent { get; } = [];
+
+        private readonly ManualResetEventSlim closed = new();
+
+        public ManualResetEventSlim Drained { get; } = new();
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (Position == Length)
+            {
+                Drained.Set();
+                closed.Wait();
+            }
+
+            return base.Read(buffer, offset, count);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            closed.Set();
+            base.Dispose(disposing);
+        }
 
         public override void Write(byte[] buffer, int offset, int count) =>
             Sent.Add((SelectorParser.TryParse(PacketReader.ReadPacket(new MemoryStream(buffer, offset, count)), out string selector) ? selector : "", Position));

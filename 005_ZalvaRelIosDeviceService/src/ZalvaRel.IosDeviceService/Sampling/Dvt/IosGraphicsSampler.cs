@@ -7,7 +7,8 @@ namespace Adapters;
 /// <summary>
 /// The instruments graphics.opengl channel of a device, opened as the other DTX clients open theirs (capabilities
 /// exchange, channel request and its reply) and kept open: each sample is one dictionary of frame rate and GPU
-/// utilization values that the device sends on it.
+/// utilization values that the device sends on it at its own pace. A reader keeps the latest one, as the sysmontap
+/// session's worker does, so that a sample is never read from a backlog.
 /// </summary>
 internal sealed class GraphicsChannel : IDisposable
 {
@@ -27,12 +28,16 @@ internal sealed class GraphicsChannel : IDisposable
     };
     private readonly Stream _stream;
     private readonly IDisposable? _service;
+    private readonly object _gate = new();
+    private IReadOnlyDictionary<string, double>? _latest;
+    private Exception? _failure;
 
     private GraphicsChannel(string udid, Stream stream, IDisposable? service)
     {
         Udid = udid;
         _stream = stream;
         _service = service;
+        _ = Task.Run(ReadSamples);
     }
 
     public string Udid { get; }
@@ -102,8 +107,50 @@ internal sealed class GraphicsChannel : IDisposable
         return new GraphicsChannel(udid, stream, service);
     }
 
-    /// <summary>Reads up to the next sample the device sends on the channel.</summary>
+    /// <summary>The latest sample the device has sent on the channel (waiting for the first); throws once the channel has failed.</summary>
     public IReadOnlyDictionary<string, double> ReadSample()
+    {
+        lock (_gate)
+        {
+            if (_latest is null && _failure is null)
+            {
+                Monitor.Wait(_gate, Timeout);
+            }
+
+            if (_failure is not null)
+            {
+                throw new IOException(_failure.Message, _failure);
+            }
+
+            return _latest ?? throw new TimeoutException($"graphics.opengl sent no sample for {Udid}");
+        }
+    }
+
+    private void ReadSamples()
+    {
+        try
+        {
+            while (true)
+            {
+                var sample = ReadNextSample();
+                lock (_gate)
+                {
+                    _latest = sample;
+                    Monitor.PulseAll(_gate);
+                }
+            }
+        }
+        catch (Exception exception)
+        {
+            lock (_gate)
+            {
+                _failure = exception;
+                Monitor.PulseAll(_gate);
+            }
+        }
+    }
+
+    private IReadOnlyDictionary<string, double> ReadNextSample()
     {
         while (true)
         {
