@@ -1,9 +1,14 @@
+using Adapters;
+using App.Capture;
 using JsonContexts;
 using SessionExport;
 using ZalvaRel.Application.Sessions;
 using ZalvaRel.Contracts.Messages;
 using ZalvaRel.Desktop;
 using ZalvaRel.Infrastructure.Auth;
+using ZalvaRel.IosDeviceService;
+using ZalvaRel.IosDeviceService.Commands;
+using ZalvaRel.IosDeviceService.Sampling;
 
 namespace ZalvaRel.Tests;
 
@@ -59,20 +64,35 @@ public sealed class SamplingStartTests
     }
 
     [Fact]
-    public void AnIosSampleWithGpuCountersOpensTheIosStartGate()
+    public void TheIosHelpersFirstSampleOpensTheStartGateForTheDefaultSelection()
     {
-        // With GPU selected, the iOS start waits in GpuSampleAggregator for a sample with the GPU counters the helper
-        // sends (IosGraphicsSampler.cs: the graphics.opengl values as "ios.gpu.dtx.<name>", then "ios.gpu.dtx.enabled").
-        var gate = new GpuSampleAggregator();
-        gate.Reset(SamplingSelection.Gpu);
-        gate.Arm();
-        var sample = new SampleNotification("S1", "00008110-001A2B3C4D5E6F70", 4242, 58, 17.2, 25, 40, "ios_native", 350000, 0, 0,
-            GpuUsagePercent: 42, RelativeMs: 1000, GpuCounters: new Dictionary<string, double>
+        // The helper's Sample stream as SampleStream.Run joins it: the sysmontap and graphics.opengl providers'
+        // snapshots (no per-core frequency on an iPhone), IosMetricSampler's merge, then the SampleNotification it sends.
+        var sysmontap = IosMetricSnapshotBuilder.BuildSnapshot(new Dictionary<string, object?>
+        {
+            ["Processes"] = new Dictionary<string, object?> { ["42"] = new Dictionary<string, object?> { ["pid"] = 42L, ["cpuUsage"] = 30.0, ["physFootprint"] = 100L * 1024 * 1024 } },
+            ["SystemCPUUsage"] = new Dictionary<string, object?> { ["CPU_TotalLoad"] = 150.0 },
+            ["EnabledCPUs"] = 6L,
+            ["PerCPUUsage"] = new List<object?> { new Dictionary<string, object?> { ["CPU_TotalLoad"] = 50.0 } },
+        }, "42");
+        var graphics = IosMetricSnapshot.Unavailable("ios_csharp_native") with
+        {
+            Fps = 58, FrameTimeMs = 1000 / 58d, GpuUsagePercent = 42,
+            GpuCounters = new Dictionary<string, double> { ["ios.graphics.opengl.available"] = 1, ["ios.gpu.dtx.Device Utilization %"] = 42, ["ios.gpu.dtx.enabled"] = 1 },
+        };
+        var record = new ExecutionRecord(null, new DeviceMetrics(),
+            new Dictionary<TunnelProtocol, ProviderResolution>
             {
-                ["ios.graphics.opengl.available"] = 1,
-                ["ios.gpu.dtx.Device Utilization %"] = 42,
-                ["ios.gpu.dtx.enabled"] = 1,
-            });
+                [TunnelProtocol.Tcp] = new(TunnelProtocol.Tcp, "sysmontap", null, false, false),
+                [TunnelProtocol.Udp] = new(TunnelProtocol.Udp, "graphics.opengl", null, false, true),
+            },
+            new Dictionary<string, ProviderExecution> { ["sysmontap"] = new(sysmontap, null), ["graphics.opengl"] = new(graphics, null) });
+        var snapshot = new IosMetricSampler(new IosMetricMerger(), new SnapshotResolver()).Sample(record) with { SampleTimestampUnixMs = 1000 };
+        var sample = SampleStream.ToSampleNotification(snapshot, new SampleCommand("00008110-001A2B3C4D5E6F70", "com.example.game", "S1"), 0);
+
+        var gate = new GpuSampleAggregator();
+        gate.Reset(SamplingSelection.All);
+        gate.Arm();
 
         Assert.Equal(0, gate.CaptureSample(sample)?.RelativeMs);
         Assert.Empty(gate.Evaluate(sample).PendingMetrics);

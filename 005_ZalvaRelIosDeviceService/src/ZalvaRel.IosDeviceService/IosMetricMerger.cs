@@ -61,7 +61,7 @@ internal sealed class IosMetricMerger
                 current.FieldStates,
                 activeFps.FieldStates)
         };
-        return snapshot;
+        return snapshot with { FieldStates = MergeFieldStates(ResolveFieldStates(snapshot), snapshot.FieldStates) };
     }
 
     public IosSamplingProbeReport BuildProbeReport(DeviceServiceCommand command, DeviceMetrics metrics, IosMetricSnapshot currentSnapshot, IosMetricSnapshot freshSnapshot, Func<string, string> getProviderErrorDetail)
@@ -168,6 +168,27 @@ internal sealed class IosMetricMerger
         IReadOnlyList<GpuSemanticCounter>? fallback)
     {
         return preferred is { Count: > 0 } ? preferred : fallback;
+    }
+
+    /// <summary>
+    /// The state of each field that the desktop's start gate waits for: Available where the merged snapshot carries it,
+    /// Unavailable where the device gave none of it (so the gate skips it); a state a provider set wins.
+    /// </summary>
+    private static IReadOnlyDictionary<string, IosMetricFieldState> ResolveFieldStates(IosMetricSnapshot snapshot)
+    {
+        return new (int FieldId, bool Carried)[]
+        {
+            (1317578963, snapshot.Fps.HasValue),
+            (1380049119, snapshot.FrameTimeMs.HasValue),
+            (1626907378, snapshot.CpuProcessPercent.HasValue),
+            (1552028855, snapshot.CpuTotalPercent.HasValue),
+            (1354883038, snapshot.CpuCorePercents is { Count: > 0 }),
+            (1468508785, snapshot.CpuCoreFreqKhz is { Count: > 0 }),
+            (1448507555, snapshot.MemoryPssKb.HasValue),
+        }.ToDictionary(
+            field => ClientInvariantResourceRuntime.Get(field.FieldId),
+            field => field.Carried ? IosMetricFieldState.Available : IosMetricFieldState.Unavailable,
+            StringComparer.Ordinal);
     }
 
     private static IReadOnlyDictionary<string, IosMetricFieldState>? MergeFieldStates(

@@ -58,7 +58,7 @@ internal static class SampleStream
             snapshot.MemoryJavaKb ?? 0, snapshot.MemoryNativeKb ?? 0,
             CpuCorePercents: snapshot.CpuCorePercents, CpuCoreFreqKhz: snapshot.CpuCoreFreqKhz,
             GpuUsagePercent: snapshot.GpuUsagePercent ?? 0, GpuFreqKhz: snapshot.GpuFreqKhz ?? 0,
-            GpuCounters: snapshot.BuildMergedCounters(), GpuSemanticCounters: snapshot.GpuSemanticCounters, GpuModel: snapshot.GpuModel,
+            GpuCounters: BuildCounters(snapshot), GpuSemanticCounters: snapshot.GpuSemanticCounters, GpuModel: snapshot.GpuModel,
             CpuTemperatureCelsius: snapshot.CpuTemperatureCelsius ?? 0, GpuTemperatureCelsius: snapshot.GpuTemperatureCelsius ?? 0,
             MemoryRssKb: snapshot.MemoryRssKb ?? 0, MemorySwapKb: snapshot.MemorySwapKb ?? 0, MemoryUssKb: snapshot.MemoryUssKb ?? 0,
             MemoryVirtualKb: snapshot.MemoryVirtualKb ?? 0, TimestampUnixMs: timestamp, RelativeMs: timestamp - startedMs,
@@ -70,6 +70,20 @@ internal static class SampleStream
             BatteryTemperatureCelsius: snapshot.BatteryTemperatureCelsius ?? 0, FrameTimesMsX10: snapshot.FrameTimesMsX10,
             FramePresentUnixMs: snapshot.FramePresentUnixMs, ActivityTraceFaultText: snapshot.ActivityTraceFaultText,
             BridgeStderrPreviewText: snapshot.BridgeStderrPreviewText);
+    }
+
+    /// <summary>The snapshot's counters, with the state of each field as "ios.field.&lt;field&gt;.state" for the desktop's start gate.</summary>
+    private static Dictionary<string, double> BuildCounters(IosMetricSnapshot snapshot)
+    {
+        var counters = new Dictionary<string, double>(snapshot.BuildMergedCounters(), StringComparer.Ordinal);
+        var availability = new IosSampleAvailability();
+        foreach (var state in snapshot.FieldStates ?? new Dictionary<string, IosMetricFieldState>())
+        {
+            availability.Set(state.Key, state.Value);
+        }
+
+        IosSampleAvailabilityCodec.EncodeInto(availability, counters);
+        return counters;
     }
 
     /// <summary>Reads request frames until the input closes, then stops the stream.</summary>
