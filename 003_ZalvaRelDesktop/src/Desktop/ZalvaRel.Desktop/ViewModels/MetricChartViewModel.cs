@@ -476,7 +476,7 @@ public sealed partial class MetricChartViewModel : INotifyPropertyChanged
                 .ToArray();
         }
 
-        return platform == DevicePlatform.Android
+        return platform == DevicePlatform.iOS
             ? BuildSecondaryChartSections(timeline, additionalSemanticGroups)
             : BuildPrimaryChartSections(timeline, additionalSemanticGroups);
     }
