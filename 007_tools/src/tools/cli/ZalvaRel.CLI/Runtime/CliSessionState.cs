@@ -40,8 +40,12 @@ internal sealed class CliSessionStateStore
 
     public void Save(CliSessionState state)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1397186897));
-        File.WriteAllText(path, JsonSerializer.Serialize(state, StoreJsonOptions));
+        var directory = Path.GetDirectoryName(path) ?? ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1397186897);
+        Directory.CreateDirectory(directory);
+        // Written beside and moved over, so a second process's `session status` never reads a half-written file.
+        var written = Path.Combine(directory, Path.GetRandomFileName());
+        File.WriteAllText(written, JsonSerializer.Serialize(state, StoreJsonOptions));
+        File.Move(written, path, true);
     }
 }
 #pragma warning restore CS1591
