@@ -239,7 +239,8 @@ internal static class SampleReportFormatter
         if (!int.TryParse(remainder[..separator], out namespaceIdentifier))
             return false;
 
-        return int.TryParse(remainder[(separator + 3)..], out metricIdentifier);
+        return int.TryParse(remainder[(separator + 3)..], NumberStyles.AllowHexSpecifier,
+            CultureInfo.InvariantCulture, out metricIdentifier);
     }
 
     public static string FormatLevel(double level)
