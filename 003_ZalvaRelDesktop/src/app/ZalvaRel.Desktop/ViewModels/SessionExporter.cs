@@ -435,7 +435,7 @@ internal static partial class SessionExporter
         var values = new List<string>
         {
             sample.TimestampUnixMs.ToString(),
-            sample.RelativeSeconds.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
+            sample.RelativeSeconds.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
             sample.TimestampUnixMs.ToString(),
             FormatDeviceTime(sample.TimestampUnixMs, deviceTimeOffsetMs),
             point.SessionId,
@@ -443,9 +443,9 @@ internal static partial class SessionExporter
             point.AppPid.ToString(),
             FormatDouble(point.Fps, suppressZero: !fpsShown),
             FormatDouble(point.FrameTimeMs, suppressZero: !fpsShown),
-            point.CpuProcessPercent.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
-            point.CpuTotalPercent.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
-            point.GpuUsagePercent.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
+            point.CpuProcessPercent.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
+            point.CpuTotalPercent.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
+            point.GpuUsagePercent.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
             point.GpuFreqKhz.ToString(),
             point.MemoryPssKb.ToString(),
             point.MemoryJavaKb.ToString(),
@@ -465,16 +465,16 @@ internal static partial class SessionExporter
             JsonSerializer.Serialize(point.UnityCustomMetrics ?? [], CompactSerializerOptions),
             point.UnityCustomLabel ?? string.Empty,
             JsonSerializer.Serialize(point.UnityCustomNotes ?? [], CompactSerializerOptions),
-            point.NetworkSendKbPerSecond.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
-            point.NetworkReceiveKbPerSecond.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
-            point.DiskReadBytesPerSecond.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
-            point.DiskWriteBytesPerSecond.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
-            point.CpuEnergy.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
-            point.GpuEnergy.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
-            point.NetworkEnergy.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
-            point.LocationEnergy.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
-            point.DisplayEnergy.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
-            point.OverheadEnergy.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
+            point.NetworkSendKbPerSecond.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
+            point.NetworkReceiveKbPerSecond.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
+            point.DiskReadBytesPerSecond.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
+            point.DiskWriteBytesPerSecond.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
+            point.CpuEnergy.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
+            point.GpuEnergy.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
+            point.NetworkEnergy.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
+            point.LocationEnergy.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
+            point.DisplayEnergy.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
+            point.OverheadEnergy.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
             wakeupsShown ? point.Wakeups.ToString() : string.Empty,
             contextSwitchesShown ? point.ContextSwitches.ToString() : string.Empty,
             FormatInt(point.ThermalStatus, suppressZero: !thermalStatusShown),
@@ -571,7 +571,7 @@ internal static partial class SessionExporter
         return new[]
         {
             sample.TimestampUnixMs.ToString(),
-            sample.RelativeSeconds.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
+            sample.RelativeSeconds.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
             sample.TimestampUnixMs.ToString(),
             FormatDeviceTime(sample.TimestampUnixMs, deviceTimeOffsetMs),
             point.SessionId,
@@ -585,7 +585,7 @@ internal static partial class SessionExporter
         new[]
         {
             frame.TimestampUnixMs.ToString(),
-            frame.RelativeSeconds.ToString(ClientInvariantResourceRuntime.Get(1416765596)),
+            frame.RelativeSeconds.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture),
             frame.SessionId,
             frame.DeviceId,
             frame.HasImage ? ClientInvariantResourceRuntime.Get(1682893947) : ClientInvariantResourceRuntime.Get(1409125067),
@@ -1112,7 +1112,7 @@ internal static partial class SessionExporter
         {
             return string.Empty;
         }
-        return value.ToString(ClientInvariantResourceRuntime.Get(1416765596));
+        return value.ToString(ClientInvariantResourceRuntime.Get(1416765596), CultureInfo.InvariantCulture);
     }
 
     private static double ReadDouble(string value) =>
