@@ -392,7 +392,7 @@ public sealed partial class MetricChartViewModel : INotifyPropertyChanged
     {
         var maximumChanged = _maxAbsoluteValue is null
             ? maxAbsoluteValue is not null
-            : maxAbsoluteValue is not null && Math.Abs(_maxAbsoluteValue.Value - maxAbsoluteValue.Value) >= 0.01;
+            : maxAbsoluteValue is null || Math.Abs(_maxAbsoluteValue.Value - maxAbsoluteValue.Value) >= 0.01;
         var thresholdChanged = Math.Abs(_thresholdValue - thresholdValue) >= 0.01;
         var axisChanged = axisMaxY is not null && Math.Abs(AxisMaxY - axisMaxY.Value) >= 0.01;
         if (!maximumChanged && !thresholdChanged && !axisChanged)
