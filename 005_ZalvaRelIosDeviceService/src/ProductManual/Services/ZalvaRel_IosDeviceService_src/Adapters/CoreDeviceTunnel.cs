@@ -166,6 +166,7 @@ internal sealed class CoreDeviceTunnel : ITunnelOperationRunner
         finally
         {
             cancellationSource.Cancel();
+            tunnel.Dispose();
             CoreDeviceTunnel.WaitQuietly(tunnelToAdapter);
             CoreDeviceTunnel.WaitQuietly(adapterToTunnel);
         }
@@ -539,13 +540,13 @@ internal sealed class CoreDeviceTunnel : ITunnelOperationRunner
             this.disposed = true;
 
             this.cancellationSource.Cancel();
+            this.service.Dispose();
 
             CoreDeviceTunnel.WaitQuietly(this.tunnelToAdapter);
             CoreDeviceTunnel.WaitQuietly(this.adapterToTunnel);
 
             this.cancellationSource.Dispose();
             this.adapter.Dispose();
-            this.service.Dispose();
             this.session.Dispose();
         }
     }
