@@ -48,8 +48,9 @@ internal sealed class DeviceListProvider
         using var process = Process.Start(startInfo) ?? throw new InvalidOperationException(
             "Failed to start built-in ios list --json.");
 
+        var stdErrTask = process.StandardError.ReadToEndAsync();
         var stdOut = process.StandardOutput.ReadToEnd();
-        var stdErr = process.StandardError.ReadToEnd();
+        var stdErr = stdErrTask.GetAwaiter().GetResult();
         process.WaitForExit();
 
         return (process.ExitCode, stdOut, stdErr);
