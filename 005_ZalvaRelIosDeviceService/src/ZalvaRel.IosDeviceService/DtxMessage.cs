@@ -124,7 +124,7 @@ internal static class MessageCodec
 	/// <param name="existing">An existing receive buffer.</param>
 	/// <param name="chunk">A newly received TCP chunk.</param>
 	/// <param name="message">The complete message if one is ready, or the default value if more bytes are required.</param>
-	/// <param name="remaining">The existing bytes followed by the newly received chunk.</param>
+	/// <param name="remaining">The buffered bytes that follow the decoded frame, or all buffered bytes if more bytes are required.</param>
 	/// <returns><see langword="true"/> if a complete frame was decoded; otherwise <see langword="false"/>.</returns>
 	public static bool TryDecodeFrame(byte[] existing, byte[] chunk, out MessageEnvelope message, out byte[] remaining)
 	{
@@ -135,6 +135,8 @@ internal static class MessageCodec
 		try
 		{
 			message = Take(remaining);
+			var frameLength = checked((int)BinaryPrimitives.ReadUInt64LittleEndian(remaining.AsSpan(8, 8)) + 24);
+			remaining = remaining.AsSpan(frameLength).ToArray();
 			return true;
 		}
 		catch (EndOfStreamException)
