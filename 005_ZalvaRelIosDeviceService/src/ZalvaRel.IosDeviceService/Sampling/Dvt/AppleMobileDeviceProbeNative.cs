@@ -140,8 +140,15 @@ internal sealed class MobileDeviceInterop
                                 return;
                             }
 
-                            using var socket = new Socket(new SafeSocketHandle(socketHandle, false));
-                            result = action(new DeviceConnection(connection, socketHandle, socket));
+                            try
+                            {
+                                using var socket = new Socket(new SafeSocketHandle(socketHandle, false));
+                                result = action(new DeviceConnection(connection, socketHandle, socket));
+                            }
+                            catch (Exception ex)
+                            {
+                                capturedException = ex;
+                            }
                         }
                         finally
                         {
