@@ -153,6 +153,7 @@ internal sealed class SysmonTapSampler : IDisposable
                     {
                         attemptOrdinal++;
                         var replyTelemetry = new ProbeTelemetry(attemptOrdinal, serviceIndex, channelIndex, publishCapabilitiesFirst, bootstrapServiceName, channelIdentifier, SampleStage.Handshake, 0, 0, 0, false, false, false, false, false, 0, 0);
+                        var attemptCancellation = new CancellationTokenSource();
                         try
                         {
                             TraceAttempt(ClientInvariantResourceRuntime.Get(1309214838), replyTelemetry);
@@ -163,7 +164,11 @@ internal sealed class SysmonTapSampler : IDisposable
                                 28,
                                 replyTelemetry,
                                 TimeSpan.FromSeconds(4),
-                                () => _rsd(context.Udid, bootstrapServiceName, TimeSpan.FromSeconds(3), stream => Explore(stream, aliases, replyTelemetry, channelIdentifier, publishCapabilitiesFirst, context.SessionId)));
+                                () => _rsd(context.Udid, bootstrapServiceName, TimeSpan.FromSeconds(3), stream =>
+                                {
+                                    using var registration = attemptCancellation.Token.Register(stream.Dispose);
+                                    return Explore(stream, aliases, replyTelemetry, channelIdentifier, publishCapabilitiesFirst, context.SessionId);
+                                }));
                             if (HasUsefulObservation(exploratory))
                             {
                                 _sharedFailureTripped = false;
@@ -174,6 +179,7 @@ internal sealed class SysmonTapSampler : IDisposable
                         }
                         catch (Exception ex)
                         {
+                            attemptCancellation.Cancel();
                             TraceAttemptFailure(ClientInvariantResourceRuntime.Get(1309214838), replyTelemetry, ex);
                             ProgressMark(context, ClientInvariantResourceRuntime.Get(1668178914), 29, replyTelemetry, new Dictionary<string, double>(StringComparer.Ordinal)
                             {
@@ -197,6 +203,7 @@ internal sealed class SysmonTapSampler : IDisposable
         {
             attemptOrdinal++;
             var replyTelemetry = new ProbeTelemetry(attemptOrdinal, 100, 0, publishCapabilitiesFirst, tunnelChannel, rsdChannelIdentifier, SampleStage.Handshake, 0, 0, 0, false, false, false, false, false, 0, 0);
+            var attemptCancellation = new CancellationTokenSource();
             try
             {
                 TraceAttempt(ClientInvariantResourceRuntime.Get(1306790510), replyTelemetry);
@@ -207,7 +214,11 @@ internal sealed class SysmonTapSampler : IDisposable
                     38,
                     replyTelemetry,
                     TimeSpan.FromSeconds(60),
-                    () => _serviceOpener.Exchange(context.Udid, tunnelChannel, TimeSpan.FromSeconds(5), stream => Explore(stream, aliases, replyTelemetry, rsdChannelIdentifier, publishCapabilitiesFirst, context.SessionId)));
+                    () => _serviceOpener.Exchange(context.Udid, tunnelChannel, TimeSpan.FromSeconds(5), stream =>
+                    {
+                        using var registration = attemptCancellation.Token.Register(stream.Dispose);
+                        return Explore(stream, aliases, replyTelemetry, rsdChannelIdentifier, publishCapabilitiesFirst, context.SessionId);
+                    }));
                 if (HasUsefulObservation(snapshot))
                 {
                     _sharedFailureTripped = true;
@@ -219,6 +230,7 @@ internal sealed class SysmonTapSampler : IDisposable
             }
             catch (Exception ex)
             {
+                attemptCancellation.Cancel();
                 TraceAttemptFailure(ClientInvariantResourceRuntime.Get(1306790510), replyTelemetry, ex);
                 ProgressMark(context, ClientInvariantResourceRuntime.Get(1667552814), 39, replyTelemetry, new Dictionary<string, double>(StringComparer.Ordinal)
                 {
