@@ -74,6 +74,10 @@ internal sealed class MetricSampler : IDisposable
                     return MarkCacheState(latestFresh!, stale: true);
                 }
             }
+            catch (ChannelClosedException)
+            {
+                return MarkCacheState(lastFresh!, stale: true);
+            }
         }
 
         using CancellationTokenSource readCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -84,6 +88,10 @@ internal sealed class MetricSampler : IDisposable
             return MarkCacheState(freshSnapshot, stale: false);
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            return Unavailable(sessionId, FreshWaitTimeout);
+        }
+        catch (ChannelClosedException)
         {
             return Unavailable(sessionId, FreshWaitTimeout);
         }
