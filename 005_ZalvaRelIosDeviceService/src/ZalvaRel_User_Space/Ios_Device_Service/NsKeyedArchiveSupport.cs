@@ -286,8 +286,11 @@ internal static class ObjectEncoder
                 bytes.AddRange(builtObject.DataValue);
                 break;
             case NodeKind.Text:
-                AppendCount(bytes, (byte)HeaderTag.Text, builtObject.StringValue.Length);
-                bytes.AddRange(Encoding.ASCII.GetBytes(builtObject.StringValue));
+                var isAsciiText = builtObject.StringValue.All(character => character < 0x80);
+                AppendCount(bytes, isAsciiText ? (byte)HeaderTag.Text : (byte)HeaderTag.UnicodeText, builtObject.StringValue.Length);
+                bytes.AddRange(isAsciiText
+                    ? Encoding.ASCII.GetBytes(builtObject.StringValue)
+                    : Encoding.BigEndianUnicode.GetBytes(builtObject.StringValue));
                 break;
             case NodeKind.Reference:
             {
@@ -403,6 +406,7 @@ internal static class ObjectEncoder
         Real = 0x20,
         Data = 0x40,
         Text = 0x50,
+        UnicodeText = 0x60,
         Reference = 0x80,
         Array = 0xA0,
         Dictionary = 0xD0,
