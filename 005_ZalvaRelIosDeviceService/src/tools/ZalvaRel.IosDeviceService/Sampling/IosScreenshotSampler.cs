@@ -244,8 +244,20 @@ internal sealed class ScreenshotClient2 : IBinaryChannel, IDisposable, IWorkerLo
             {
                 Trace($"prepared-service stage=channel-request udid={udid} service={serviceName}");
                 var client = new DeviceServiceClient();
-                var serviceSession = client.OpenSession(udid, TimeSpan.FromSeconds(5));
-                var serviceConnection = serviceSession.StartService(serviceName);
+                DeviceServiceClient.ServiceSession? serviceSession = null;
+                DeviceServiceClient.ServiceConnection serviceConnection;
+                try
+                {
+                    serviceSession = client.OpenSession(udid, TimeSpan.FromSeconds(5));
+                    serviceConnection = serviceSession.StartService(serviceName);
+                }
+                catch
+                {
+                    serviceSession?.Dispose();
+                    client.Dispose();
+                    throw;
+                }
+
                 var preparedService = ScreenshotSession.Open(udid, new ServiceChannelLease(client, serviceSession, serviceConnection), serviceConnection.Stream, cancellationToken, serviceName);
                 Trace($"prepared-service stage=channel-open udid={udid} service={serviceName}");
                 return preparedService;
