@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.IO.Pipes;
 using System.Text.Json;
 using Adapters;
+using App.Capture;
 using Google.Protobuf;
 using ZalvaRel.Contracts.Messages;
 using ZalvaRel.IosDeviceService;
@@ -92,6 +93,7 @@ public class IosDeviceServiceTests
         var value = new Dictionary<string, object?>
         {
             ["name"] = "sysmontap",
+            ["title"] = "Café",
             ["interval"] = 500L,
             ["enabled"] = true,
             ["attributes"] = new List<object?> { "pid", "cpuUsage" },
@@ -101,6 +103,7 @@ public class IosDeviceServiceTests
         var decoded = Assert.IsType<Dictionary<string, object?>>(ReferenceResolver.ResolveResponse(ObjectDecoder.Deserialize(ObjectEncoder.SerializeDocument(value))));
 
         Assert.Equal("sysmontap", decoded["name"]);
+        Assert.Equal("Café", decoded["title"]);
         Assert.Equal(500L, decoded["interval"]);
         Assert.Equal(true, decoded["enabled"]);
         Assert.Equal(new object[] { "pid", "cpuUsage" }, Assert.IsType<List<object?>>(decoded["attributes"]));
@@ -238,6 +241,20 @@ public class IosDeviceServiceTests
         input.Dispose();
         Assert.Equal(0, await run.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(IosHelperStreamMessageKind.Status, kinds[0]);
+    }
+
+    [Fact]
+    public async Task SamplerGivesTheLastSampleMarkedStaleAfterTheDeviceFails()
+    {
+        var collected = 0;
+        using var sampler = new MetricSampler(() => collected++ == 0 ? new IosMetricSnapshot(Fps: 60) : throw new IOException("device gone"), "S1", TimeSpan.FromMilliseconds(10), CancellationToken.None);
+        await sampler.StartAsync();
+        await Task.Delay(200);
+
+        await sampler.GetFreshSnapshotAsync(CancellationToken.None);
+        var later = await sampler.GetFreshSnapshotAsync(CancellationToken.None);
+
+        Assert.Equal((60d, 1d), (later.Fps, later.Diagnostics!["ios.helper.stream.latest_snapshot_reused"]));
     }
 
     private sealed class OneDevice : IAppleDeviceQuery

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using JsonContexts;
 using SessionExport;
@@ -62,17 +63,26 @@ public class SessionExportTests : IDisposable
     });
 
     [Theory]
-    [InlineData("session.json")]
-    [InlineData("session.xlsx")]
-    public void ASessionWrittenInEitherFormatReadsBackEqual(string fileName)
+    [InlineData("session.json", "")]
+    [InlineData("session.xlsx", "")]
+    [InlineData("session.xlsx", "de-DE")]
+    public void ASessionWrittenInEitherFormatReadsBackEqual(string fileName, string culture)
     {
         var package = Package(Point(1_700_000_001_000, 1, 60), Point(1_700_000_002_000, 2, 58.5));
         var path = Path.Combine(directory, fileName);
+        var userCulture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo(culture);
+        try
+        {
+            SessionExporter.WriteInFormat(package, path, Format(fileName));
+            var loaded = SessionExporter.LoadPackage(path);
 
-        SessionExporter.WriteInFormat(package, path, Format(fileName));
-        var loaded = SessionExporter.LoadPackage(path);
-
-        Assert.Equal(Kept(package), Kept(loaded));
+            Assert.Equal(Kept(package), Kept(loaded));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = userCulture;
+        }
     }
 
     [Fact]
