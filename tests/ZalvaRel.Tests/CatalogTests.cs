@@ -7,9 +7,8 @@ namespace ZalvaRel.Tests;
 
 public class CatalogTests
 {
-    // Part folders whose compiled files must find every id they use in the catalogs.
-    // A part's issue adds its folder here when its files come into the build; files still
-    // listed as <Compile Remove> in the part's csproj are skipped.
+    // Part folders whose compiled files must find every id they use in the catalogs; files listed as
+    // <Compile Remove> in the part's csproj are skipped.
     private static readonly string[] CompiledParts =
     [
         "006_ZalvaRelContracts",
