@@ -136,7 +136,7 @@ Dictionary<int, double>>();
                 .Select(sample => sample.Fps)
                 .Where(value => value > 0)
                 .AverageOrNull();
-        double? averageMemory =
+        double? peakMemory =
             metrics.GetValue(ClientInvariantResourceRuntime.Get(1623145970))
             ?? package.Timeline.Samples
                 .Select(sample => sample.MemoryPssMb)
@@ -148,7 +148,7 @@ Dictionary<int, double>>();
                 .Select(sample => sample.ProcessCpuPercent)
                 .Where(value => value > 0)
                 .AverageOrNull();
-        double? peakMemory =
+        double? jankRate =
             metrics.GetValue(ClientInvariantResourceRuntime.Get(1335307304));
 
         return new SessionUploadRequest(
@@ -164,9 +164,9 @@ Dictionary<int, double>>();
             durationSeconds,
             sampleCount,
             averageFps,
-            averageMemory,
-            averageCpu,
             peakMemory,
+            averageCpu,
+            jankRate,
             package.ExportedAt,
             metricSeries,
             rows,
