@@ -149,7 +149,7 @@ public sealed class ZalvaRelAutomationHost
     private static AgentArtifactLayout CreateAgentArtifactLayout(string baseDirectory, string repositoryRoot)
     {
         var deployedRelativeDirectory = ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1692359955);
-        var deployedDirectory = Path.Combine(
+        var deployedConsoleJarPath = Path.Combine(
             baseDirectory,
             deployedRelativeDirectory,
             ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1334751966),
@@ -157,7 +157,7 @@ public sealed class ZalvaRelAutomationHost
             ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1390395344),
             ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1527524280));
 
-        var repositoryDirectory = Path.GetFullPath(Path.Combine(
+        var repositoryConsoleJarPath = Path.GetFullPath(Path.Combine(
             repositoryRoot,
             deployedRelativeDirectory,
             ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1334751966),
@@ -165,12 +165,12 @@ public sealed class ZalvaRelAutomationHost
             ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1390395344),
             ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1527524280)));
 
-        var sourceDirectory = File.Exists(deployedDirectory)
-            ? deployedDirectory
-            : repositoryDirectory;
+        var consoleJarPath = File.Exists(deployedConsoleJarPath)
+            ? deployedConsoleJarPath
+            : repositoryConsoleJarPath;
         var gpuSearchDirectory = Path.Combine(baseDirectory, ZalvaRel.Contracts.Resources.ClientInvariantResourceRuntime.Get(1461620733));
         return AgentArtifactLayout.CreateVersioned(
-            sourceDirectory,
+            consoleJarPath,
             AgentArtifactLocator.ResolveOptionalNativeGpuCounterPath(
                 repositoryRoot,
                 gpuSearchDirectory,
