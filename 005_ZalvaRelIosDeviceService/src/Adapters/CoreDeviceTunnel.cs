@@ -825,7 +825,7 @@ internal sealed class CoreDeviceTunnel : ITunnelOperationRunner
                     interfaceResult));
             }
 
-            @interface.SitePrefixMetric = (uint)mtu;
+            @interface.NlMtu = (uint)mtu;
 
             var setResult = WinIp.SetIpInterfaceEntry(
                 ref @interface);
@@ -1144,7 +1144,7 @@ internal sealed class CoreDeviceTunnel : ITunnelOperationRunner
             public uint[] ZoneIndices;
             public uint ReserveFlags;
             public uint Reserved;
-            public uint SitePrefixMetric;
+            public uint NlMtu;
             public byte RouterDiscoveryBehavior;
             public byte RouterDiscoveryEnabled;
             public byte ManagedAddressConfig;
