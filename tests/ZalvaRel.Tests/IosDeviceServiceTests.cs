@@ -249,7 +249,10 @@ public class IosDeviceServiceTests
         var collected = 0;
         using var sampler = new MetricSampler(() => collected++ == 0 ? new IosMetricSnapshot(Fps: 60) : throw new IOException("device gone"), "S1", TimeSpan.FromMilliseconds(10), CancellationToken.None);
         await sampler.StartAsync();
-        await Task.Delay(200);
+        while (collected < 2)
+        {
+            await Task.Delay(10);
+        }
 
         await sampler.GetFreshSnapshotAsync(CancellationToken.None);
         var later = await sampler.GetFreshSnapshotAsync(CancellationToken.None);
