@@ -254,7 +254,10 @@ public class IosDeviceServiceTests
             await Task.Delay(10);
         }
 
-        await sampler.GetFreshSnapshotAsync(CancellationToken.None);
+        while ((await sampler.GetFreshSnapshotAsync(CancellationToken.None)).Fps is not null)
+        {
+        }
+
         var later = await sampler.GetFreshSnapshotAsync(CancellationToken.None);
 
         Assert.Equal((60d, 1d), (later.Fps, later.Diagnostics!["ios.helper.stream.latest_snapshot_reused"]));
